@@ -1,3 +1,4 @@
+using TelroRix.Ksamsok;
 using Newtonsoft.Json;
 
 namespace TelroRix
@@ -43,7 +44,7 @@ namespace TelroRix
 					IGsStory story = GsHost.Stories.NewGsStory();
 					story.Linked = linked;
 					story.GeoMediaType = 1;  // image
-					story.Provider = GsMediaProvider.Europeana;
+					story.Provider = (int)TelroRixProvider.Europeana;
 					story.StoryId = "Ep_" + e.Id;
 					// The language-aware title takes precedence. The plain Title array is used
 					// only when no language variant holds a value. Parts are joined with spaces,

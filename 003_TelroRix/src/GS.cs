@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MightyLittleGeodesy.Classes;
-using MightyLittleGeodesy.Positions;
 
 namespace TelroRix
 {

@@ -93,7 +93,7 @@ namespace TelroRix
 				{
 					var storyItem = GsHost.Stories.NewGsStory();
 
-					storyItem.Provider = (int)StoryProvider.Wikipesia;
+					storyItem.Provider = (int)TelroRixProvider.WikiPedia;
 
 					// Strips HTML tags from the display title, then decodes entities, so "<i>St
 					// &amp; Mary</i>" becomes "St & Mary".

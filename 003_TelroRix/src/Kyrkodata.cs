@@ -66,7 +66,7 @@ namespace TelroRix
 				story.EmbryoLevel = 5;     // spec: GsStory Builder will replace 5-stars
 				story.ItemTypeSet = false;
 				story.GeoMediaType = 1;  // image
-				story.Provider = GsMediaProvider.SvKyrkan;
+				story.Provider = (int)TelroRixProvider.SvenskaKyrkan;
 				// grund information
 				if (res.ContactInfo != null)
 				{
@@ -169,7 +169,7 @@ namespace TelroRix
 				// The name is set after all media, and the church item type is set last, so
 				// verification sees the complete story.
 				story.Name = res.Name;
-				GsHost.Stories.SetItemTypeById(story, GsItemType.Church);
+				GsHost.Stories.SetItemTypeById(story, (int)ItemTypeEnum.Byggnad);
 				if (GsHost.Ksam.VerifyFields(story))
 				{
 					list.Add(story);

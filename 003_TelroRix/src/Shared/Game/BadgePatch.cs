@@ -48,6 +48,14 @@ namespace TelroRix.Shared.Game
             }
             public static readonly Rgba White = new Rgba(1, 1, 1);
             public static readonly Rgba Black = new Rgba(0, 0, 0);
+            /// <summary>Scales the colour (emission, glow); alpha stays.</summary>
+            public Rgba Mul(float k) { return new Rgba(R * k, G * k, B * k, A); }
+            public static Rgba Lerp(Rgba a, Rgba b, float t)
+            {
+                t = t < 0 ? 0 : t > 1 ? 1 : t;
+                return new Rgba(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t, a.A + (b.A - a.A) * t);
+            }
+            public bool IsBlack => R < 1e-4f && G < 1e-4f && B < 1e-4f;
         }
 
         // Colors (only the badge colors).
@@ -125,7 +133,8 @@ namespace TelroRix.Shared.Game
             public bool ClipToField;
         }
 
-        public enum ShapeKind { FillCircle, StrokeCircle, Line, FillPolygon, StrokePolygon, FillRoundRect }
+        public enum ShapeKind { FillCircle, StrokeCircle, Line, FillPolygon, StrokePolygon, FillRoundRect,
+            Circle = FillCircle, Stroke = StrokeCircle, Rect = FillRoundRect, Poly = FillPolygon, Path = StrokePolygon }
 
         /// <summary>
         /// The list order is the paint order: later shapes cover earlier ones. Keep the stars

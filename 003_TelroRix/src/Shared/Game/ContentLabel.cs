@@ -11,6 +11,8 @@ namespace TelroRix.Shared.Game
             Fact = 0,
             Legend = 1,
             Game = 2,
+            Spel = Game,
+            Close = Game,
         }
 
         public const int ProviderIsof = 11;

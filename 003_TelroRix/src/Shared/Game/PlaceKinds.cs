@@ -93,6 +93,8 @@ namespace TelroRix.Shared.Game
                     return PlaceKind.Artifact;
                 case "byggnad":
                     return PlaceKind.Building;
+                case "kyrka":
+                    return PlaceKind.Church;
                 case "foto":
                 case "teckning":
                     return PlaceKind.Photo;

@@ -1,5 +1,4 @@
 using MightyLittleGeodesy.Classes;
-using MightyLittleGeodesy.Positions;
 
 namespace TelroRix.Shared.World
 {

@@ -2,8 +2,6 @@ using TelroRix.Shared.Mvt;
 
 namespace TelroRix.Shared.World;
 
-public enum BuildingKind { Default, House, Shop, Public, Church, Industrial }
-
 /// <summary>
 /// Know what a building is FOR, so that height doesn't have to stand in for it:
 /// the POIs and landuse polygons already in every tile say whether a building is

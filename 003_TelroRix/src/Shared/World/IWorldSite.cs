@@ -12,7 +12,7 @@ namespace TelroRix.Shared.World
 
     public enum BuildingKind { Default, House, Church, Public, Shop, Industrial }
 
-    public enum SignKind { Number, Shop, Heritage }
+    public enum SignKind { Number, Shop, Heritage, House = Number, Chalk = Number, Slate = Heritage }
 
 
 }

@@ -5,13 +5,31 @@ using Newtonsoft.Json.Linq;
 
 namespace TelroRix.Shared.World
 {
+    // Footprint polygon (outer ring + optional holes).
     public sealed class OsmBuilding
     {
         public long Id { get; set; }
         public bool IsPart { get; set; }
+        // Outer ring first, then zero or more inner rings (holes)
         public List<List<(double lat, double lon)>> Rings { get; set; } = new List<List<(double lat, double lon)>>();
         public Dictionary<string, string> Tags { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Returns null when the tag is absent, never an empty string.
+        /// </summary>
         public string? Get(string k) => Tags.TryGetValue(k, out var v) ? v : null;
+
+        /// <summary>
+        /// Averages the outer ring's vertices only, so holes are ignored and a repeated closing
+        /// vertex is counted twice. Example: square (0,0),(2,0),(2,2),(0,2) gives (1,1).
+        /// </summary>
+        public (double lat, double lon) VertexMean()
+        {
+            double sx = 0, sy = 0;
+            // Rings must hold at least one ring, or indexing throws; an empty outer ring divides
+            // by zero and yields NaN.
+            foreach (var p in Rings[0]) { sx += p.lat; sy += p.lon; }
+            return (sx / Rings[0].Count, sy / Rings[0].Count);
+        }
 
         public (double lat, double lon) Centroid()
         {

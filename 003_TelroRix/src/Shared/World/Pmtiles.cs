@@ -21,7 +21,7 @@ public sealed class Pmtiles
         public uint RunLength; // 0 betyder att posten pekar på en bladkatalog
     }
 
-    public enum Step { Tile, NeedLeaf, Missing }
+    public enum Step { Tile, NeedLeaf, Missing, Leaf = NeedLeaf, NotInFile = Missing }
 
     public ulong RootOffset;
     public ulong RootLength;
