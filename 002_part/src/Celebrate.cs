@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TelroRix.Shared;
 using UnityEngine;
 using UnityEngine.UI;
-using S = TelroRix.Shared.S;
 
 /// <summary>
 /// The game's reward beats, all without leaving the town view: a rising chime when a
@@ -367,7 +366,7 @@ public class Celebrate : MonoBehaviour
         Ui.Place(card, new Vector2(0.5f, 0.5f), new Vector2(0, 40), new Vector2(760, 640));
         card.gameObject.AddComponent<PopIn>();
 
-        var title = Ui.Label(card, "Title", TelroRix.Shared.S.LevelUpTitle, 64, Palette.Roslagen0, TextAnchor.MiddleCenter);
+        var title = Ui.Label(card, "Title", S.LevelUpTitle, 64, Palette.Roslagen0, TextAnchor.MiddleCenter);
         title.fontStyle = FontStyle.Bold;
         Ui.Place(title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0, -40), new Vector2(700, 90));
 
@@ -389,7 +388,7 @@ public class Celebrate : MonoBehaviour
         _levelName.fontStyle = FontStyle.Bold;
         Ui.Place(_levelName.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 110), new Vector2(700, 70));
 
-        var tap = Ui.Label(card, "Tap", Dock.Mobile ? TelroRix.Shared.S.TapToContinue : TelroRix.Shared.S.ClickToContinue, 28, Palette.Gray3, TextAnchor.MiddleCenter);
+        var tap = Ui.Label(card, "Tap", Dock.Mobile ? S.TapToContinue : S.ClickToContinue, 28, Palette.Gray3, TextAnchor.MiddleCenter);
         Ui.Place(tap.rectTransform, new Vector2(0.5f, 0f), new Vector2(0, 40), new Vector2(700, 44));
         // Only the dimming panel's Button should catch taps; turning off raycasts on the card lets
         // a tap anywhere dismiss.

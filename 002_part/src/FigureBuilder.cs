@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TelroRix.Shared.Figures;
+using Rgba = TelroRix.Shared.Game.BadgePatch.Rgba;
 using UnityEngine;
 
 // Turns a shared Figures.Figure (a named list of part specs) into a Unity hierarchy: a root with one

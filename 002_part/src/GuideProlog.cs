@@ -33,7 +33,7 @@ public class GuideProlog : MonoBehaviour
     public static bool Speaking => _inst && _inst._src && _inst._src.isPlaying;
 
     /// <summary>Show the pages on top of everything; done is called when they are closed.</summary>
-    public static void Show(Hud hud, string title, List<Page> pages, System.Action done)
+    public static void Show(Hud hud, string title, List<Page> pages, System.Action done = null)
     {
         // Without pages there is nothing to show, so done runs at once and the caller's flow goes
         // on as if the prolog had been closed.

@@ -1,4 +1,5 @@
 using System.Collections;
+using TelroRix.Shared.Game;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;

@@ -29,7 +29,7 @@ public static class Levels
 		string key = LevelRules.NameKeys[l];
 		// The rule text for the current language wins; otherwise the key is translated, falling
 		// back to the key itself.
-		return HhRules.Text("LevelName" + l + "_" + GeoLang.Lang)
+		return HhRules.Text("LevelName" + l + "_" + GeoLang.Lang, null)
 			?? GeoLang.T(key, key);
 	}
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TelroRix.Shared;
 using TelroRix.Shared.Figures;
-using TelroRix.Shared.Weather;
 using TelroRix.Shared.World;
 using UnityEngine;
 using UnityEngine.Rendering;

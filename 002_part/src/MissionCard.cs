@@ -91,10 +91,10 @@ public class MissionCard : MonoBehaviour
         }
         if (Progress.Loaded)
         {
-            // Levels.Range(l).max is the score that ends level l; the goal names level l+1 and
+            // Levels.Range(l).hi is the score that ends level l; the goal names level l+1 and
             // shows how far off it is, floored at 1 so it never reads "0 more". No level goal is
             // given from level 4 up, or when max is not positive.
-            int l = Levels.FromXp(Progress.Score), reach = Levels.Range(l).max;
+            int l = Levels.FromXp(Progress.Score), reach = Levels.Range(l).hi;
             if (reach > 0 && l + 1 < 5)
                 return string.Format(S.GoalLevel, Levels.Name(l + 1), Mathf.Max(1, reach - Progress.Score));
         }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using TelroRix.Shared.Models;
-using QuaneTo.Shared;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using TelroRix.Shared.Game;
-using TelroRix.Shared.Logic;
 using TelroRix.Shared.Models;
 using UnityEngine;
 
@@ -38,7 +37,7 @@ public partial class MuseumRoom : MonoBehaviour
             = new List<(string, PlaceKind, int, int)>();
         public List<List<HhPlace>> Exhibits = new List<List<HhPlace>>();
         public List<string> Trophies = new List<string>();
-        public List<(double Lat, double Lon)> ClaimPos = new List<(double, double)>();
+        public List<(double lat, double lon)> ClaimPos = new List<(double, double)>();
         public List<AccountExtras.Badge> Badges = new List<AccountExtras.Badge>();
         public List<AccountExtras.CatBadge> Cats = new List<AccountExtras.CatBadge>();
         public int SmallFinds = -1;
@@ -46,15 +45,15 @@ public partial class MuseumRoom : MonoBehaviour
         public int Rank = -1;
         public int TopN = 10;
         public int WalkRank = -1;
-        public List<(string Label, float M)> Kommuner = new List<(string, float)>();
-        public List<(string Code, string Name, float Km, int Stamp)> Areas
+        public List<(string name, float pct)> Kommuner = new List<(string, float)>();
+        public List<(string name, string kommun, float pct, int tier)> Areas
             = new List<(string, string, float, int)>();
         public int Lanterns = -1;
-        public List<(string Title, string Body, int Hp0, int Hp1, int Collected, string Photo)> FoundNotes
+        public List<(string head, string text, int solved, int likes, int dislikes, string kind)> FoundNotes
             = new List<(string, string, int, int, int, string)>();
-        public List<(string Body, int Deg, int Mean, int N, int Recov, string Sent)> MyNotes
+        public List<(string text, int sharedWith, int readers, int likes, int dislikes, string kind)> MyNotes
             = new List<(string, int, int, int, int, string)>();
-        public List<(string G, int Deg, int Mean, int N)> NoteQuests = new List<(string, int, int, int)>();
+        public List<(string kind, int now, int max, int done)> NoteQuests = new List<(string, int, int, int)>();
         public List<(string LostBy, string What, int Stash)> Wrecks = new List<(string, string, int)>();
         public List<TripHistory.Trip> Trips = new List<TripHistory.Trip>();
         public int Pass = -1;

@@ -209,10 +209,10 @@ public partial class MuseumRoom : MonoBehaviour
             _d.AreasLoaded = true;   // tried as much as we will; thin branches just miss
             Rebuild();
             yield return LoadNotes();
-            yield return LoadWrecks();
+            yield return PullWrecks();
             yield return Pace();
             yield return HhHome.Load();
-            yield return LoadUnder();
+            yield return PullUnder();
             yield return HhCollections.Load();
             Rebuild();
             Rebuild();

@@ -256,10 +256,14 @@ public class MusicDirector : MonoBehaviour
     BgTrack _lcPiece; // senaste stycket, i samma BgTrack-skal som resten
 
     static void LcInit(string url) {
+#if HH_QUANETO
         QuaneToNative.Init(url);
+#endif
     }
     static void LcPost(string json) {
+#if HH_QUANETO
         QuaneToNative.Post(json);
+#endif
     }
     static void LcShow(int on) { }
 

@@ -181,7 +181,7 @@ public class OnlinePlayers : MonoBehaviour
         Material m = Look.Transparent(new Color(Palette.Rare.r, Palette.Rare.g, Palette.Rare.b, 0.55f));
         foreach (MeshRenderer mr in av.GetComponentsInChildren<MeshRenderer>()) mr.sharedMaterial = m;
         Transform icon = Avatar.Prim(PrimitiveType.Sphere, go.transform, new Vector3(0, 2.75f, 0), Vector3.one * 0.36f,
-            Look.Lit(Palette.Roslagen2, Palette.Primary * 0.4f), default);
+            Look.Lit(Palette.Roslagen2, Palette.Primary * 0.4f, 0.8f), default);
         Avatar.Prim(PrimitiveType.Cylinder, icon, Vector3.zero, new Vector3(1.25f, 0.02f, 1.25f), Look.Glow(Palette.Green3, 1.2f), new Vector3(70, 0, 0));
         Transform gateIcon = Avatar.Prim(PrimitiveType.Cylinder, go.transform, new Vector3(0, 85, 0), new Vector3(5f, 0.1f, 5f), Look.Glow(Palette.Rare), default);
         // This places the map icon on layer 30 and the label on layer 29, so cameras can include

@@ -33,6 +33,11 @@ public static class Palette
     public static readonly Color EpicLight = Hex("AC8ED3");
     public static readonly Color Legendary = Hex("E67F22");
     public static readonly Color LegendaryLight = Hex("EC9F59");
+    public static readonly Color Marigold = Hex("EAA221");
+    public static readonly Color Saffron = Hex("F4C430");
+    public static readonly Color Clay = Hex("B5643C");
+    public static readonly Color Pink = Hex("F28DB2");
+    public static readonly Color Slate = Hex("6A7B8C");
 
     /// <summary>
     /// These are aliases to the base colours, so changing a base colour changes them too.
@@ -52,6 +57,8 @@ public static class Palette
     public static Color Lavender => EpicLight;
     public static Color Indigo => Epic;
     public static Color Green => Success;
+    public static Color Error => Coral;
+    public static Color Purple => Epic;
 
     /// <summary>
     /// The night colours are scaled including alpha. For example Night has an alpha of 0.42, which

@@ -1094,7 +1094,7 @@ public class PlaceManager : MonoBehaviour
         return best;
     }
 
-    static bool IsWreckPlace(HhPlace p) =>
+    public static bool IsWreckPlace(HhPlace p) =>
         p is { } hp && (hp.ItemType?.ItemName ?? "").Contains("båtlämning")
         || (p?.Name ?? "").StartsWith("Fartygs-/båtlämning");
 
@@ -1331,7 +1331,7 @@ public class PlaceManager : MonoBehaviour
             : "Fakta";
         string back = GeoLang.T(ContentLabel.LangKey(kind), fallback);
         if (ContentLabel.SourceLicense(itemType) == null && p.StoryId != null && GameKsam.Licenses.TryGetValue(p.StoryId, out var fig)) back += " · " + fig;
-        if (ContentLabel.ApproximatePlace(itemType)) back += " · " + GeoLang.T("ContentApproxPlace", "Ungefärlig plats");
+        if (ContentLabel.ApproximatePlace(itemType, false)) back += " · " + GeoLang.T("ContentApproxPlace", "Ungefärlig plats");
         return back;
     }
 

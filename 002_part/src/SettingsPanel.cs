@@ -51,7 +51,7 @@ public class SettingsPanel : MonoBehaviour
         var langs = new List<(string, string)> { ("", Net.IsWeb ? S.LangAuto : S.LangDevice) };
         langs.AddRange(GeoLang.Languages);
         var langRows = new List<RectTransform>();
-        const float langH = Ui.RowH - 8;
+        float langH = Ui.RowH - 8;
         // Languages are laid out two per row; an odd count leaves one button alone in the last
         // row.
         for (int i = 0; i < langs.Count; i += 2)

@@ -150,7 +150,7 @@ public class TileWorld : MonoBehaviour
         LocalFrame frame = GameBootstrap.Frame;
         (TileMeshes meshes, List<TravelHub> hubs, List<StreetSign> signs) result = default;
         WorldDecor.Result decor = null;
-        List<GroundNames.Area> areas = null;
+        List<AreaName> areas = null;
         List<StreetGraph.P[]> roadLines = null;
         List<HiddenStreams.Stream> hidden = null;
         List<Vector2[]> ferryLines = null;
@@ -165,7 +165,7 @@ public class TileWorld : MonoBehaviour
         yield return Work.Run(() =>
         {
             Dictionary<string, MvtLayer> layers = bytes.Length > 0 ? MvtReader.Read(bytes) : new Dictionary<string, MvtLayer>();
-            try { areas = GroundNames.AreasFromTile(layers, frame, Zoom, x, y); } catch { areas = null; }
+            try { areas = AreaNames.FromTile(layers, frame, Zoom, x, y); } catch { areas = null; }
             try { roadLines = RoadGraph.LinesFromTile(layers, frame, Zoom, x, y); } catch { roadLines = null; }
             try { hidden = HiddenStreams.FromTile(layers, frame, Zoom, x, y); } catch { hidden = null; }
             try { ferryLines = RoadInfo.FerryLinesFromTile(layers, frame, Zoom, x, y); } catch { ferryLines = null; }

@@ -54,7 +54,7 @@ public static class BuildingFootprints
         {
             // Only polygons count. Parts flagged hide_3d are skipped so that a building drawn in
             // pieces does not show up twice.
-            if (f.Type != MvtGeomType.Polygon || f.GetString("hide_3d") == "true") continue;
+            if (f.Type != MvtGeomType.Polygon || f.GetString("hide_3d") is "true" or "True") continue;
             foreach (var poly in f.Polygons())
             {
                 // Only the outer ring is used, and holes are ignored. A closed ring needs at least
