@@ -221,10 +221,10 @@ public class DebugReport : MonoBehaviour
             new Vector2(w - 2 * titleClose, 86f));
         Ui.Fit(_title, 30);
         var col = new UiStack(_panel, w, 110f);
-        col.Text(_info, topSpace: 16f);
+        col.Text(_info);
         // Feedback's box is shorter.
-        col.Add(_box, debug ? 270 : 230, topSpace: 16f);
-        if (!debug) col.Text(_note, topSpace: 16f);
+        col.Add(_box, debug ? 270 : 230);
+        if (!debug) col.Text(_note);
         _note.gameObject.SetActive(!debug);
         // The toggle appears only in feedback mode and only when a screenshot was captured.
         _shotToggle.gameObject.SetActive(!debug && _shot != null);
@@ -238,14 +238,14 @@ public class DebugReport : MonoBehaviour
         }
         bool show = _attach != null || _shotToggle.gameObject.activeSelf;
         _attachRow.gameObject.SetActive(show);
-        if (show) col.Add(_attachRow, Ui.RowH, topSpace: 16f);
+        if (show) col.Add(_attachRow, Ui.RowH);
 
         col.Add(_status, 40f, 4f);
         // The progress bar shares the slot under the status line. col.Space then reserves its
         // height.
         Ui.Place(_bar, new Vector2(0.5f, 1f), new Vector2(0f, -col.Y), new Vector2(col.W, 14f));
         col.Space(30f);
-        col.Add((RectTransform)_send.transform, Ui.BtnH, topSpace: 16f);
+        col.Add((RectTransform)_send.transform, Ui.BtnH);
 
         // Mobile: sits higher.
         Ui.Place(_panel, new Vector2(0.5f, 0.5f), new Vector2(0f, Dock.Mobile ? 60 : 0), new Vector2(w, col.Height));

@@ -53,7 +53,7 @@ public class FacadeSigns : MonoBehaviour
         {
             var s = _signs[i];
             // E and N map to local x and z; height is ignored, so the range is horizontal only.
-            float dx = s.E - rel.x, dz = s.N - rel.z, d2 = dx * dx + dz * dz;
+            float dx = (float)s.E - rel.x, dz = (float)s.N - rel.z, d2 = dx * dx + dz * dz;
             // _live is keyed by index into _signs, so the list must not be reordered after Create.
             bool has = _live.TryGetValue(i, out var go);
             if (!has && d2 < Near * Near && built < 25) { _live[i] = Build(s); built++; }
@@ -65,8 +65,8 @@ public class FacadeSigns : MonoBehaviour
     {
         var root = new GameObject(s.Kind + " " + s.Text).transform;
         root.SetParent(transform, false);
-        root.localPosition = new Vector3(s.E, s.Y, s.N);
-        root.localRotation = Quaternion.Euler(0, s.Yaw, 0);
+        root.localPosition = new Vector3((float)s.E, (float)s.Y, (float)s.N);
+        root.localRotation = Quaternion.Euler(0, (float)s.Yaw, 0);
 
         switch (s.Kind)
         {
@@ -84,7 +84,7 @@ public class FacadeSigns : MonoBehaviour
                 var t = Text(root, s.Text, 48, 0.048f, Palette.Hex("F2E3B3"), FontStyle.Bold, new Vector3(0, 0, 0.1f));
                 // Width is capped by the sign's MaxWidth; text that still overflows is shrunk so a
                 // 0.125 m margin remains each side.
-                float w = Mathf.Min(s.MaxWidth, Mathf.Max(1f, Width(t, root) + 0.5f));
+                float w = Mathf.Min((float)s.MaxWidth, Mathf.Max(1f, Width(t, root) + 0.5f));
                 float tw = Width(t, root);
                 // Shrinking is proportional: text 2 m wide on a 1.5 m board becomes 1.25/2 = 0.625
                 // of its size.

@@ -904,8 +904,8 @@ public class GuidePass : MonoBehaviour
             // Annars visas bara historiska hus och föremål från guidens
             // aktuella tidsålder.
             var kind = TelroRix.Shared.Game.PlaceKinds.FromItemName(p.ItemType?.ItemName);
-            if (kind != TelroRix.Shared.Game.PlaceKind.HistoricHouse &&
-                kind != TelroRix.Shared.Game.PlaceKind.HistoricObject) return false;
+            if (kind != TelroRix.Shared.Game.PlaceKind.Building &&
+                kind != TelroRix.Shared.Game.PlaceKind.Artifact) return false;
             int a = act.MultipleTimePeriods ? act.CurrentTimePeriod() : act.TimePeriodId;
             // A period of 0 shows no extra places.
             return a > 0 && int.TryParse(p.TimePeriodId, out int pa) && pa == a;

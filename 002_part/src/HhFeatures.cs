@@ -77,7 +77,7 @@ public class HhFeatures : MonoBehaviour
             try { PlayerPrefs.SetInt(Pref(f), 1); PlayerPrefs.Save(); } catch { }
             // Gamla konton och testläget får ingen uppmaning när en funktion öppnas.
             if (!OldAccount && !TestMode.On && FeatureGate.DefaultMinLevel(f) != 0
-                && (Level >= 1 || f == FeatureGate.Feature.Sites || f == FeatureGate.Feature.Collections))
+                && (Level >= 1 || f == FeatureGate.Feature.Claim || f == FeatureGate.Feature.Collections))
             {
                 // A feature is marked opened here whether or not the banner and toast actually
                 // show.
@@ -98,7 +98,7 @@ public class HhFeatures : MonoBehaviour
 
     static string DefTitle(FeatureGate.Feature f) => f switch
     {
-        FeatureGate.Feature.Sites => "Nytt: Erövra platser",
+        FeatureGate.Feature.Claim => "Nytt: Erövra platser",
         FeatureGate.Feature.Collections => "Nytt: Samlingar",
         FeatureGate.Feature.Underworld => "Nytt: Underjorden",
         _ => "Nytt: Samarbete",
@@ -106,7 +106,7 @@ public class HhFeatures : MonoBehaviour
 
     static string DefDesc(FeatureGate.Feature f) => f switch
     {
-        FeatureGate.Feature.Sites => "Svara rätt på frågan vid en upptäckt plats så blir den din.",
+        FeatureGate.Feature.Claim => "Svara rätt på frågan vid en upptäckt plats så blir den din.",
         FeatureGate.Feature.Collections => "I museet ser du hur många du hittat av varje sorts fornlämning och hur sällsynt den är.",
         FeatureGate.Feature.Underworld => "Vid gamla brunnar och offerkällor kan du gå ner i underjorden och offra ett mynt.",
         _ => "Knacka, tänd bäckar och utforska vrak tillsammans med dem som är ute med TelroRix.",

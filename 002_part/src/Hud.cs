@@ -201,7 +201,7 @@ public class Hud : MonoBehaviour
         _status2.verticalOverflow = VerticalWrapMode.Truncate;
 
         // XP strip along the bottom: a slim dark track, teal to the level's end.
-        _xpTrack = Ui.Panel(panel, "XpTrack", new Color(Ui.Line.r, Ui.Line.g, Ui.Line.b, 1f), blocks: true);
+        _xpTrack = Ui.Panel(panel, "XpTrack", new Color(Ui.Line.r, Ui.Line.g, Ui.Line.b, 1f));
         var track = _xpTrack;
         track.anchorMin = new Vector2(0, 0);
         track.anchorMax = new Vector2(1, 0);
@@ -211,7 +211,7 @@ public class Hud : MonoBehaviour
         track.GetComponent<Image>().pixelsPerUnitMultiplier = 2.4f;
         track.GetComponent<Image>().raycastTarget = false;
 
-        _xpFill = Ui.Panel(track, "Fill", Ui.Teal, blocks: true);
+        _xpFill = Ui.Panel(track, "Fill", Ui.Teal);
         _xpFill.anchorMin = Vector2.zero;
         _xpFill.anchorMax = new Vector2(0, 1);
         _xpFill.offsetMin = _xpFill.offsetMax = Vector2.zero;
@@ -415,7 +415,7 @@ public class Hud : MonoBehaviour
         Ui.Place((RectTransform)_cardMore.transform, new Vector2(0.5f, 0), new Vector2(220, 150), new Vector2(400, 120));
         var shareCard = Ui.Button(_card, "Share", S.Share, Palette.Roslagen2, () => OnShare?.Invoke());
         Ui.Place((RectTransform)shareCard.transform, new Vector2(0.5f, 0), new Vector2(0, 20), new Vector2(840, 110));
-        Ui.Popup(_card, CloseCard, clickOutsideCloses: false);
+        Ui.Popup(_card, CloseCard);
         _card.gameObject.SetActive(false);
 
         // Quiz
@@ -428,10 +428,10 @@ public class Hud : MonoBehaviour
         _quizQuestion.resizeTextMinSize = 24;
         _quizQuestion.resizeTextMaxSize = 48;
         _quizQuestion.verticalOverflow = VerticalWrapMode.Truncate;
-        var timerBg = Ui.Panel(_quiz, "TimeBar", new Color(0, 0, 0, 0.1f), blocks: true);
+        var timerBg = Ui.Panel(_quiz, "TimeBar", new Color(0, 0, 0, 0.1f));
         timerBg.GetComponent<Image>().raycastTarget = false;
         Ui.Place(timerBg, new Vector2(0.5f, 1), new Vector2(-40, -316), new Vector2(760, 22));
-        _quizBar = Ui.Panel(timerBg, "Fill", Palette.Hex("1F6F6A"), blocks: true);
+        _quizBar = Ui.Panel(timerBg, "Fill", Palette.Hex("1F6F6A"));
         _quizBar.GetComponent<Image>().raycastTarget = false;
         _quizBar.anchorMin = Vector2.zero;
         _quizBar.anchorMax = new Vector2(1, 1);
@@ -557,7 +557,7 @@ public class Hud : MonoBehaviour
                 Ui.Place(Ui.Panel(_overlay, "Dash", Palette.Gray3), new Vector2(0.5f, 0.5f), new Vector2(-455 + i * 70, -60), new Vector2(36, 8));
             Ui.Place(Ui.Circle(_overlay, "From", 40, Palette.Primary), new Vector2(0.5f, 0.5f), new Vector2(-480, -60), new Vector2(40, 40));
             Ui.Place(Ui.Circle(_overlay, "To", 40, Palette.Legendary), new Vector2(0.5f, 0.5f), new Vector2(480, -60), new Vector2(40, 40));
-            _train = Ui.Panel(_overlay, "Vehicle", Ui.FrameColor, blocks: true);
+            _train = Ui.Panel(_overlay, "Vehicle", Ui.FrameColor);
             Ui.Place(_train, new Vector2(0.5f, 0.5f), new Vector2(-480, -20), new Vector2(110, 56));
             Ui.Place(Ui.Panel(_train, "Chimney", Ui.FrameColor), new Vector2(0, 1), new Vector2(18, 22), new Vector2(18, 26));
             Ui.Place(Ui.Circle(_train, "W1", 26, Palette.Hex("24252B")), new Vector2(0, 0), new Vector2(14, -12), new Vector2(26, 26));
@@ -624,7 +624,7 @@ public class Hud : MonoBehaviour
     /// <summary>A counter chip at the right of the status bar: icon and number.</summary>
     private Text Chip(RectTransform bar, string icon, float x)
     {
-        var chip = Ui.Panel(bar, "Chip", new Color(Ui.Line.r, Ui.Line.g, Ui.Line.b, 0.55f), blocks: true);
+        var chip = Ui.Panel(bar, "Chip", new Color(Ui.Line.r, Ui.Line.g, Ui.Line.b, 0.55f));
         chip.anchorMin = chip.anchorMax = new Vector2(1, 0.5f);
         chip.pivot = new Vector2(0, 0.5f);
         chip.anchoredPosition = new Vector2(x, 0);

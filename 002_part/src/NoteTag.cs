@@ -112,11 +112,11 @@ public class NoteTag : MonoBehaviour
         if (Mine)
         {
             // Din egen: en rikare ton och en liten flagga på en pinne.
-            var gold = Look.Solid(Palette.Primary, roughness: 0.35f);
+            var gold = Look.Solid(Palette.Primary, metallic: 0.35f);
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(0, 0.15f, 0), new Vector3(0.06f, 0.315f, 0.335f), gold);
             Avatar.Prim(PrimitiveType.Sphere, _chest, new Vector3(0, 0.31f, -0.17f), new Vector3(0.09f, 0.06f, 0.04f), gold);
             Avatar.Prim(PrimitiveType.Cylinder, _chest, new Vector3(0.32f, 0.35f, 0.1f), new Vector3(0.02f, 0.35f, 0.02f),
-                Look.Solid(Palette.Hex("3B2414"), roughness: 0.2f));
+                Look.Solid(Palette.Hex("3B2414"), metallic: 0.2f));
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(0.42f, 0.6f, 0.1f), new Vector3(0.2f, 0.12f, 0.01f),
                 Look.Glow(Palette.Primary, 0.8f));
         }
@@ -157,7 +157,7 @@ public class NoteTag : MonoBehaviour
         {
             // En lykta på pinnen.
             Avatar.Prim(PrimitiveType.Cylinder, _chest, new Vector3(0.38f, 0.35f, 0.05f), new Vector3(0.02f, 0.35f, 0.02f),
-                Look.Solid(Palette.Hex("2E2F31"), roughness: 0.3f));
+                Look.Solid(Palette.Hex("2E2F31"), metallic: 0.3f));
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(0.38f, 0.74f, 0.05f), new Vector3(0.09f, 0.12f, 0.09f),
                 Look.Glow(new Color(1f, 0.8f, 0.4f), 3f));
             var lg = new GameObject("Lantern");
@@ -170,7 +170,7 @@ public class NoteTag : MonoBehaviour
         if (_official)
         {
             Avatar.Prim(PrimitiveType.Cylinder, _chest, new Vector3(0f, 0.15f, -0.175f), new Vector3(0.11f, 0.012f, 0.11f),
-                Look.Solid(Palette.Hex("A33B2B"), roughness: 0.5f), new Vector3(90, 0, 0));
+                Look.Solid(Palette.Hex("A33B2B"), metallic: 0.5f), new Vector3(90, 0, 0));
         }
         if (_sealed)
         {
@@ -187,7 +187,7 @@ public class NoteTag : MonoBehaviour
                 t.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
             // Metallspänne på kistlocket
-            var brass = Look.Solid(Palette.Hex("B08D57"), roughness: 0.7f, smoothness: 0.8f);
+            var brass = Look.Solid(Palette.Hex("B08D57"), metallic: 0.7f, smoothness: 0.8f);
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(0f, 0.12f, -0.18f), new Vector3(0.1f, 0.09f, 0.035f), brass);
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(-0.032f, 0.185f, -0.18f), new Vector3(0.016f, 0.05f, 0.016f), brass);
             Avatar.Prim(PrimitiveType.Cube, _chest, new Vector3(0.032f, 0.185f, -0.18f), new Vector3(0.016f, 0.05f, 0.016f), brass);

@@ -268,7 +268,7 @@ public class PhotoProjector : MonoBehaviour
         foreach (var m in _places.Markers)
         {
             if (m == null || m.Place == null) continue;
-            if (m.Kind != PlaceKind.Historical && m.Kind != PlaceKind.Upload) continue; // moderna bilder hamnar inte på fasader i spelet
+            if (m.Kind != PlaceKind.Photo && m.Kind != PlaceKind.Upload) continue; // moderna bilder hamnar inte på fasader i spelet
             if (_modern.Contains(m.Place.Image)) continue;                               // färgfoto — ingen knapp
             // A failed download hides the marker only until retryAt, 60 s later, and then Check
             // tries again.

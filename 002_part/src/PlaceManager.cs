@@ -1051,7 +1051,7 @@ public class PlaceManager : MonoBehaviour
     public static bool IsInfoOnly(HhPlace p)
     {
         var t = PlaceKinds.FromItemType(p?.ItemType);
-        return t == PlaceKind.Activity || t == PlaceKind.Human;
+        return t == PlaceKind.Event || t == PlaceKind.Person;
     }
     /// <summary>Mine if this run already claimed it, the loaded progress has the claim, or the logged-in account is the claim user.</summary>
     public static bool IsClaimedByMe(HhPlace p)
@@ -1338,7 +1338,7 @@ public class PlaceManager : MonoBehaviour
     /// <summary>Story type id from the pin kind and its provider.</summary>
     static int StoryType(PlaceMarker m)
     {
-        if (m.Kind == PlaceKind.Activity) return 15;
+        if (m.Kind == PlaceKind.Event) return 15;
         if (m.Own) return 0;
         string p = (m.Place?.ProviderName ?? "").ToLowerInvariant();
         if (p.Contains("k-samsök") || p.Contains("ksam")) return 1;

@@ -12,10 +12,10 @@ public static class PlaceModels
     {
         switch (kind)
         {
-            case PlaceKind.HistoricFigure: HistoricFigure(t, text); break;
-            case PlaceKind.CreatureFigure: CreatureFigure(t, text); break;
-            case PlaceKind.EventTent: EventTent(t, accent); break;
-            case PlaceKind.GuidePortal: GuidePortal.Build(t, accent); break;
+            case PlaceKind.Person: HistoricFigure(t, text); break;
+            case PlaceKind.Creature: CreatureFigure(t, text); break;
+            case PlaceKind.Event: EventTent(t, accent); break;
+            case PlaceKind.Guide: GuidePortal.Build(t, accent); break;
             default:
                 // Kinds not handled here fall through to the chest, so a new PlaceKind shows as a
                 // chest until it gets its own case.

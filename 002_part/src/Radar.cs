@@ -78,7 +78,7 @@ public class Radar : MonoBehaviour
             ring.anchorMin = ring.anchorMax = new Vector2(0.5f, 0.5f);
             ring.anchoredPosition = Vector2.zero;
         }
-        _sweep = Ui.Panel(_disc, "Sweep", new Color(1, 1, 1, 0.22f), round: false);
+        _sweep = Ui.Panel(_disc, "Sweep", new Color(1, 1, 1, 0.22f));
         _sweep.GetComponent<Image>().raycastTarget = false;
         _sweep.anchorMin = _sweep.anchorMax = new Vector2(0.5f, 0.5f);
         // Pivot at the bottom edge makes the bar rotate around the disc centre.

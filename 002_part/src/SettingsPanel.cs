@@ -45,7 +45,7 @@ public class SettingsPanel : MonoBehaviour
         _test.gameObject.SetActive(TestMode.Allowed);
         var langTitle = Ui.Label(_panel, "Lang", S.Language, 28, Palette.Roslagen2, TextAnchor.MiddleLeft);
         langTitle.fontStyle = FontStyle.Bold;
-        hdr.Add(langTitle, gap: 8);
+        hdr.Text(langTitle, gap: 8);
         // The empty code comes first and stands for the automatic or device language rather than a
         // fixed one.
         var langs = new List<(string, string)> { ("", Net.IsWeb ? S.LangAuto : S.LangDevice) };
@@ -71,7 +71,7 @@ public class SettingsPanel : MonoBehaviour
         }
         ButtonRow.Link(langRows.ToArray());
         var note = Ui.Label(_panel, "Note", S.SettingsLangNote, 24, Palette.Roslagen2, TextAnchor.UpperCenter);
-        hdr.Text(note, above: 0, below: 24);
+        hdr.Text(note, gap: 24);
         if (Speech.Available)
         {
             _ttsTitle = Ui.Button(_panel, "TtsTitle", GeoLang.T("OnlyTitleTtsApp", "Läs bara rubriken"), Palette.Hex("F5EBD4"), () =>

@@ -77,7 +77,7 @@ public class TravelMap : MonoBehaviour
         _panel = Ui.Framed(canvas, "TravelPanel");
         _panel.anchorMin = _panel.anchorMax = new Vector2(0.5f, 0.5f);
         _panel.sizeDelta = new Vector2(1500, 1720);
-        Ui.Popup(_panel, Close, openOnFade: false);
+        Ui.Popup(_panel, Close);
 
         _title = Ui.Label(_panel, "Title", S.TravelTitle, 54, Ui.Ink, TextAnchor.MiddleCenter);
         _title.fontStyle = FontStyle.Bold;

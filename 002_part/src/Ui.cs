@@ -290,6 +290,7 @@ public static class Ui
         rt.anchoredPosition = pos;
         rt.sizeDelta = size;
     }
+    public static void Place(Transform t, Vector2 anchor, Vector2 pos, Vector2 size) => Place((RectTransform)t, anchor, pos, size);
 
     // A hand-feel page, never flat white: warm cream darkening towards the edges,
     // and a fine grain.

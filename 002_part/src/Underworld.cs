@@ -500,7 +500,7 @@ public class Underworld : MonoBehaviour
             }
 
         Debug.Log("Underjorden: vrak " + wr + ", råttsvärmar " + rats + ", gömda bäckar " + runs);
-        bool gened = HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Multiplayer);
+        bool gened = HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Coop);
         if (rats > 0 && Session.LoggedIn && gened) StartCoroutine(CheckCats());
         // The stream walk starts from the current spot, so the first frame's step is not the
         // distance jumped by descending.
@@ -579,7 +579,7 @@ public class Underworld : MonoBehaviour
         {
             _nextWreck = Time.time + 0.5f;
             string n = Wrecks.Instance?.TakeNear(p, 8f);
-            if (!string.IsNullOrEmpty(n) && Session.LoggedIn && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Multiplayer))
+            if (!string.IsNullOrEmpty(n) && Session.LoggedIn && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Coop))
             {
                 StartCoroutine(Post("explore", n, p));
                 Knock(p, "wreck:" + n);
@@ -635,7 +635,7 @@ public class Underworld : MonoBehaviour
     {
         // Knocks are sent only while logged in, below ground and with multiplayer open. Otherwise
         // the call does nothing.
-        if (!Session.LoggedIn || !Active || !HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Multiplayer)) return;
+        if (!Session.LoggedIn || !Active || !HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Coop)) return;
         StartCoroutine(PostKnock(at, obj));
     }
 
@@ -701,7 +701,7 @@ public class Underworld : MonoBehaviour
         yield return new WaitForSeconds(30f);
         while (true)
         {
-            if (Session.LoggedIn && !TestMode.On && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Multiplayer))
+            if (Session.LoggedIn && !TestMode.On && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Coop))
             {
                 string mine = "";
                 try { mine = PlayerPrefs.GetString(KnockPref, ""); } catch { }
@@ -857,7 +857,7 @@ public class Underworld : MonoBehaviour
             if (s.Walked < StreamMapMeters) continue;
             s.Mapped = true;
             try { PlayerPrefs.SetInt(StreamKey(s.Id), 1); PlayerPrefs.Save(); } catch { }
-            if (Session.LoggedIn && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Multiplayer)) StartCoroutine(Post("walk", s.Id, null));
+            if (Session.LoggedIn && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Coop)) StartCoroutine(Post("walk", s.Id, null));
             Hud?.Toast(string.Format(S.StreamMapped, string.IsNullOrEmpty(s.Name) ? S.HiddenStream : s.Name), 3.5f);
         }
     }
@@ -996,7 +996,7 @@ public class Underworld : MonoBehaviour
         string type = (pl.ItemType?.ItemName ?? "").ToLowerInvariant();
         // Music counts as deep only when its type name or provider matches one of these strings.
         // The type name is compared in lower case.
-        if (kind == PlaceKind.Music)
+        if (kind == PlaceKind.Sound)
             return type.StartsWith("musik") || type.Contains("visa") || type.Contains("spelman")
                 || (pl.ProviderName ?? "").IndexOf("Musikverket", StringComparison.OrdinalIgnoreCase) >= 0;
         return false;

@@ -66,11 +66,12 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        static void Collect<T>(Transform t, bool inactive, List<T> into)
+        // The object searched from counts whatever its own state, as in the engine; below it, inactive children are skipped.
+        static void Collect<T>(Transform t, bool inactive, List<T> into, bool root = true)
         {
-            if (!inactive && !t.gameObject.activeInHierarchy) return;
+            if (!inactive && !root && !t.gameObject.activeSelf) return;
             foreach (var c in t.gameObject.components) if (c is T x && !c.destroyed) into.Add(x);
-            foreach (var ch in t.children.ToArray()) Collect(ch, inactive, into);
+            foreach (var ch in t.children.ToArray()) Collect(ch, inactive, into, false);
         }
 
         public static GameObject Find(string name)

@@ -27,10 +27,6 @@ namespace UnityEngine
         public static bool HasKey(string key) => S.i.ContainsKey(key) || S.f.ContainsKey(key) || S.s.ContainsKey(key);
         public static void DeleteKey(string key) { S.i.Remove(key); S.f.Remove(key); S.s.Remove(key); }
 
-        public static void Save()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(S));
-        }
+        public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(S));
     }
 }

@@ -12,7 +12,7 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly string Stub = Environment.GetEnvironmentVariable("STUB_SERVER");
         static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler

@@ -6,10 +6,10 @@ namespace UnityEngine
 
     public struct LocationInfo
     {
-        public float latitude { get; internal set; }
-        public float longitude { get; internal set; }
-        public float horizontalAccuracy { get; internal set; }
-        public double timestamp { get; internal set; }
+        public float latitude { get; }
+        public float longitude { get; }
+        public float horizontalAccuracy { get; }
+        public double timestamp { get; }
     }
 
     public class LocationService
@@ -32,6 +32,6 @@ namespace UnityEngine
         public enum Status { Visible, Done, Canceled, LostFocus }
         public static bool visible => false;
         public static Rect area => default;
-        public Status status { get; internal set; }
+        public Status status { get; }
     }
 }

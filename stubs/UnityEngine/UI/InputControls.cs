@@ -22,7 +22,7 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class AxisControl : InputControl<float> { }
 
-    // A change fed by the host counts from the next frame (InputSystem.Update) on.
+    // A change fed by the host between frames counts from the next frame on.
     public class ButtonControl : AxisControl
     {
         int _down = -1, _up = -1;

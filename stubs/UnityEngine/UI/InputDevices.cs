@@ -23,8 +23,10 @@ namespace UnityEngine.InputSystem
         public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(_devices.ToArray());
         public static IObservable<InputControl> onAnyButtonPress { get; } = new Presses();
 
-        // Host: call at the start of every frame; what was fed since the last call shows in this frame.
-        public static void Update() => frame++;
+        // A new frame begins before the scripts run: what the host fed since the last one shows in it.
+        static InputSystem() => PlayerLoopHost.EarlyUpdate += () => frame++;
+
+        // Host: a further device (a touchscreen or gamepad) becomes current.
         public static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new() { var d = new TDevice(); _devices.Add(d); return d; }
 
         internal static T Current<T>() where T : InputDevice

@@ -37,7 +37,7 @@ namespace UnityEngine.UI
     // Focused while selected: keyboard text goes in, Enter submits a single line, Backspace and Escape work as on a desktop.
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum ContentType { Standard, IntegerNumber, Name, EmailAddress }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
@@ -93,6 +93,7 @@ namespace UnityEngine.UI
             onEndEdit.Invoke(_text);
         }
 
+        public override void OnPointerDown(PointerEventData eventData) { base.OnPointerDown(eventData); ActivateInputField(); }
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
         public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
         void OnDisable() => DeactivateInputField();

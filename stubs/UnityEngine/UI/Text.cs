@@ -9,10 +9,9 @@ namespace UnityEngine
 
     public struct TextGenerationSettings
     {
-        public Font font;
         public int fontSize;
         public FontStyle fontStyle;
-        public float lineSpacing, scaleFactor;
+        public float scaleFactor;
         public bool richText, resizeTextForBestFit;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
@@ -36,8 +35,7 @@ namespace UnityEngine
             bool wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap;
             int lines = 0;
             foreach (var para in s.Split('\n')) lines += wrap ? Lines(para, settings.generationExtents.x, settings) : 1;
-            float line = settings.fontSize * 1.25f;
-            return (line + (lines - 1) * line * (settings.lineSpacing == 0 ? 1f : settings.lineSpacing)) * Scale(settings);
+            return lines * settings.fontSize * 1.25f * Scale(settings);
         }
 
         static float Scale(TextGenerationSettings s) => s.scaleFactor > 0 ? s.scaleFactor : 1f;
@@ -89,7 +87,6 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
@@ -103,7 +100,7 @@ namespace UnityEngine.UI
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            font = font, fontSize = fontSize, fontStyle = fontStyle, lineSpacing = lineSpacing, scaleFactor = pixelsPerUnit,
+            fontSize = fontSize, fontStyle = fontStyle, scaleFactor = pixelsPerUnit,
             richText = supportRichText, resizeTextForBestFit = resizeTextForBestFit,
             horizontalOverflow = horizontalOverflow, verticalOverflow = verticalOverflow, generationExtents = extents,
         };

@@ -15,8 +15,6 @@ namespace TelroRix.Shared.Game
             Coop,
             Hunts,
             Guide,
-            Sites = Claim,
-            Multiplayer = Coop,
         }
 
         /// <summary>

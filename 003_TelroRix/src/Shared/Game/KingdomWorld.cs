@@ -13,8 +13,6 @@ namespace TelroRix.Shared.Game
         Person, Creature, Other, Event, Guide,
         Mover, Place, Quest, Mystery, Treasure, Nature, Shop, WalkingObject, UnfriendlyNpc, FriendlyNpc,
         Book, RuneStone, Vessel, Church, Camera, Gramophone, Easel, Bust, Troll, Upload,
-        Human = Person, HistoricFigure = Person, Activity = Event, EventTent = Event, GuidePortal = Guide,
-        CreatureFigure = Creature, HistoricHouse = Building, HistoricObject = Artifact, Historical = Photo, Music = Sound,
     }
 
 }

@@ -37,7 +37,7 @@ namespace TelroRix.Shared.Game
             if (cameraDistance > MaxCameraDistance)
             {
                 // Past 40 the view grows 6 m per unit: distance 100 gives 500 + 60*6 = 860; from
-                // about 290 on it stays at 2000, but FarCameraDistance of 250 gives 1700.
+                // about 290 on it stays at 2000, but FarCameraDistance of 250 gives 1760.
                 return (int)Math.Min(FarthestViewMeters, FarViewMeters + (cameraDistance - MaxCameraDistance) * 6.0f);
             }
 

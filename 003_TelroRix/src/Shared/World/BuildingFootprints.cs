@@ -58,8 +58,8 @@ public static class BuildingFootprints
             foreach (var poly in f.Polygons())
             {
                 // Only the outer ring is used, and holes are ignored. A closed ring needs at least
-                // four points, since the first point repeats at the end.
-                var ring = poly[0];
+                // four points, since the first point repeats at the end (the tile leaves it out).
+                var ring = new List<MvtPoint>(poly[0]) { poly[0][0] };
                 if (ring.Count < 4) continue;
                 var fp = new Footprint { Height = f.GetDouble("render_height") };
                 double slat = 0, slon = 0;

@@ -1,0 +1,89 @@
+// Stands in for the Unity player: the scene's one object (GameBootstrap), the player loop, and the device, fed by lines on standard input:
+//   key <Key> [seconds]             press a key (InputSystem Key name: W, Space, Enter, LeftArrow ...); held that long, else one frame
+//   click <label>                   click the UI element showing that label (or containing it)
+//   tap <x> <y>                     tap the screen point (pixels, origin bottom-left)
+//   type <text>                     type into the focused field
+//   wait <seconds>                  let the game run that long before the next line
+//   send <object> <method> [value]  a native callback: SendMessage to the named GameObject
+//   screen                          print the active canvases' texts, [buttons] and {fields} in order, and the player's place
+//   quit
+// The game's own arguments (command line, HH_ARGS) reach it unchanged. At the end of input the lines read run out, then the player quits.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+var lines = new BlockingCollection<string>();
+new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+var releases = new List<(Key key, float at)>();
+var clock = Stopwatch.StartNew();
+float busyUntil = 0f;
+
+PlayerLoopHost.SceneBuilder = () => new GameObject("GameBootstrap").AddComponent<GameBootstrap>();
+PlayerLoopHost.LoadScene();
+while (!PlayerLoopHost.QuitRequested)
+{
+    while (Time.unscaledTime >= busyUntil && !PlayerLoopHost.QuitRequested && lines.TryTake(out var line)) Run(line.Trim());
+    if (Time.unscaledTime >= busyUntil && lines.IsCompleted) break;
+    foreach (var r in releases.FindAll(r => Time.unscaledTime >= r.at)) { Keyboard.current[r.key].Release(); releases.Remove(r); }
+    PlayerLoopHost.Frame(Time.captureFramerate > 0 ? 1f / Time.captureFramerate : 1f / 60f);
+    double ahead = Time.unscaledTime - clock.Elapsed.TotalSeconds;
+    if (Time.captureFramerate == 0 && ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+}
+PlayerLoopHost.Quit();
+PlayerPrefs.Save();
+
+void Run(string line)
+{
+    var w = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    if (w.Length == 0) return;
+    string rest = w.Length > 1 ? w[1].Trim() : "";
+    var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    switch (w[0].ToLowerInvariant())
+    {
+        case "key" when a.Length > 0 && Enum.TryParse(a[0], true, out Key k):
+            if (a.Length > 1 && F(a[1], out float hold)) { Keyboard.current[k].Press(); releases.Add((k, Time.unscaledTime + hold)); }
+            else Keyboard.current[k].Tap();
+            break;
+        case "click":
+            if (!UiHost.Click(rest)) Console.WriteLine("no such element: " + rest);
+            break;
+        case "tap" when a.Length == 2 && F(a[0], out float x) && F(a[1], out float y):
+            Mouse.current.MoveTo(new Vector2(x, y));
+            Mouse.current.leftButton.Tap();
+            break;
+        case "type":
+            if (!UiHost.Type(rest)) Console.WriteLine("no field has focus");
+            break;
+        case "wait" when F(rest, out float s):
+            busyUntil = Time.unscaledTime + s;
+            break;
+        case "send" when a.Length >= 2:
+            var go = GameObject.Find(a[0]);
+            if (go == null) Console.WriteLine("no such object: " + a[0]);
+            else go.SendMessage(a[1], a.Length > 2 ? string.Join(' ', a, 2, a.Length - 2) : null, SendMessageOptions.RequireReceiver);
+            break;
+        case "screen":
+            Console.WriteLine($"--- screen at {Time.time:0.0} s");
+            foreach (var l in UiHost.Lines()) Console.WriteLine(l);
+            var boot = GameBootstrap.Instance;
+            if (boot != null && boot.Player != null)
+            {
+                var p = boot.Player.transform.position;
+                var (lat, lon) = GameBootstrap.Frame.ToLatLon(p.x, p.z);
+                Console.WriteLine($"place: {GameBootstrap.Current?.Name} {lat:0.000000},{lon:0.000000} (x {p.x:0.0}, y {p.y:0.0}, z {p.z:0.0})");
+            }
+            Console.WriteLine("---");
+            break;
+        case "quit":
+            Application.Quit();
+            break;
+        default:
+            Console.WriteLine("? " + line);
+            break;
+    }
+}
+
+static bool F(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
