@@ -335,10 +335,12 @@ public static class TileMeshBuilder
         for (int i = 0; i < rings.Count; i++)
             if (RingArea(rings[i]) > 0 != (i == 0)) rings[i].Reverse();
         var o = rings[0];
-        int li = 0;
-        for (int i = 1; i < o.Count; i++)
-            if (Len(o[(i + 1) % o.Count].e - o[i].e, o[(i + 1) % o.Count].n - o[i].n) > Len(o[(li + 1) % o.Count].e - o[li].e, o[(li + 1) % o.Count].n - o[li].n)) li = i;
-        var (ue, un) = Dir(o[li].e, o[li].n, o[(li + 1) % o.Count].e, o[(li + 1) % o.Count].n);
+        double ue = 0, un = 0, longest = 0;
+        for (int i = 0; i < o.Count; i++)
+        {
+            var q = o[(i + 1) % o.Count];
+            if (Len(q.e - o[i].e, q.n - o[i].n) > longest) (longest, (ue, un)) = (Len(q.e - o[i].e, q.n - o[i].n), Dir(o[i].e, o[i].n, q.e, q.n));
+        }
         var (uc, vc, hl, hw) = Box(o, ue, un);
         var s = OsmBuildings.Spec(b, area, Math.Min(hl, hw), ctxKind, seed, year);
         t.KindCounts[(int)s.Kind]++;
@@ -544,8 +546,8 @@ public static class TileMeshBuilder
         if (len == 0) return;
         t.Signs.Add(new FacadeSign
         {
-            E = (float)(se + oe * 0.05), N = (float)(sn + on * 0.05), Y = (float)Math.Min(y, eaves - 0.4),
-            Yaw = (float)(Math.Atan2(oe, on) * 180 / Math.PI), MaxWidth = (float)(len - 0.3),
+            E = se + oe * 0.05, N = sn + on * 0.05, Y = Math.Min(y, eaves - 0.4),
+            Yaw = Math.Atan2(oe, on) * 180 / Math.PI, MaxWidth = len - 0.3,
             Kind = kind, Text = text, Sub = sub, RegisterUri = uri,
         });
     }
