@@ -12,11 +12,18 @@ public class StartTests
         PlayerLoopHost.LogToConsole = false;
     }
 
-    // Frames paced in real time, as the host runs them, so web requests finish as they would.
-    static void Run(float seconds)
+    // Frames paced in real time, as the host runs them, so web requests finish as they would:
+    // until the screen shows the label (at most the given seconds), then one second more, so the
+    // new screen's Start and first Updates run too.
+    static List<string> RunUntil(string label, float seconds)
     {
-        for (float t = 0; t < seconds; t += 1f / 30) { PlayerLoopHost.Frame(1f / 30); Thread.Sleep(33); }
+        float t = 0;
+        for (; t < seconds && !UiHost.Lines().Contains(label); t += 1f / 30) Frame();
+        for (float end = t + 1; t < end; t += 1f / 30) Frame();
+        return UiHost.Lines();
     }
+
+    static void Frame() { PlayerLoopHost.Frame(1f / 30); Thread.Sleep(33); }
 
     [Fact]
     public void LoginCardThenGuestPlayReachesTheHud()
@@ -25,15 +32,13 @@ public class StartTests
         Application.logMessageReceived += (msg, stack, type) => { if (type == LogType.Exception) errors.Add(msg + "\n" + stack); };
         PlayerLoopHost.SceneBuilder = () => new GameObject("GameBootstrap").AddComponent<GameBootstrap>();
         PlayerLoopHost.LoadScene();
-        Run(2);
-        var card = UiHost.Lines();
+        var card = RunUntil("[" + S.LoginGuest + "]", 20);
         Assert.Contains("[" + S.LoginGuest + "]", card);
         Assert.Contains("[" + S.LoginButton + "]", card);
         Assert.Null(GameBootstrap.Instance.Player);
 
         Assert.True(UiHost.Click(S.LoginGuest));
-        Run(4);
-        var hud = UiHost.Lines();
+        var hud = RunUntil("[" + S.Travel + "]", 30);
         Assert.DoesNotContain("[" + S.LoginGuest + "]", hud);
         Assert.Contains("[" + S.Travel + "]", hud);
         Assert.NotNull(GameBootstrap.Instance.Player);
