@@ -5,6 +5,12 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+// The replies' shapes are the ones ObjectScene's chat row reads.
+using ChatItem = ObjectScene.NoteReplyItem;
+using ChatCan = ObjectScene.ChatCan;
+using ChatMsg = ObjectScene.ChatMsg;
+using ChatThread = ObjectScene.ChatThread;
+using ChatSendReply = ObjectScene.ChatSendReply;
 
 /// <summary>
 /// "Meddelanden" beside the dock: the list of one's conversations, and one conversation with its
@@ -229,7 +235,7 @@ public class ChatPanel : MonoBehaviour
         form.AddField("to", with);
         form.AddField("text", text);
         form.AddField("src", "hh");
-        ChatReply r = null;
+        ChatSendReply r = null;
         yield return Post(form, x => r = x);
         _send.interactable = true;
         if (r != null && r.sent == 1) _input.text = "";
@@ -256,7 +262,7 @@ public class ChatPanel : MonoBehaviour
         var form = new WWWForm();
         form.AddField("action", action);
         form.AddField("with", with);
-        ChatReply r = null;
+        ChatSendReply r = null;
         yield return Post(form, x => r = x);
         if (_with != with) yield break;
         _confirm = false;
@@ -317,14 +323,14 @@ public class ChatPanel : MonoBehaviour
         done(r);
     }
 
-    static IEnumerator Post(WWWForm form, Action<ChatReply> done)
+    static IEnumerator Post(WWWForm form, Action<ChatSendReply> done)
     {
-        ChatReply r = null;
+        ChatSendReply r = null;
         using (UnityWebRequest req = UnityWebRequest.Post(Url(""), form))
         {
             req.timeout = 20;
             yield return req.SendWebRequest();
-            try { r = JsonUtility.FromJson<ChatReply>(req.downloadHandler.text); } catch { }
+            try { r = JsonUtility.FromJson<ChatSendReply>(req.downloadHandler.text); } catch { }
         }
         done(r);
     }
@@ -332,10 +338,5 @@ public class ChatPanel : MonoBehaviour
     static string Short(string s) => s == null ? "" : s.Length > 80 ? s.Substring(0, 79) + "…" : s;
     static string Esc(string s) => (s ?? "").Replace("<", "‹").Replace(">", "›");
 
-    [Serializable] class ChatItem { public int with, mine, unread; public string name, last, ts; }
     [Serializable] class ChatList { public int ok; public ChatItem[] threads; }
-    [Serializable] class ChatCan { public int ok, can, thread, meters, limit; }
-    [Serializable] class ChatMsg { public int id, mine; public string text, ts; }
-    [Serializable] class ChatThread { public int ok, blocked; public string name; public ChatMsg[] messages; }
-    [Serializable] class ChatReply { public int ok, sent, limit; public string reason, error; }
 }

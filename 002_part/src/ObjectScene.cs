@@ -116,7 +116,7 @@ public class ObjectScene : MonoBehaviour
     int _lockText;
 
     [Serializable]
-    class NoteReplyItem { public int with; public int mine, unread; public string name, last, ts; }
+    internal class NoteReplyItem { public int with; public int mine, unread; public string name, last, ts; }
     [Serializable]
     class NoteReply { public int ok, faded, following; public string error, open, sealedts, name; public NoteData note; }
     [Serializable]
@@ -796,10 +796,10 @@ public class ObjectScene : MonoBehaviour
         if (_open) _chatInput.ActivateInputField();
     }
 
-    [Serializable] class ChatCan { public int ok, can, thread, near, meters, limit, self; }
-    [Serializable] class ChatMsg { public int id, mine; public string text, ts; }
-    [Serializable] class ChatThread { public int ok, blocked; public string name; public ChatMsg[] messages; }
-    [Serializable] class ChatSendReply { public int ok, sent, limit; public string reason, error; }
+    [Serializable] internal class ChatCan { public int ok, can, thread, near, meters, limit, self; }
+    [Serializable] internal class ChatMsg { public int id, mine; public string text, ts; }
+    [Serializable] internal class ChatThread { public int ok, blocked; public string name; public ChatMsg[] messages; }
+    [Serializable] internal class ChatSendReply { public int ok, sent, limit; public string reason, error; }
 
     void UpdateButtons(bool canClaim)
     {
