@@ -57,7 +57,7 @@ namespace TelroRix
         public static string Short(string license)
         {
             if (string.IsNullOrWhiteSpace(license)) return null;
-            string t = license.Trim().ToLowerInvariant().Replace("cc ", "").Replace(' ', '-');
+            string t = license.Trim().ToLowerInvariant().Replace("cc ", "").Replace(' ', '/');
             foreach (string part in t.Split('#', '/'))
                 if (Known.TryGetValue(part, out string label)) return label;
             return null;

@@ -140,26 +140,14 @@ namespace TelroRix
 							else if (story.StoryImage1 == null)
 							{
 								story.StoryImage1 = urlPref + im.Url;
-								if (!string.IsNullOrWhiteSpace(im.Title))
-									story.StoryImage1 = im.Title;
-								if (!string.IsNullOrWhiteSpace(im.ProviderRef))
-									story.StoryImage1 = story.StoryImage1 + im.ProviderRef;
 							}
 							else if (story.StoryImage2 == null)
 							{
 								story.StoryImage2 = urlPref + im.Url;
-								if (!string.IsNullOrWhiteSpace(im.Title))
-									story.StoryImage2 = im.Title;
-								if (!string.IsNullOrWhiteSpace(im.ProviderRef))
-									story.StoryImage2 = story.StoryImage2 + im.ProviderRef;
 							}
 							else if (story.StoryImage3 == null)
 							{
 								story.StoryImage3 = urlPref + im.Url;
-								if (!string.IsNullOrWhiteSpace(im.Title))
-									story.StoryImage3 = im.Title;
-								if (!string.IsNullOrWhiteSpace(im.ProviderRef))
-									story.StoryImage3 = story.StoryImage3 + im.ProviderRef;
 							}
 							else break;
 						}

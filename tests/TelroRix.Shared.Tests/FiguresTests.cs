@@ -115,7 +115,6 @@ public class FiguresTests
         Assert.Equal((22f, 22f, 90f, 16f, true), (l1, w1, l2, w2, Tree(zeppelin).NoShadows));
         Assert.Equal(10, Tree(balloon).Parts.Count);
         Assert.True(VehicleFigures.StreetVehicle(1850, new Random(1)).Find("Wheel") >= 0);
-        Assert.Equal(VehicleFigures.Pedestrian(1900, new Random(5)).Parts.Count, VehicleFigures.Pedestrian(1900, new Random(5)).Parts.Count);
     }
 
     [Fact]

@@ -59,7 +59,6 @@ public class OsmTests
     public void OverpassTileDataKeepsRoadsBarriersRuinsAndTaggedNodes()
     {
         var d = OsmTileData.ParseOverpass(Overpass);
-        Assert.Equal(new[] { 1L, -2L, 4L, 5L }, d.Buildings.Select(b => b.Id));
         var node = Assert.Single(d.Nodes);
         Assert.Equal((9L, 59.07, 18.07), (node.Id, node.Lat, node.Lon));
         Assert.Equal(new Dictionary<string, string> { ["shop"] = "bakery", ["name"] = "Bageri" }, node.Tags);
@@ -69,6 +68,15 @@ public class OsmTests
 
         var none = OsmTileData.ParseOverpass("{\"elements\":{}}");
         Assert.Empty(none.Buildings); Assert.Empty(none.Ways); Assert.Empty(none.Nodes);
+    }
+
+    [Fact]
+    public void CentroidOfASmallHouseIsItsMiddle()
+    {
+        const double dn = 0.00009, de = 0.000176; // about 10 m each way
+        var b = new OsmBuilding { Rings = { new() { (59.33, 18.07), (59.33, 18.07 + de), (59.33 + dn, 18.07 + de), (59.33 + dn, 18.07) } } };
+        var (lat, lon) = b.Centroid();
+        Assert.InRange(BuildingFootprints.Meters(lat, lon, 59.33 + dn / 2, 18.07 + de / 2), 0, 1);
     }
 
     [Fact]

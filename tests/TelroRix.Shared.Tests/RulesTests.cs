@@ -25,7 +25,7 @@ public class RulesTests
     [Fact]
     public void FeatureGatesOpenByLevelSettingsAndBypass()
     {
-        Assert.Equal(new[] { 1, 1, 2, 3, 2, 1 },
+        Assert.Equal(new[] { 1, 1, 2, 3, 0, 0 }, // hunts and guide have no level of their own
             new[] { Feature.Claim, Feature.Collections, Feature.Underworld, Feature.Coop, Feature.Hunts, Feature.Guide }.Select(FeatureGate.DefaultMinLevel));
         // The settings keys carry the feature's own name.
         Assert.Equal(("Feature_Claim_MinLevel", "Feature_Coop_MinLevel", "FeatureNew_Hunts", "FeatureNewDesc_Guide"),

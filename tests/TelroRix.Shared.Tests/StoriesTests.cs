@@ -151,6 +151,7 @@ public class StoriesTests
         Assert.Equal("CC BY", KsamLicense.Short("https://creativecommons.org/licenses/by/4.0/"));
         Assert.Equal("CC BY-SA", KsamLicense.Short(KsamLicense.Short("http://kulturarvsdata.se/resurser/License#by-sa")));
         Assert.Equal("CC0", KsamLicense.Short("CC0"));
+        Assert.Equal("CC BY-SA", KsamLicense.Short("CC BY-SA 4.0"));
         Assert.Null(KsamLicense.Short("Alla rättigheter förbehållna"));
         Assert.Null(KsamLicense.Short(" "));
         Assert.Null(KsamLicense.Short(null));
@@ -236,7 +237,7 @@ public class StoriesTests
             {"Kyrkodata":{"TotalHits":2,"Results":[
               {"Id":"3f2504e0-4f89-11d3-9a0c-0305e82c3301","Name":"Storkyrkan","ContactInfo": [],"Geolocation":{"Type":"Point","Coordinates":[18.0707,59.3257]},
                "PlaceInfo":{"ImageUrls":["bilder/a.jpg"],"LokalBeskrivning":"Stockholms äldsta kyrka."},
-               "Media":{"Audio":{"Url":"ljud/a.mp3","Title":"Klockor","Description":"Ringning","ProviderRef":"SvK"}}},
+               "Media":{"Audio":{"Url":"ljud/a.mp3","Title":"Klockor","Description":"Ringning","ProviderRef":"SvK"},"Images":[{"Url":"bilder/c.jpg","Title":"Orgel","ProviderRef":"SvK"}]}},
               {"Id":"3f2504e0-4f89-11d3-9a0c-0305e82c3302","Name":"Kapellet","ContactInfo":{"Address":"Väg 1","PostalCode":"111 29","City":"Stockholm","Email":"k@s.se","Url":"https://s/k"},
                "Media":{"Images":[{"Url":"bilder/b.jpg","Title":"Foto ","ProviderRef":"SvK"}]}},
               {"Id":"3f2504e0-4f89-11d3-9a0c-0305e82c3303"}]}}
@@ -248,6 +249,7 @@ public class StoriesTests
         var a = list[0];
         Assert.Equal(("svk_3f2504e0-4f89-11d3-9a0c-0305e82c3301", "Storkyrkan", 59.3257, 18.0707, "Stockholms äldsta kyrka.", "https://svenskakyrkan.se/bilder/a.jpg"),
             (a.StoryId, a.Name, a.Latitude, a.Longitude, a.StoryText, a.Image));
+        Assert.Equal(("https://svenskakyrkan.se/bilder/c.jpg", null), (a.StoryImage1, a.ImageCopyRight)); // a later image keeps its URL
         Assert.Equal(("https://svenskakyrkan.se/ljud/a.mp3", "Klockor", "Ringning", "SvK", "svenskakyrkan"), (a.Sound1, a.Sound1Name, a.Sound1Desc, a.Sound1Link, a.Service));
         Assert.Equal(((int)TelroRixProvider.SvenskaKyrkan, 5, 1, (int)ItemTypeEnum.Byggnad, false, null), (a.Provider, a.EmbryoLevel, a.GeoMediaType, a.ItemTypeId, a.ItemTypeSet, a.Adress));
 

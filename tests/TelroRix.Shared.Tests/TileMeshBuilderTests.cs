@@ -16,7 +16,8 @@ public class TileMeshBuilderTests
         var t = TileMeshBuilder.Build(Layers(
             Layer("water", Feature(Polygon, new object[] { "class", "lake" }, Square(2000, 2000, 400))),
             Layer("transportation", Feature(LineString, new object[] { "class", "minor" }, Pts(500, 1200, 1500, 1200))),
-            Layer("building", Feature(Polygon, new object[] { "render_height", 7L }, Square(1000, 1000, 40))),
+            Layer("building", Feature(Polygon, new object[] { "render_height", 7L }, Square(1000, 1000, 40)),
+                Feature(Polygon, new object[] { "render_height", 7L, "hide_3d", true }, Square(1000, 1000, 40))), // its hidden copy
             Layer("housenumber", Feature(Point, new object[] { "housenumber", "12" }, Pts(1020, 995)))), Frame, Z, X, Y);
 
         Assert.Equal((Z, X, Y), (t.Z, t.X, t.Y));

@@ -1,8 +1,8 @@
 namespace TelroRix.Shared.Game
 {
     /// <summary>
-    /// Feature unlocks by player level: claim at 1, collections at 1, guide at 1,
-    /// underworld at 2, hunts at 2, co-op at 3. Game_Settings keys override min-level
+    /// Feature unlocks by player level: claim at 1, collections at 1,
+    /// underworld at 2, co-op at 3. Game_Settings keys override min-level
     /// per feature; test mode opens everything.
     /// </summary>
     public static class FeatureGate
@@ -32,8 +32,6 @@ namespace TelroRix.Shared.Game
                 case Feature.Collections: return 1;
                 case Feature.Underworld: return 2;
                 case Feature.Coop: return 3;
-                case Feature.Hunts: return 2;
-                case Feature.Guide: return 1;
                 default: return 0;
             }
         }

@@ -33,19 +33,19 @@ namespace TelroRix.Shared.World
 
         public (double lat, double lon) Centroid()
         {
-            double x = 0, y = 0, a = 0; var r = Rings[0];
+            double x = 0, y = 0, a = 0; var r = Rings[0]; var o = r[0];
             // j trails i by one, starting at the last vertex, so the closing edge from last to
             // first is included without storing a duplicate point.
             for (int i = 0, j = r.Count - 1; i < r.Count; j = i++)
             {
-                var p = (x: r[i].lon, y: r[i].lat); var q = (x: r[j].lon, y: r[j].lat);
+                var p = (x: r[i].lon - o.lon, y: r[i].lat - o.lat); var q = (x: r[j].lon - o.lon, y: r[j].lat - o.lat);
                 var c = p.x * q.y - q.x * p.y;
                 x += (p.x + q.x) * c; y += (p.y + q.y) * c; a += c * 3;
             }
-            // Shoelace centroid over the outer ring only; a accumulates 3×cross so the sums divide
+            // Shoelace centroid over the outer ring only, relative to its first vertex; a accumulates 3×cross so the sums divide
             // straight to the centroid. A degenerate ring with zero signed area falls back to its
             // first vertex.
-            return a == 0 ? r[0] : (y / a, x / a);  // (lat, lon)
+            return a == 0 ? r[0] : (o.lat + y / a, o.lon + x / a);  // (lat, lon)
         }
     }
 

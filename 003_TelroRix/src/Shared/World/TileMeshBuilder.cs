@@ -96,7 +96,7 @@ public static class TileMeshBuilder
         if (bl != null)
             foreach (var f in bl.Features)
             {
-                if (f.Type != MvtGeomType.Polygon || f.GetString("hide_3d") == "true") continue;
+                if (f.Type != MvtGeomType.Polygon || f.GetString("hide_3d") is "true" or "True") continue;
                 var b = new OsmBuilding();
                 Tag(b, "height", f, "render_height");
                 Tag(b, "min_height", f, "render_min_height");
