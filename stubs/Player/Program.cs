@@ -5,7 +5,8 @@
 //   type <text>                     type into the focused field
 //   wait <seconds>                  let the game run that long before the next line
 //   send <object> <method> [value]  a native callback: SendMessage to the named GameObject
-//   screen                          print the active canvases' texts, [buttons] and {fields} in order, and the player's place
+//   screen                          print the active canvases' texts, [buttons] and {fields} in order, the player's place,
+//                                   the map tiles built (with their parts) and the nearest place pins
 //   quit
 // The game's own arguments (command line, HH_ARGS) reach it unchanged. At the end of input the lines read run out, then the player quits.
 using System.Collections.Concurrent;
@@ -74,6 +75,13 @@ void Run(string line)
                 var p = boot.Player.transform.position;
                 var (lat, lon) = GameBootstrap.Frame.ToLatLon(p.x, p.z);
                 Console.WriteLine($"place: {GameBootstrap.Current?.Name} {lat:0.000000},{lon:0.000000} (x {p.x:0.0}, y {p.y:0.0}, z {p.z:0.0})");
+                // What the view would show: the built map tiles with their parts, and the nearest place pins.
+                var tiles = PlayerLoopHost.Objects.Where(g => g.activeInHierarchy && g.name.StartsWith("Tile ")).ToList();
+                int Has(string part) => tiles.Count(t => t.transform.Cast<Transform>().Any(c => c.name.StartsWith(part)));
+                Console.WriteLine($"world: {tiles.Count} tiles (ground {Has("Ground")}, roads {Has("Roads")}, water {Has("Water")}, buildings {Has("Walls")})");
+                var pins = PlayerLoopHost.Objects.Select(g => g.GetComponent<PlaceMarker>()).Where(m => m != null && m.gameObject.activeInHierarchy && m.Place != null)
+                    .Select(m => (m.Place.Name, d: Vector3.Distance(m.transform.position, p))).OrderBy(m => m.d).Take(5);
+                Console.WriteLine("pins: " + string.Join(", ", pins.Select(m => $"{m.Name} {m.d:0} m")));
             }
             Console.WriteLine("---");
             break;

@@ -19,6 +19,8 @@ public sealed class InstrumentMixer
     readonly unsafe float* _tmpL = (float*)NativeMemory.AllocZeroed(MaxFrames * sizeof(float));
     readonly unsafe float* _tmpR = (float*)NativeMemory.AllocZeroed(MaxFrames * sizeof(float));
 
+    unsafe ~InstrumentMixer() { NativeMemory.Free(_tmpL); NativeMemory.Free(_tmpR); }
+
     public unsafe void Render(float* outL, float* outR, int total)
     {
         new Span<float>(outL, total).Clear();

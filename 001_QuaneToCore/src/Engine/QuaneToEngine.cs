@@ -181,7 +181,7 @@ public sealed class QuaneToEngine : IDisposable
     readonly int[] _lastRowValue = Enumerable.Repeat(-1, 64).ToArray();
     long _lastMotion = MidiScheduler.Now;
     double _liveDelayDecay = -1;
-    static readonly Dictionary<int, (string Input, int Index)[]> Slots = new()
+    internal static readonly Dictionary<int, (string Input, int Index)[]> Slots = new()
     {
         [1]  = new[] { ("Compass North", 0) },
         [7]  = new[] { ("MagneticField.X", 0), ("MagneticField.Y", 1), ("MagneticField.Z", 2) },

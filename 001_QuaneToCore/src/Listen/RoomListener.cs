@@ -161,8 +161,8 @@ public sealed class RoomListener : IDisposable
         if (_samples is not null && player.SampleSets.Count > 0)
             try { await player.LoadSamplesAsync(_samples).ConfigureAwait(false); }
             catch (Exception ex) { Error?.Invoke("sounds: " + ex.Message); }
-        var drums = new HashSet<string>(piece.Tracks.Where(t => t.Kind is TrackKind.Drum
-                or TrackKind.ExternalDrum).Select(t => t.Id));
+        var drums = new HashSet<string>(piece.Tracks.Where(t => t.Kind is TrackKind.Drums
+                or TrackKind.Beat).Select(t => t.Id));
         var fresh = new Loaded { Player = player, Sources = player.Sources, Drums = drums };
         foreach (var s in fresh.Sources) s.Prepare(_sampleRate);
         // The swap is atomic so the audio thread sees either the old piece or the new one whole;

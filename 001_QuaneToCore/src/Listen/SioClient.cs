@@ -48,6 +48,7 @@ public sealed class SioClient : IDisposable
             try
             {
                 using var ws = new System.Net.WebSockets.ClientWebSocket();
+                if (AcceptAnyCertificate) ws.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
                 await ws.ConnectAsync(_uri, _stop.Token).ConfigureAwait(false);
                 _ws = ws;
                 backoff = System.TimeSpan.FromSeconds(1);

@@ -4,7 +4,8 @@ namespace QuaneTo.Core.Meanings
 {
     /// <summary>
     /// The shape a Meaning carries (MODEL.md §6.2) - the nine normative shapes
-    /// of instrumentation/meaning_shapes.json.
+    /// of instrumentation/meaning_shapes.json, then the four input shapes of
+    /// sensor-meanings.json (Lin, Center, Cos, Sin).
     /// </summary>
     public enum MeaningShape
     {
@@ -20,6 +21,10 @@ namespace QuaneTo.Core.Meanings
         [JsonPropertyName("axis")] Axis,
         [JsonPropertyName("toggle")] Toggle,
         [JsonPropertyName("sweep")] Sweep,
-        [JsonPropertyName("continuous")] Continuous
+        [JsonPropertyName("continuous")] Continuous,
+        [JsonPropertyName("lin")] Lin,
+        [JsonPropertyName("center")] Center,
+        [JsonPropertyName("cos")] Cos,
+        [JsonPropertyName("sin")] Sin
     }
 }

@@ -157,7 +157,7 @@ public sealed class OnlineFeed : IDisposable
             if (r.Source.FetchesFromNetwork) r.FetchedAt = DateTime.UtcNow;
             r.Problem = null;
             var was = r.Health.State;
-            if (r.Health.Ok(DateTime.UtcNow)) { if (was is HealthState.Broken or HealthState.Stale) Warn?.Invoke($"online-health: {r.Title} works again"); HealthChanged?.Invoke(r); }
+            if (r.Health.Ok(DateTime.UtcNow)) { if (was is HealthState.Failing or HealthState.Late) Warn?.Invoke($"online-health: {r.Title} works again"); HealthChanged?.Invoke(r); }
             if (r.Source.FetchesFromNetwork) Log?.Invoke($"{r.Source.Name}: {r.Status}");
             foreach (var e in r.Source.TakeEvents()) Happened?.Invoke(r.Key, e);
         }

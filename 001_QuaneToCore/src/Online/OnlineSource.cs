@@ -65,7 +65,7 @@ public abstract class OnlineSource
     public virtual Reading Read(string input) => null;
 
     /// <summary>Readings over time (date, value) - for a graph. Empty by default.</summary>
-    public virtual IReadOnlyList<(DateTime when, double value)> History(string input) => [];
+    public virtual IReadOnlyList<(DateTime At, double Value)> History(string input) => [];
 
     protected void Report(SourceEvent e) { lock (_events) _events.Add(e); }
 

@@ -5,7 +5,7 @@ namespace QuaneTo.Core.Online;
 
 internal static class Series
 {
-    public static (DateTime At, double Value)? Last(IReadOnlyList<(DateTime At, double Value)> s) => s.Count > 0 ? s[^1] : null;
+    public static T? Last<T>(IReadOnlyList<T> s) where T : struct => s.Count > 0 ? s[^1] : null;
 
     public static double? Mean(IReadOnlyList<(DateTime At, double Value)> s, DateTime from, DateTime to)
     {

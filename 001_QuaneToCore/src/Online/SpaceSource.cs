@@ -51,8 +51,8 @@ public sealed class SpaceSource : OnlineSource
         var klist = kp.RootElement;                                  // array, newest last
         double k = klist.GetArrayLength() > 0 ? D(klist[klist.GetArrayLength() - 1], "estimated_kp") : 0;
         var w = Latest(wind.RootElement); var m = Latest(mag.RootElement);
-        Current = new Now(k, w.ValueKind == JsonValueKind.Object ? D(w, "") : 0,
-                             m.ValueKind == JsonValueKind.Object ? D(m, "") : 0);
+        Current = new Now(k, w.ValueKind == JsonValueKind.Object ? D(w, "proton_speed") : 0,
+                             m.ValueKind == JsonValueKind.Object ? D(m, "bz_gsm") : 0);
     }
 
     public override int[] Values()

@@ -57,7 +57,7 @@ namespace QuaneTo.Core.Studio
             // Markers are snapped to the nearest bar; markers at or past the last bar are dropped,
             // since they could not start a scene.
             var marks = midi.Markers
-                            .Select(m => ((int)Math.Round((double)Rescale(m.Tick, midi.Ppq) / p.TicksPerBar), m.Text))
+                            .Select(m => ((int)Math.Round((double)Rescale(m.Tick, midi.Ppq) / p.TicksPerBar), m.Name))
                             .Where(m => m.Item1 < bars)
                             .GroupBy(m => m.Item1)
                             .Select(g => g.First())                       // first label per bar wins
@@ -417,7 +417,7 @@ namespace QuaneTo.Core.Studio
                     // Only phone inputs belong to the role. Any other source leaves the control
                     // unassigned.
                     var c = new Control { Target = target.Name, Role = Sensors.SourceOf(row.Input) == InputSource.Phones ? role.Id : null, Input = row.Input,
-                                          When = target.Kind == ControlKind.Choice ? ControlTiming.OnEachBar : ControlTiming.WhileHolding };
+                                          When = target.Kind == ControlKind.Choice ? ControlTiming.Bar : ControlTiming.WhileHolding };
                     if (target.Kind == ControlKind.Range)
                         c.Range = target.Name == "tempo" ? new[] { patch.Options.TempoMinBpm, patch.Options.TempoMaxBpm } : new[] { target.Min, target.Max };
                     else c.Choices = target.Name switch { "scale" => AllScales.Value.ScaleTypes.ToList(), "key" => KeyNames.ToList(),

@@ -6,7 +6,7 @@ using System.Linq;
 using QuaneTo.Core.Online;
 
 /// <summary>An Input's name and range, from the piece that made it.</summary>
-public static class PieceDataInfo
+public static class PieceData
 {
     /// <summary>
     /// Looked up in order: series, game inputs, Online catalog. Null when none knows the input.
@@ -44,6 +44,11 @@ public static class PieceDataInfo
         // The rest comes from the Online catalog.
         return OnlineCatalog.SourceOf(input)?.Info(input);
     }
+
+    /// <summary>The goals the piece marks on an input: its series' references named "goal".</summary>
+    public static IEnumerable<Reference> GoalsFor(Piece piece, string input) =>
+        piece.Series.Where(s => s.Input == input).SelectMany(s => s.References ?? new List<Reference>())
+            .Where(r => string.Equals(r.Name, TimelineEvent.Goal, StringComparison.OrdinalIgnoreCase));
 }
 
 /// <summary>A group's roles and who holds them.</summary>

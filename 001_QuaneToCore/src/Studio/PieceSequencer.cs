@@ -271,7 +271,7 @@ public sealed class PieceSequencer
             var t = ControlTargets.Find(c.Target);
             if (t is null) continue;
             var key = c.PropertyKey;
-            if (t.Kind == ControlKind.Number)
+            if (t.Kind == ControlKind.Range)
             {
                 // A control the mix gives no value for is skipped, so it neither starts nor joins
                 // a combination.
