@@ -185,6 +185,7 @@ public sealed partial class DrumMachine : IMidiSink, IAudioSource
         while (_events.TryDequeue(out var ev))
         {
             if (ev.note < 0) { foreach (var o in _voices) o.Active = false; continue; }
+            if (!s.Enabled && !ForceOn) continue;   // drained while off: never started
             // The nearest pad by note number is chosen, so an unmapped note still plays something.
             // For example, note 40 goes to the snare (38, distance 2) over the hat (42, distance
             // 2), because on a tie the earlier pad wins.

@@ -127,6 +127,8 @@ namespace QuaneTo.Core.Engine
                     // Ignore non-positive intervals and gaps of 200 ms or more.
                     if (ms > 0 && ms < 200)
                     {
+                        // A fresh measurement fills the ring from slot 0, the slots the average reads.
+                        if (_intervalCount == 0) _intervalIdx = 0;
                         _intervals[_intervalIdx] = ms;
                         _intervalIdx = (_intervalIdx + 1) % Ppqn;
                         if (_intervalCount < Ppqn) _intervalCount++;
