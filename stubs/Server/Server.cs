@@ -9,6 +9,14 @@ namespace StubServer
         /// <summary>The data set (plain text files) the routes compute their answers from.</summary>
         public static string DataDir = Path.Combine(AppContext.BaseDirectory, "data");
 
+        /// <summary>Where a service keeps what the game sent: a file under the data folder.</summary>
+        public static string StateFile(string name)
+        {
+            var dir = Path.Combine(DataDir, "state");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, name);
+        }
+
         /// <summary>Starts the server on 127.0.0.1 (port 0 picks a free one); Url gives the address.</summary>
         public static WebApplication Start(int port)
         {
@@ -17,6 +25,14 @@ namespace StubServer
             var app = builder.Build();
             app.Urls.Add($"http://127.0.0.1:{port}");
             // Each service's routes: app.MapGet(path, handler).RequireHost(host).
+            WorldFeeds.Map(app);
+            Traffic.Map(app);
+            Backend.Map(app);
+            Login.Map(app);
+            Outside.Map(app);
+            Tiles.Map(app);
+            Overture.Map(app);
+            Register.Map(app);
             app.Start();
             Console.WriteLine("stub server on " + Url(app));
             return app;
