@@ -182,10 +182,10 @@ namespace StubServer
             Console.WriteLine($"code for {email}: {code}");
         }
 
-        // No account is an admin; accounts have no home place.
+        // No account is an admin unless a test marked it (Progress.Admins); accounts have no home place.
         static JsonObject Reply(Account a, string token)
         {
-            var o = new JsonObject { ["ok"] = 1, ["cid"] = a.Cid, ["name"] = a.Name, ["admin"] = 0, ["home"] = new JsonArray() };
+            var o = new JsonObject { ["ok"] = 1, ["cid"] = a.Cid, ["name"] = a.Name, ["admin"] = Progress.Admins.Contains(a.Cid) ? 1 : 0, ["home"] = new JsonArray() };
             if (token != null) o["token"] = token;
             return o;
         }

@@ -29,10 +29,14 @@ namespace StubServer
             Traffic.Map(app);
             Backend.Map(app);
             Login.Map(app);
+            Guides.Map(app);
+            Meta.Map(app);
             Outside.Map(app);
             Tiles.Map(app);
             Overture.Map(app);
             Register.Map(app);
+            Social.Map(app);
+            Progress.Map(app);
             app.Start();
             Console.WriteLine("stub server on " + Url(app));
             return app;
