@@ -5,7 +5,7 @@ using Xunit;
 // The world's jobs, played through the host against the server stand-in: start as guest, walk, travel.
 public class WorldTests
 {
-    static readonly string[] GuestStart = { "wait 2", "click " + S.LoginGuest, "wait 25" };
+    static readonly string[] GuestStart = { "wait 2", "click " + S.LoginGuest, "wait 12" };
 
     static (string town, double x, double z) Place(string screen)
     {
@@ -52,7 +52,7 @@ public class WorldTests
         var screens = Host.Screens(Host.Play(GuestStart.Concat(new[]
         {
             "click " + S.Travel, "wait 3", "click Sök ort", "type Norrtälje", "click Sök", "wait 3", "screen",
-            "click Norrtälje", "wait 1", "click Res dit", "wait 25", "screen",
+            "click Norrtälje", "wait 1", "click Res dit", "wait 12", "screen",
         }).ToArray()));
         Assert.Contains("[Norrtälje, Stockholms län, Sverige]", screens[0]);
         Assert.Equal("Norrtälje", Place(screens[1]).town);

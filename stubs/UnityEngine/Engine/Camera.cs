@@ -25,7 +25,7 @@ namespace UnityEngine
         // The enabled camera tagged MainCamera.
         public static Camera main
         {
-            get { foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None)) if (c.isActiveAndEnabled && c.tag == "MainCamera") return c; return null; }
+            get { foreach (var b in PlayerLoopHost.behaviours) if (b is Camera c && !c.destroyed && c.isActiveAndEnabled && c.tag == "MainCamera") return c; return null; }
         }
 
         public void Render() { }

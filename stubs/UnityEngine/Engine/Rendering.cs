@@ -19,9 +19,9 @@ namespace UnityEngine.Rendering
         internal static void RenderCameras()
         {
             if (beginCameraRendering == null && endCameraRendering == null) return;
-            foreach (var cam in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
+            foreach (var b in PlayerLoopHost.behaviours.ToArray())
             {
-                if (!cam.isActiveAndEnabled) continue;
+                if (b is not Camera cam || cam.destroyed || !cam.isActiveAndEnabled) continue;
                 beginCameraRendering?.Invoke(default, cam);
                 endCameraRendering?.Invoke(default, cam);
             }
