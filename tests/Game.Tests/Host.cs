@@ -1,30 +1,105 @@
 using System.Diagnostics;
+using System.Text;
+using System.Text.RegularExpressions;
 
 // Plays the game as a user does: the host program (stubs/Player) in its own process, fed input lines,
 // against the server stand-in started once in this test process.
 static class Host
 {
-    static readonly Lazy<string> ServerUrl = new(() => StubServer.Server.Url(StubServer.Server.Start(0)));
+    static readonly StringBuilder ServerConsole = new();
+    static readonly Lazy<string> ServerUrl = new(() =>
+    {
+        // The server prints the sign-in codes it "sends" on its console: keep a copy to read them back.
+        Console.SetOut(new Tee(Console.Out));
+        // Each run starts from the data set alone, without what earlier runs kept.
+        var state = Path.Combine(StubServer.Server.DataDir, "state");
+        if (Directory.Exists(state)) Directory.Delete(state, true);
+        return StubServer.Server.Url(StubServer.Server.Start(0));
+    });
+
+    public static string Url => ServerUrl.Value;
 
     /// <summary>Runs the host with these input lines and returns what it printed.</summary>
-    public static string Play(params string[] lines)
+    public static string Play(params string[] lines) => Play(lines, null);
+
+    public static string Play(string[] lines, string data)
     {
-        var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Player.dll"))
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-        };
-        psi.Environment["STUB_SERVER"] = ServerUrl.Value;
-        psi.Environment["HH_DATA"] = Directory.CreateTempSubdirectory("hh-play-").FullName;
-        using var p = Process.Start(psi);
-        var log = p.StandardError.ReadToEndAsync();
-        p.StandardInput.Write(string.Join("\n", lines.Append("quit")) + "\n");
-        p.StandardInput.Close();
-        string screen = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return screen + log.Result;
+        using var p = Start(data);
+        p.Send(lines);
+        return p.Finish();
     }
+
+    /// <summary>Starts the host; data is its player-data folder (a new one unless given).</summary>
+    public static Player Start(string data = null) => new Player(data ?? Directory.CreateTempSubdirectory("hh-play-").FullName);
+
+    /// <summary>The input lines that create an account and sign in with the code the server printed.</summary>
+    public static string[] SignUp(string name, string email) => new[]
+    {
+        "wait 2", "click Nytt konto", "click Namn", "type " + name, "click E-post", "type " + email, "click Registrera", "wait 3",
+        "click Kod (samma kod som i appen)", "type {code:" + email + "}", "click Logga in",
+    };
 
     /// <summary>The screens printed by "screen", in order.</summary>
     public static List<string> Screens(string output) =>
         output.Split("--- screen at").Skip(1).Select(s => s.Split("\n---")[0]).ToList();
+
+    public sealed class Player : IDisposable
+    {
+        readonly Process _p;
+        readonly Task<string> _out, _log;
+
+        internal Player(string data)
+        {
+            var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Player.dll"))
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            psi.Environment["STUB_SERVER"] = Url;
+            psi.Environment["HH_DATA"] = data;
+            _p = Process.Start(psi);
+            _out = _p.StandardOutput.ReadToEndAsync();
+            _log = _p.StandardError.ReadToEndAsync();
+        }
+
+        /// <summary>Sends input lines; "{code:email}" becomes the sign-in code once the server has printed it.</summary>
+        public void Send(params string[] lines)
+        {
+            foreach (var line in lines)
+            {
+                var m = Regex.Match(line, @"\{code:(.+?)\}");
+                _p.StandardInput.WriteLine(m.Success ? line.Replace(m.Value, Code(m.Groups[1].Value)) : line);
+                _p.StandardInput.Flush();
+            }
+        }
+
+        /// <summary>Quits and returns what the host printed (screens, then the game's log).</summary>
+        public string Finish()
+        {
+            _p.StandardInput.WriteLine("quit");
+            _p.StandardInput.Close();
+            _p.WaitForExit();
+            return _out.Result + _log.Result;
+        }
+
+        public void Dispose() { if (!_p.HasExited) _p.Kill(); _p.Dispose(); }
+
+        static string Code(string email)
+        {
+            for (int i = 0; i < 600; i++, Thread.Sleep(100))
+                lock (ServerConsole)
+                {
+                    var m = Regex.Matches(ServerConsole.ToString(), "code for " + Regex.Escape(email) + @": (\d+)");
+                    if (m.Count > 0) return m[^1].Groups[1].Value;
+                }
+            throw new TimeoutException("no code sent to " + email);
+        }
+    }
+
+    sealed class Tee(TextWriter inner) : TextWriter
+    {
+        public override Encoding Encoding => inner.Encoding;
+        public override void Write(char c) { lock (ServerConsole) ServerConsole.Append(c); inner.Write(c); }
+        public override void Write(string s) { lock (ServerConsole) ServerConsole.Append(s); inner.Write(s); }
+        public override void WriteLine(string s) { Write(s + "\n"); }
+    }
 }
