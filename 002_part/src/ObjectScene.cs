@@ -861,11 +861,9 @@ public class ObjectScene : MonoBehaviour
     {
         // Claiming needs the Guide feature to be open, whatever the caller passed.
         canClaim = canClaim && HhFeatures.Open(FeatureGate.Feature.Guide);
-        // While opening or closing, a second open is ignored. The GuidePass and room events below
-        // also do not fire then.
+        // While opening or closing, a second open is ignored. The room event below and the
+        // GuidePass calls in OpenRoutine also do not fire then.
         if (_busy) return;
-        if (kind == PlaceKind.Guide && (NativeLogin.Enabled || Net.IsWeb)) GuidePass.OnOpen(p);
-        else GuidePass.OnOpenStop(p);
         GameEvents.RaiseRoomOpened(p);
         StartCoroutine(OpenRoutine(p, kind, color, canClaim, owner));
     }
@@ -885,6 +883,9 @@ public class ObjectScene : MonoBehaviour
         Ui.SetText(_more, S.ReadMore);
         yield return Fade(1f); // the world hides behind the blackout
         EnterWorld();
+        // The guide panel asks only once the room is open, or it hides its answer again.
+        if (kind == PlaceKind.Guide && (NativeLogin.Enabled || Net.IsWeb)) GuidePass.OnOpen(p);
+        else GuidePass.OnOpenStop(p);
         BuildRoom(kind, p, color);
         _moreUrl = !string.IsNullOrEmpty(p.Wplink) ? p.Wplink : null;
         _audioUrl = p.Audio;

@@ -48,7 +48,9 @@ public class QuaneToNative : MonoBehaviour
         {
             var mem = System.IO.Path.Combine(Application.temporaryCachePath, "quaneto");
             System.IO.Directory.CreateDirectory(mem);
-            var room = new RoomListener("https://rooms.sessionhost.example:9501", mem, null);
+            var server = RoomServer;
+            var room = new RoomListener(server ?? "https://rooms.sessionhost.example:9501", mem,
+                server == null ? null : new System.Net.Http.HttpClient(new ToRoomServer(server)));
 
             // Joined can be raised off the main thread, so it only parses, tags and queues. Update
             // delivers it to the game on the main thread.
@@ -91,6 +93,45 @@ public class QuaneToNative : MonoBehaviour
         {
             Debug.LogWarning("QuaneTo: " + e.Message);
             _toGame.Enqueue("{\"op\":\"error\",\"error\":\"start\"}");
+        }
+    }
+
+    /// Lokal rumsserver: starta spelet med -hhroom http://127.0.0.1:5080/ eller skriv
+    /// adressen (bara adressen) i filen room-server.txt i Application.temporaryCachePath.
+    /// Saknas båda används produktionsservern.
+    static string RoomServer
+    {
+        get
+        {
+            var argv = Environment.GetCommandLineArgs();
+            for (int i = 0; i < argv.Length - 1; i++)
+                if (argv[i] == "-hhroom") return argv[i + 1];
+            try
+            {
+                string f = System.IO.Path.Combine(Application.temporaryCachePath, "room-server.txt");
+                if (System.IO.File.Exists(f))
+                {
+                    string u = System.IO.File.ReadAllText(f).Trim();
+                    if (u.Length > 0) return u;
+                }
+            }
+            catch { }
+            return null;
+        }
+    }
+
+    /// Biblioteket hämtar ljuden från sin egen adress; med en lokal rumsserver går
+    /// hämtningarna dit i stället, med Host kvar.
+    sealed class ToRoomServer : System.Net.Http.DelegatingHandler
+    {
+        readonly Uri _to;
+        public ToRoomServer(string to) : base(new System.Net.Http.HttpClientHandler()) { _to = new Uri(to); }
+        protected override System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendAsync(
+            System.Net.Http.HttpRequestMessage m, System.Threading.CancellationToken ct)
+        {
+            m.Headers.Host = m.RequestUri.Authority;
+            m.RequestUri = new UriBuilder(m.RequestUri) { Scheme = _to.Scheme, Host = _to.Host, Port = _to.Port }.Uri;
+            return base.SendAsync(m, ct);
         }
     }
 

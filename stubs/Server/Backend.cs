@@ -1,4 +1,4 @@
-// Stands in for www.telrorix.se's world content: the places list, the area query with its data-API sections, stories and quiz questions, from data/places.tsv and data/towns.tsv.
+// Stands in for www.telrorix.se's world content: the places list, the area query with its data-API sections, stories and quiz questions, from data/places.tsv and data/towns.tsv; background music from data/bgmusic.tsv.
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -57,6 +57,7 @@ namespace StubServer
             ["Name"] = p.Name, ["StoryId"] = p.Id, ["TelroRixId"] = p.Id, ["Latitude"] = p.Lat, ["Longitude"] = p.Lon,
             ["ProviderName"] = "TelroRix", ["ItemType"] = ItemType(p), ["Description"] = p.Desc, ["StoryText"] = p.Desc,
             ["TimePeriodId"] = "0", ["HideBgMusic"] = "0", ["HasOwnBackroundMusic"] = "0", ["ClusterStories"] = new JsonArray(),
+            ["claimUser"] = Progress.ClaimUser(p.Id),
         };
 
         /// <summary>storiesfromlocation.php: each use&lt;source&gt;=1 adds its section with the places inside the box or radius.</summary>
@@ -84,7 +85,7 @@ namespace StubServer
                 o["Stories"] = new JsonArray(Of("telrorix").Select(p => (JsonNode)new JsonObject
                 {
                     ["StoryId"] = p.Id, ["TelroRixId"] = p.Id, ["Name"] = p.Name, ["Latitude"] = p.Lat, ["Longitude"] = p.Lon,
-                    ["Provider"] = "0", ["ItemType"] = ItemType(p), ["ShortDesc"] = p.Desc,
+                    ["Provider"] = "0", ["ItemType"] = ItemType(p), ["ShortDesc"] = p.Desc, ["claimUser"] = Progress.ClaimUser(p.Id),
                 }).ToArray());
                 var t = NearestTown(la, lo);
                 if (t != null) o["GeoNames"] = new JsonObject { ["omdata"] = new JsonObject { ["town"] = t.Name, ["county"] = t.County } };
@@ -138,6 +139,12 @@ namespace StubServer
                 }).ToArray();
                 o["Kyrkodata"] = new JsonObject { ["TotalHits"] = res.Length, ["Results"] = new JsonArray(res) };
             }
+            if (Use("bgmusic"))
+                o["BackgroundMusic"] = new JsonArray(Rows("bgmusic.tsv").Select(c => (JsonNode)new JsonObject
+                {
+                    ["id"] = c[0], ["TimePeriodId"] = c[1], ["Url"] = c[2], ["Title"] = c[3], ["Artist"] = c[4],
+                    ["StoryBgMusicId"] = "0", ["GenericId"] = c[5], ["VF"] = "1", ["Type"] = c[6],
+                }).ToArray());
             return o;
         }
 

@@ -182,10 +182,12 @@ namespace StubServer
             Console.WriteLine($"code for {email}: {code}");
         }
 
-        // No account is an admin unless a test marked it (Progress.Admins); accounts have no home place.
+        // No account is an admin unless a test marked it (Progress.Admins); an account's home place (its address on the site) is its row in data/homes.tsv, else none.
         static JsonObject Reply(Account a, string token)
         {
-            var o = new JsonObject { ["ok"] = 1, ["cid"] = a.Cid, ["name"] = a.Name, ["admin"] = Progress.Admins.Contains(a.Cid) ? 1 : 0, ["home"] = new JsonArray() };
+            var home = File.ReadLines(Path.Combine(Server.DataDir, "homes.tsv")).Select(l => l.Split('\t')).FirstOrDefault(r => r[0] == a.Email);
+            var o = new JsonObject { ["ok"] = 1, ["cid"] = a.Cid, ["name"] = a.Name, ["admin"] = Progress.Admins.Contains(a.Cid) ? 1 : 0,
+                ["home"] = home == null ? new JsonArray() : new JsonArray(Backend.D(home[1]), Backend.D(home[2])) };
             if (token != null) o["token"] = token;
             return o;
         }

@@ -33,7 +33,7 @@ namespace StubServer
         /// 24 hourly values from the current hour: temperature from latitude, season and hour of day; clouds, rain and wind
         /// from a slow wave over position and time, so the same place and hour always give the same weather.
         /// </summary>
-        static JsonObject Forecast(double lat, double lon, DateTime now)
+        internal static JsonObject Forecast(double lat, double lon, DateTime now)
         {
             var t0 = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
             var series = new JsonArray();

@@ -113,6 +113,13 @@ namespace StubServer
                 lock (Gate) Admins.Add(cid);
                 return Json(new JsonObject { ["ok"] = 1, ["cid"] = cid });
             }).RequireHost("stub");
+            // Only the stand-in's tests call this: drops a place's claim and its challenges, so a test starts from an unclaimed place.
+            app.MapPost("/stub/unclaim", async (HttpRequest r) =>
+            {
+                string sid = Sid(P(r, await Form(r), "id")).Id ?? "";
+                lock (Gate) { St.Claims.Remove(sid); St.Chals.RemoveAll(h => h.StoryId == sid); Save(); }
+                return Json(new JsonObject { ["ok"] = 1 });
+            }).RequireHost("stub");
         }
 
         /// <summary>progress.php: the caller's discovered and claimed ids, score and counts by type; exhibits=1 the discovered places by type.</summary>
@@ -227,6 +234,18 @@ namespace StubServer
                 }
                 return Json(new JsonObject { ["geouser"] = new JsonObject { ["Id"] = St.Claims.TryGetValue(sid ?? "", out var o) ? o.Cid.ToString() : "0" } });
             }
+        }
+
+        /// <summary>The claim on a place as the stories carry it (claimUser: cid, ClaimOwnerName, ChallengedById of its latest challenger), or null.</summary>
+        public static JsonObject ClaimUser(string id)
+        {
+            string sid = Sid(id).Id ?? "";
+            lock (Gate)
+                return St.Claims.TryGetValue(sid, out var o) ? new JsonObject
+                {
+                    ["cid"] = o.Cid.ToString(), ["ClaimOwnerName"] = o.Name,
+                    ["ChallengedById"] = (St.Chals.LastOrDefault(h => h.StoryId == sid)?.By ?? 0).ToString(),
+                } : null;
         }
 
         /// <summary>A place's own question in quizcms.php's shape, or null.</summary>

@@ -25,6 +25,7 @@ namespace StubServer
             var app = builder.Build();
             app.Urls.Add($"http://127.0.0.1:{port}");
             // Each service's routes: app.MapGet(path, handler).RequireHost(host).
+            Music.Map(app);
             WorldFeeds.Map(app);
             Traffic.Map(app);
             Backend.Map(app);
@@ -37,6 +38,8 @@ namespace StubServer
             Register.Map(app);
             Social.Map(app);
             Progress.Map(app);
+            Feeds.Map(app);
+            Syderex.Map(app);
             app.Start();
             Console.WriteLine("stub server on " + Url(app));
             return app;

@@ -35,12 +35,12 @@ namespace StubServer
 
         public static void Map(WebApplication app)
         {
-            // Digitraffic: ships within radius km of the point, reported now.
-            app.MapGet("/api/ais/v1/locations", (double latitude, double longitude, double radius) =>
+            // Digitraffic: ships within radius km of the point (all without one), reported now.
+            app.MapGet("/api/ais/v1/locations", (double? latitude, double? longitude, double? radius) =>
             {
                 long ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 var f = Ships.Select(r => (r, at: At(Points(r[9]), Now * Backend.D(r[8]) * 0.5144, true)))
-                    .Where(x => Backend.Meters(latitude, longitude, x.at.P[0], x.at.P[1]) <= radius * 1000).Select(x => (JsonNode)new JsonObject
+                    .Where(x => latitude == null || Backend.Meters(latitude.Value, longitude ?? 0, x.at.P[0], x.at.P[1]) <= radius * 1000).Select(x => (JsonNode)new JsonObject
                     {
                         ["mmsi"] = long.Parse(x.r[0]), ["type"] = "Feature",
                         ["geometry"] = new JsonObject { ["type"] = "Point", ["coordinates"] = new JsonArray(Math.Round(x.at.P[1], 6), Math.Round(x.at.P[0], 6)) },
@@ -105,7 +105,7 @@ namespace StubServer
         }
 
         /// <summary>The adsb.lol reply: aircraft within radius nm of the point, positioned now.</summary>
-        static JsonObject Planes(double lat, double lon, double radius)
+        internal static JsonObject Planes(double lat, double lon, double radius)
         {
             var ac = Aircraft.Select(r => (r, at: At(Points(r[9]), Now * Backend.D(r[8]) * 0.5144, false)))
                 .Where(x => Backend.Meters(lat, lon, x.at.P[0], x.at.P[1]) <= radius * 1852).Select(x => (JsonNode)new JsonObject

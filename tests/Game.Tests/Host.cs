@@ -29,8 +29,8 @@ static class Host
         return p.Finish();
     }
 
-    /// <summary>Starts the host; data is its player-data folder (a new one unless given).</summary>
-    public static Player Start(string data = null) => new Player(data ?? Directory.CreateTempSubdirectory("hh-play-").FullName);
+    /// <summary>Starts the host; data is its player-data folder (a new one unless given), args the game's command line.</summary>
+    public static Player Start(string data = null, params string[] args) => new Player(data ?? Directory.CreateTempSubdirectory("hh-play-").FullName, args);
 
     /// <summary>The input lines that create an account and sign in with the code the server printed.</summary>
     public static string[] SignUp(string name, string email) => new[]
@@ -47,17 +47,24 @@ static class Host
     {
         readonly Process _p;
         readonly Task<string> _out, _log;
+        readonly StringBuilder _printed = new();
+        readonly int _from = ConsoleLength();
 
-        internal Player(string data)
+        internal Player(string data, string[] args)
         {
-            var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Player.dll"))
+            var psi = new ProcessStartInfo("dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "Player.dll")))
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
             psi.Environment["STUB_SERVER"] = Url;
             psi.Environment["HH_DATA"] = data;
             _p = Process.Start(psi);
-            _out = _p.StandardOutput.ReadToEndAsync();
+            _out = Task.Run(() =>
+            {
+                var b = new char[4096];
+                for (int n; (n = _p.StandardOutput.Read(b, 0, b.Length)) > 0;) lock (_printed) _printed.Append(b, 0, n);
+                return Printed;
+            });
             _log = _p.StandardError.ReadToEndAsync();
         }
 
@@ -72,6 +79,9 @@ static class Host
             }
         }
 
+        /// <summary>What the host has printed so far (screens).</summary>
+        public string Printed { get { lock (_printed) return _printed.ToString(); } }
+
         /// <summary>Quits and returns what the host printed (screens, then the game's log).</summary>
         public string Finish()
         {
@@ -83,17 +93,21 @@ static class Host
 
         public void Dispose() { if (!_p.HasExited) _p.Kill(); _p.Dispose(); }
 
-        static string Code(string email)
+        // Only codes printed since this host started count.
+        string Code(string email)
         {
             for (int i = 0; i < 600; i++, Thread.Sleep(100))
                 lock (ServerConsole)
                 {
-                    var m = Regex.Matches(ServerConsole.ToString(), "code for " + Regex.Escape(email) + @": (\d+)");
+                    var m = Regex.Matches(ServerConsole.ToString(_from, ServerConsole.Length - _from), "code for " + Regex.Escape(email) + @": (\d+)");
                     if (m.Count > 0) return m[^1].Groups[1].Value;
                 }
             throw new TimeoutException("no code sent to " + email);
         }
     }
+
+    // How much the server has printed so far (it is started first).
+    static int ConsoleLength() { _ = Url; lock (ServerConsole) return ServerConsole.Length; }
 
     sealed class Tee(TextWriter inner) : TextWriter
     {

@@ -1,30 +1,15 @@
-using System.Diagnostics;
 using QuaneTo.Core;
 using QuaneTo.Core.Engine;
-using QuaneTo.Core.Midi;
 using QuaneTo.Core.Model;
+using StubMidi;
 using Xunit;
 
 namespace QuaneTo.Core.Tests;
 
-/// <summary>Test double: records what the engine sends and lets the test play MIDI in.</summary>
-sealed class RecordingBackend : IMidiBackend
-{
-    readonly List<byte[]> _sent = new();
-    public List<byte[]> Sent { get { lock (_sent) return _sent.ToList(); } }
-    public void Clear() { lock (_sent) _sent.Clear(); }
-    public IEnumerable<string> Outputs => new[] { "Out A" };
-    public string SelectedOutput { get; set; } = "";
-    public void Send(byte[] message) { lock (_sent) _sent.Add(message); }
-    public void ConnectInput(string name, bool connect) { }
-    public event Action<MidiInputEvent> Received = delegate { };
-    public void Play(byte status) => Received(new MidiInputEvent(status, 0, 0, Stopwatch.GetTimestamp()));
-}
-
 public sealed class EngineTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("qt-engine").FullName;
-    readonly RecordingBackend _midi = new();
+    readonly MidiDevice _midi = new();
     readonly QuaneToEngine _e;
 
     public EngineTests() => _e = new QuaneToEngine(new PatchStore(_dir), _midi, new Log { WriteToConsole = false });
@@ -58,15 +43,15 @@ public sealed class EngineTests : IDisposable
     public void QuantizedNotesWaitForTheGrid_AndANoteWithItsOwnOffInOneBatchIsDropped()
     {
         Row(0, "Gyro.Roll", "noteon");
-        _midi.Play(0xF8);                               // external clock: tick 0, clock running
+        _midi.Feed(new StringReader("F8"));             // external clock: tick 0, clock running
         _e.ProcessSensor("a", Gyro(0, 60));
         Assert.Empty(_midi.Sent);                       // waits for the 1/8 grid (12 ticks)
-        for (int t = 1; t <= 12; t++) _midi.Play(0xF8);
+        for (int t = 1; t <= 12; t++) _midi.Feed(new StringReader("F8"));
         Assert.Equal(new[] { new byte[] { 0x90, 60, 127 } }, _midi.Sent);
         _midi.Clear();
         _e.ProcessSensor("a", Gyro(0, 62));             // off 60 + on 62
         _e.ProcessSensor("a", Gyro(0, 64));             // off 62 + on 64: on 62 and its off cancel
-        for (int t = 13; t <= 24; t++) _midi.Play(0xF8);
+        for (int t = 13; t <= 24; t++) _midi.Feed(new StringReader("F8"));
         Assert.Equal(new[] { new byte[] { 0x80, 60, 0 }, [0x90, 64, 127] }, _midi.Sent);
     }
 

@@ -1,6 +1,7 @@
 using QuaneTo.Core;
 using QuaneTo.Core.Engine;
 using QuaneTo.Core.Model;
+using StubMidi;
 using Xunit;
 
 namespace QuaneTo.Core.Tests;
@@ -8,7 +9,7 @@ namespace QuaneTo.Core.Tests;
 public sealed class PatchTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("qt-patch").FullName;
-    readonly RecordingBackend _midi = new();
+    readonly MidiDevice _midi = new();
     readonly List<QuaneToEngine> _engines = new();
 
     public void Dispose() { _engines.ForEach(e => e.Dispose()); Directory.Delete(_dir, true); }

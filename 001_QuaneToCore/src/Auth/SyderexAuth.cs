@@ -18,11 +18,13 @@ namespace QuaneTo.Core.Auth;
 
 public static class SyderexAuth
 {
-    public const string LoginUrl   = "https://www.syderex.example/api/production/demovoicelogin.php";
-    public const string OAuthUrl   = "https://www.syderex.example/mobileauth/";
-    public const string RefreshUrl = "https://www.syderex.example/mobileauth/refresh/";
-    public const string AppleUrl   = "https://www.syderex.example/mobileauth/apple.php";
-    public const string RoomPassUrl = "https://www.syderex.example/api/quaneto/account.php?action=roompass";
+    // The sign-in server; the SYDEREX_SERVER setting (environment) points it elsewhere.
+    static string Server => Environment.GetEnvironmentVariable("SYDEREX_SERVER") ?? "https://www.syderex.example";
+    public static string LoginUrl   => Server + "/api/production/demovoicelogin.php";
+    public static string OAuthUrl   => Server + "/mobileauth/";
+    public static string RefreshUrl => Server + "/mobileauth/refresh/";
+    public static string AppleUrl   => Server + "/mobileauth/apple.php";
+    public static string RoomPassUrl => Server + "/api/quaneto/account.php?action=roompass";
     public const string CallbackScheme = "com.syderex.QuaneTo";
     public const string CallbackUrl    = "com.syderex.QuaneTo://oauth-callback";
 
@@ -131,7 +133,7 @@ public static class SyderexAuth
 
     /// The URL that starts the OAuth flow for the given provider.
     public static Uri OAuthStartUri(string provider) =>
-        new("https://www.syderex.example/mobileauth/?provider=" + Uri.EscapeDataString(provider));
+        new(OAuthUrl + "?provider=" + Uri.EscapeDataString(provider));
 
     // ------------------------------------------------------------------ Apple
 

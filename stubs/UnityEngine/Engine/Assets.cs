@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: Sprite, Font, TextAsset and Resources (no asset ships except the fonts).
+// Stands in for the Unity engine: Sprite, Font, TextAsset and Resources (only the fonts and text assets ship).
 using System;
 using System.IO;
 
@@ -38,8 +38,15 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Only fonts ship with the player; every other asset path answers null, as a build without that asset would.
-        public static T Load<T>(string path) where T : Object => typeof(T) == typeof(Font) ? (T)(Object)new Font(Path.GetFileName(path)) : null;
+        // Fonts ship with the player, text assets as files under Resources/ beside it (the path plus the file's extension, as in Unity);
+        // every other asset path answers null, as a build without that asset would.
+        public static T Load<T>(string path) where T : Object
+        {
+            if (typeof(T) == typeof(Font)) return (T)(Object)new Font(Path.GetFileName(path));
+            string dir = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
+            string[] files = typeof(T) == typeof(TextAsset) && Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*") : new string[0];
+            return files.Length > 0 ? (T)(Object)new TextAsset(File.ReadAllText(files[0])) : null;
+        }
         public static T GetBuiltinResource<T>(string path) where T : Object => Load<T>(path);
     }
 }

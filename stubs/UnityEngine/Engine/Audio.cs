@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: audio as plain state; an AudioSource plays for its clip's length on the game clock.
+// Stands in for the Unity engine: audio as plain state; an AudioSource plays for its clip's length on the game clock, its object's audio filter called each frame.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
@@ -38,6 +38,16 @@ namespace UnityEngine
         public void Stop() { playing = false; pausedAt = -1f; }
         public void Pause() { if (playing && pausedAt < 0f) pausedAt = Time.time; }
         public void UnPause() { if (pausedAt >= 0f) { startedAt += Time.time - pausedAt; pausedAt = -1f; } }
+        // The audio callback, once a frame: while the source plays, OnAudioFilterRead on its object gets the frame's stereo samples.
+        internal void Filter(float dt)
+        {
+            if (!playing || pausedAt >= 0f) return;
+            foreach (var b in GetComponents<MonoBehaviour>())
+            {
+                var m = b.GetType().GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (m != null && b.isActiveAndEnabled) m.Invoke(b, new object[] { new float[(int)(dt * AudioSettings.outputSampleRate) * 2], 2 });
+            }
+        }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }

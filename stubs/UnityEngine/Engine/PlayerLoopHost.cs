@@ -62,6 +62,7 @@ namespace UnityEngine
             if (orderDirty) SortUpdaters();
             foreach (var b in lateUpdaters.ToArray()) if (b.live && b.started && !b.destroyed) Call(b, "LateUpdate");
             RenderPipelineManager.RenderCameras();
+            foreach (var b in behaviours.ToArray()) if (b is AudioSource s && b.live) s.Filter(dt);
             foreach (var c in coroutines.ToArray()) if (c.Ready(true)) c.Step();
             var due = destroyQueue.FindAll(d => d.at <= Time.time);
             destroyQueue.RemoveAll(d => d.at <= Time.time);
