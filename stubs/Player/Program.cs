@@ -1,6 +1,6 @@
 // Stands in for the Unity player: the scene's one object (GameBootstrap), the player loop, and the device, fed by lines on standard input:
 //   key <Key> [seconds]             press a key (InputSystem Key name: W, Space, Enter, LeftArrow ...); held that long, else one frame
-//   click <label>                   click the UI element showing that label (or containing it)
+//   click <label>                   click the UI element showing that label (or containing it); waits up to 10 s for it to show
 //   tap <x> <y>                     tap the screen point (pixels, origin bottom-left)
 //   type <text>                     type into the focused field
 //   wait <seconds>                  let the game run that long before the next line
@@ -21,12 +21,19 @@ new Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(
 var releases = new List<(Key key, float at)>();
 var clock = Stopwatch.StartNew();
 float busyUntil = 0f;
+string clickWanted = null;   // a click waiting for its element to show
 
 PlayerLoopHost.SceneBuilder = () => new GameObject("GameBootstrap").AddComponent<GameBootstrap>();
 PlayerLoopHost.LoadScene();
 while (!PlayerLoopHost.QuitRequested)
 {
-    while (Time.unscaledTime >= busyUntil && !PlayerLoopHost.QuitRequested && lines.TryTake(out var line)) Run(line.Trim());
+    if (clickWanted != null && (UiHost.Click(clickWanted) || Time.unscaledTime >= busyUntil))
+    {
+        if (Time.unscaledTime >= busyUntil) Console.WriteLine("no such element: " + clickWanted);
+        clickWanted = null;
+        busyUntil = 0f;
+    }
+    while (clickWanted == null && Time.unscaledTime >= busyUntil && !PlayerLoopHost.QuitRequested && lines.TryTake(out var line)) Run(line.Trim());
     if (Time.unscaledTime >= busyUntil && lines.IsCompleted) break;
     foreach (var r in releases.FindAll(r => Time.unscaledTime >= r.at)) { Keyboard.current[r.key].Release(); releases.Remove(r); }
     PlayerLoopHost.Frame(Time.captureFramerate > 0 ? 1f / Time.captureFramerate : 1f / 60f);
@@ -49,7 +56,7 @@ void Run(string line)
             else Keyboard.current[k].Tap();
             break;
         case "click":
-            if (!UiHost.Click(rest)) Console.WriteLine("no such element: " + rest);
+            if (!UiHost.Click(rest)) { clickWanted = rest; busyUntil = Time.unscaledTime + 10f; }
             break;
         case "tap" when a.Length == 2 && F(a[0], out float x) && F(a[1], out float y):
             Mouse.current.MoveTo(new Vector2(x, y));

@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 
+// The game runs in real time: one game at a time keeps its frames, and so its timing, as a player's.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // Plays the game as a user does: the host program (stubs/Player) in its own process, fed input lines,
 // against the server stand-in started once in this test process.
 static class Host
