@@ -61,6 +61,8 @@ static class Host
             };
             psi.Environment["STUB_SERVER"] = Url;
             psi.Environment["HH_DATA"] = data;
+            // The device's own settings folder (the chosen language) belongs to this player, not the machine's user.
+            psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(data, "config");
             _p = Process.Start(psi);
             _out = Task.Run(() =>
             {
