@@ -1,4 +1,4 @@
-// Stands in for www.telrorix.se's world content: the places list, the area query with its data-API sections, stories and quiz questions, from data/places.tsv and data/towns.tsv; background music from data/bgmusic.tsv.
+// Stands in for www.telrorix.se's world content: the places list, the area query with its data-API sections, stories and quiz questions, from data/places.tsv and data/towns.tsv (heritage news: data/news.tsv); background music from data/bgmusic.tsv.
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -50,12 +50,14 @@ namespace StubServer
         }
 
         static JsonObject ItemType(Place p) => new() { ["id"] = p.TypeId, ["ItemName"] = p.Type };
+        /// <summary>An own story's image: data/media/&lt;id&gt;.png when there is one.</summary>
+        static string Image(Place p) => File.Exists(Path.Combine(Server.DataDir, "media", p.Id + ".png")) ? "/media/" + p.Id + ".png" : null;
 
         /// <summary>One own story in the HhPlace shape.</summary>
         static JsonNode Story(Place p) => new JsonObject
         {
             ["Name"] = p.Name, ["StoryId"] = p.Id, ["TelroRixId"] = p.Id, ["Latitude"] = p.Lat, ["Longitude"] = p.Lon,
-            ["ProviderName"] = "TelroRix", ["ItemType"] = ItemType(p), ["Description"] = p.Desc, ["StoryText"] = p.Desc,
+            ["ProviderName"] = "TelroRix", ["ItemType"] = ItemType(p), ["Image"] = Image(p), ["Description"] = p.Desc, ["StoryText"] = p.Desc,
             ["TimePeriodId"] = "0", ["HideBgMusic"] = "0", ["HasOwnBackroundMusic"] = "0", ["ClusterStories"] = new JsonArray(),
             ["claimUser"] = Progress.ClaimUser(p.Id),
         };
@@ -85,10 +87,12 @@ namespace StubServer
                 o["Stories"] = new JsonArray(Of("telrorix").Select(p => (JsonNode)new JsonObject
                 {
                     ["StoryId"] = p.Id, ["TelroRixId"] = p.Id, ["Name"] = p.Name, ["Latitude"] = p.Lat, ["Longitude"] = p.Lon,
-                    ["Provider"] = "0", ["ItemType"] = ItemType(p), ["ShortDesc"] = p.Desc, ["claimUser"] = Progress.ClaimUser(p.Id),
+                    ["Provider"] = "0", ["ItemType"] = ItemType(p), ["Image"] = Image(p), ["ShortDesc"] = p.Desc, ["claimUser"] = Progress.ClaimUser(p.Id),
                 }).ToArray());
                 var t = NearestTown(la, lo);
                 if (t != null) o["GeoNames"] = new JsonObject { ["omdata"] = new JsonObject { ["town"] = t.Name, ["county"] = t.County } };
+                if (t != null) o["KbNewsFlashes"] = new JsonArray(Rows("news.tsv").Where(c => c[0] == t.Name).Select(c => (JsonNode)new JsonObject
+                    { ["FlashRubrik"] = c[2], ["FlashDesc"] = c[3], ["FlashYear"] = c[1], ["FlashOmTown"] = c[0], ["KbSource"] = "KB" }).ToArray());
             }
             if (Use("ksam"))
             {
