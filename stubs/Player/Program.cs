@@ -6,7 +6,7 @@
 //   wait <seconds>                  let the game run that long before the next line
 //   send <object> <method> [value]  a native callback: SendMessage to the named GameObject
 //   screen                          print the active canvases' texts, [buttons] and {fields} in order, the player's place,
-//                                   the map tiles built (with their shown parts) and the nearest place pins
+//                                   the map tiles built (with their shown parts), the minimap's view and the nearest place pins
 //   quit
 // The game's own arguments (command line, HH_ARGS) reach it unchanged. At the end of input the lines read run out, then the player quits.
 using System.Collections.Concurrent;
@@ -76,6 +76,7 @@ void Run(string line)
         case "screen":
             Console.WriteLine($"--- screen at {Time.time:0.0} s");
             foreach (var l in UiHost.Lines()) Console.WriteLine(l);
+            if (GUIUtility.systemCopyBuffer != "") Console.WriteLine("clipboard: " + GUIUtility.systemCopyBuffer);   // what a paste would give
             var boot = GameBootstrap.Instance;
             if (boot != null && boot.Player != null)
             {
@@ -86,14 +87,16 @@ void Run(string line)
                 var tiles = PlayerLoopHost.Objects.Where(g => g.activeInHierarchy && g.name.StartsWith("Tile ")).ToList();
                 int Has(string part) => tiles.Count(t => t.transform.Cast<Transform>().Any(c => c.gameObject.activeSelf && c.name.StartsWith(part)));
                 Console.WriteLine($"world: {tiles.Count} tiles (ground {Has("Ground")}, roads {Has("Roads")}, water {Has("Water")}, buildings {Has("Walls")})");
+                // The minimap's view: big or small, and how many metres of ground it shows from edge to edge.
+                if (boot.Map != null && boot.Map.Visible) Console.WriteLine($"map: {(boot.Map.IsBig ? "big" : "small")}, {boot.Map.View.half * 2:0} m across");
                 var pins = PlayerLoopHost.Objects.Select(g => g.GetComponent<PlaceMarker>()).Where(m => m != null && m.gameObject.activeInHierarchy && m.Place != null)
                     .Select(m => (m.Place.Name, d: Vector3.Distance(m.transform.position, p))).OrderBy(m => m.d).Take(5);
                 Console.WriteLine("pins: " + string.Join(", ", pins.Select(m => $"{m.Name} {m.d:0} m")));
                 // The live vehicles drawn in the view: ships, public transport and aircraft.
                 int Shown(string kind) => PlayerLoopHost.Objects.Count(g => g.activeInHierarchy && g.name.StartsWith(kind + " "));
                 Console.WriteLine($"traffic: ships {Shown("Ship")}, transit {Shown("Transit")}, aircraft {Shown("Luftfarkost")}");
-                // The nearest small finds still lying (coins on their spots) and portals, with where they show on the screen.
-                var finds = PlayerLoopHost.Objects.Where(g => g.activeInHierarchy && (g.name == "Coin" && g.transform.parent != null && g.transform.parent.name.StartsWith("Find ") || g.name.StartsWith("Portal ")))
+                // The nearest small finds still lying (coins on their spots), portals and wrecks shown on the bottom, with where they show on the screen.
+                var finds = PlayerLoopHost.Objects.Where(g => g.activeInHierarchy && (g.name == "Coin" && g.transform.parent != null && g.transform.parent.name.StartsWith("Find ") || g.name.StartsWith("Portal ") || g.name.StartsWith("Vrak ")))
                     .Select(g => (n: g.name == "Coin" ? g.transform.parent.name : g.name, at: g.transform.position, d: Vector3.Distance(new Vector3(g.transform.position.x, 0, g.transform.position.z), new Vector3(p.x, 0, p.z))))
                     .OrderBy(f => f.d).Take(5);
                 string Scr(Vector3 w) { var s = Camera.main != null ? Camera.main.WorldToScreenPoint(w) : default; return s.z > 0 ? $" at {s.x:0},{s.y:0}" : ""; }

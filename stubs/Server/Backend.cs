@@ -9,14 +9,14 @@ namespace StubServer
     public static class Backend
     {
         public record Place(int Row, string Src, string Id, string Lat, string Lon, string TypeId, string Type, string Name, string Desc,
-                            string Question, string Right, string Wrong1, string Wrong2)
+                            string Question, string Right, string Wrong1, string Wrong2, string Link)
         {
             public double La => D(Lat);
             public double Lo => D(Lon);
         }
         public record Town(string Name, string County, double La, double Lo);
 
-        public static readonly List<Place> Places = Rows("places.tsv").Select((c, i) => new Place(i + 1, c[0], c[1], c[2], c[3], c[4], c[5], c[6], c[7], c[8], c[9], c[10], c[11])).ToList();
+        public static readonly List<Place> Places = Rows("places.tsv").Select((c, i) => new Place(i + 1, c[0], c[1], c[2], c[3], c[4], c[5], c[6], c[7], c[8], c[9], c[10], c[11], c.ElementAtOrDefault(12))).ToList();
         public static readonly List<Town> Towns = Rows("towns.tsv").Select(c => new Town(c[0], c[1], D(c[2]), D(c[3]))).ToList();
         const string Host = "www.telrorix.se";
         static readonly JsonSerializerOptions Opt = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -57,7 +57,7 @@ namespace StubServer
         static JsonNode Story(Place p) => new JsonObject
         {
             ["Name"] = p.Name, ["StoryId"] = p.Id, ["TelroRixId"] = p.Id, ["Latitude"] = p.Lat, ["Longitude"] = p.Lon,
-            ["ProviderName"] = "TelroRix", ["ItemType"] = ItemType(p), ["Image"] = Image(p), ["Description"] = p.Desc, ["StoryText"] = p.Desc,
+            ["ProviderName"] = "TelroRix", ["ItemType"] = ItemType(p), ["Image"] = Image(p), ["Description"] = p.Desc, ["StoryText"] = p.Desc, ["Wplink"] = p.Link,
             ["TimePeriodId"] = "0", ["HideBgMusic"] = "0", ["HasOwnBackroundMusic"] = "0", ["ClusterStories"] = new JsonArray(),
             ["claimUser"] = Progress.ClaimUser(p.Id),
         };
@@ -147,7 +147,7 @@ namespace StubServer
                 o["BackgroundMusic"] = new JsonArray(Rows("bgmusic.tsv").Select(c => (JsonNode)new JsonObject
                 {
                     ["id"] = c[0], ["TimePeriodId"] = c[1], ["Url"] = c[2], ["Title"] = c[3], ["Artist"] = c[4],
-                    ["StoryBgMusicId"] = "0", ["GenericId"] = c[5], ["VF"] = "1", ["Type"] = c[6],
+                    ["StoryBgMusicId"] = c.ElementAtOrDefault(7) ?? "0", ["GenericId"] = c[5], ["VF"] = "1", ["Type"] = c[6],
                 }).ToArray());
             return o;
         }

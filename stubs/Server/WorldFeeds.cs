@@ -92,21 +92,21 @@ namespace StubServer
             })).RequireHost(Host);
         }
 
-        /// <summary>The timetable's departures (unix s, from, to): A every N minutes from first to last local time, B the same later.</summary>
+        /// <summary>The timetable's departures (unix s, from, to): A every N minutes from first to last local time, B the same later; from half an hour ago on, 200 at most.</summary>
         static IEnumerable<(long T, string From, string To)> Departures(string[] r, DateTimeOffset now)
         {
             var first = TimeSpan.Parse(r[5], CultureInfo.InvariantCulture); var last = TimeSpan.Parse(r[6], CultureInfo.InvariantCulture);
-            int every = int.Parse(r[7]), offB = int.Parse(r[8]);
+            double every = Backend.D(r[7]), offB = Backend.D(r[8]);
             var today = TimeZoneInfo.ConvertTime(now, Sweden).Date;
             var deps = new List<(long, string, string)>();
+            long U(DateTime at) => new DateTimeOffset(at, Sweden.GetUtcOffset(at)).ToUnixTimeSeconds();
+            // A turn (A's departure and B's after it) counts from A's departure, so the list starts at end A: the game names the line's first end by it.
             for (var day = today; day <= today.AddDays(1); day = day.AddDays(1))
                 for (var t = first; t <= last; t += TimeSpan.FromMinutes(every))
-                    foreach (var (at, from, to) in new[] { (t, r[3], r[4]), (t + TimeSpan.FromMinutes(offB), r[4], r[3]) })
-                    {
-                        long u = new DateTimeOffset(day + at, Sweden.GetUtcOffset(day + at)).ToUnixTimeSeconds();
-                        if (u >= now.ToUnixTimeSeconds() - 1800) deps.Add((u, from, to));
-                    }
-            return deps.OrderBy(d => d.Item1).Take(40);
+                    if (U(day + t) >= now.ToUnixTimeSeconds() - 1800)
+                        foreach (var (at, from, to) in new[] { (t, r[3], r[4]), (t + TimeSpan.FromMinutes(offB), r[4], r[3]) })
+                            deps.Add((U(day + at), from, to));
+            return deps.OrderBy(d => d.Item1).Take(200);
         }
 
         /// <summary>A square PNG of the paper colour with a faint grid every 128 px.</summary>

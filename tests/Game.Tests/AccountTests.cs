@@ -50,7 +50,7 @@ public class AccountTests
     [Fact]
     public void FeedbackFromTheSettingsIsSentAndKeptByTheServer()
     {
-        var screen = Host.Screens(Host.Play("wait 2", "click " + S.LoginGuest, "click Avbryt", "click Stäng", "wait 0.5", "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5",
+        var screen = Host.Screens(Host.Play("wait 2", "click " + S.LoginGuest, "wait 6", "click Avbryt", "click Stäng", "wait 0.5", "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5",
             "click " + S.GiveFeedback, "wait 1", "type Bron vid Slussen saknas.", "click " + S.FeedbackSend, "wait 2.5", "screen")).Single();
         Assert.Contains(S.FeedbackThanks, screen);
         var kept = Directory.GetFiles(Path.Combine(StubServer.Server.DataDir, "state", "feedback"), "*.log").Select(File.ReadAllText);

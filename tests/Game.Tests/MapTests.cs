@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// The map jobs, played through the host: the minimap and the big map, road works, travelling home.
+// The map jobs, played through the host: the minimap and the big map, its zoom and radar, road works, the ferry, travelling home.
 public class MapTests
 {
     static readonly string[] GuestStart = { "wait 2", "click " + S.LoginGuest, "wait 12" };
@@ -57,5 +57,49 @@ public class MapTests
         Assert.Equal(S.HomeName, town);
         Assert.Equal(59.758, lat, 0.002);
         Assert.Equal(18.7049, lon, 0.002);
+    }
+
+    [Fact]
+    public void TheFerryAtSlussenCarriesThePlayerAcross()
+    {
+        // Slussfärjan (its line in data/world/stockholm.geojson, its timetable in data/feeds/ferries.tsv) leaves every half minute from a pier 20 m from this start.
+        using var p = Host.Start(null, "-hhstartll", "59.3216,18.0725");
+        string to = string.Format(S.FerryTake, "Södermalmstorg");
+        p.Send("wait 2", "click " + S.LoginGuest, "wait 12", "click Avbryt", "click Hoppa över", "click Stäng", "click CloseX", "wait 1.5", "screen", "click " + to, "wait 42", "screen");
+        var screens = Host.Screens(p.Finish());
+        Assert.Contains("[" + to + "]", screens[0]);
+        // Ashore at the Södermalm pier, 80 m south, where the ferry back is offered.
+        Assert.Equal(59.3207, Place(screens[1]).lat, 0.0002);
+        Assert.Contains("[" + string.Format(S.FerryTake, "Slussen") + "]", screens[1]);
+    }
+
+    [Fact]
+    public void ZoomingTheBigMapChangesHowMuchGroundItShows()
+    {
+        var screens = Host.Screens(Host.Play(GuestStart.Concat(new[]
+        {
+            "click " + S.DockMap, "wait 1", "click MapImage", "wait 1.5", "screen", "click -", "wait 0.3", "click -", "wait 0.3", "click -", "wait 2", "screen", "click +", "wait 2", "screen",
+        }).ToArray()));
+        // The big map opens 800 m across; − widens it by 1.66 up to 3600 m, + narrows it by 0.6.
+        Assert.Contains("map: big, 800 m across", screens[0]);
+        Assert.Contains("map: big, 3600 m across", screens[1]);
+        Assert.Contains("map: big, 2160 m across", screens[2]);
+    }
+
+    [Fact]
+    public void TheRadarShowsTheNearestFigureAndATapWalksTowardIt()
+    {
+        var screens = Host.Screens(Host.Play(GuestStart.Concat(new[] { "click " + S.DockMap, "wait 1.5", "screen", "click Disc", "wait 8", "screen" }).ToArray()));
+        // Birger jarl (a historic person, data/places.tsv) stands 384 m west of the start, inside the radar's 400 m.
+        int Meters(string screen)
+        {
+            var m = Regex.Match(screen, Regex.Escape(S.KindPerson) + @" · (\d+) m");
+            Assert.True(m.Success, screen);
+            return int.Parse(m.Groups[1].Value);
+        }
+        int before = Meters(screens[0]);
+        Assert.InRange(before, 370, 400);
+        Assert.InRange(Meters(screens[1]), 300, before - 15);
+        Assert.True(Place(screens[1]).x < -10, screens[1]);
     }
 }

@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using Xunit;
 
-// The places' jobs, played through the host against the server stand-in: discover a pin, claim it by its quiz, defend the claim.
+// The places' jobs, played through the host against the server stand-in: discover a pin, use its room (read more, music, share), claim it by its quiz, defend the claim.
 public class PlaceTests : IDisposable
 {
     // After sign-in: close the start cards and walk onto Stortorget (about 5 m east of the start) and stop.
@@ -81,5 +81,31 @@ public class PlaceTests : IDisposable
         Assert.Contains("Pust! du är fortfarande väktare över Stortorget", s[1]);
         var (st, cid) = Server("Vaktare");
         Assert.Equal(cid, (int)st["Claims"]["1001"]["Cid"]);
+    }
+
+    [Fact]
+    public void ReadMoreInTheRoomOpensThePlacesPage()
+    {
+        var output = Host.Play(Lines(Host.SignUp("Lasare", "lasare@example.se"), WalkOn, StepIn, new[] { "click " + S.ReadMore, "wait 1" }));
+        Assert.Contains("OpenURL https://sv.wikipedia.org/wiki/Stortorget\n", output);   // data/places.tsv: Stortorget's link
+    }
+
+    [Fact]
+    public void TheRoomPlaysThePlacesOwnTrackAndMTurnsItOffAndOn()
+    {
+        var s = Host.Screens(Host.Play(Lines(Host.SignUp("Lyssnare", "lyssnare@example.se"), WalkOn, StepIn,
+            new[] { "screen", "key M", "wait 1", "screen", "key M", "wait 2", "screen" })));
+        // Stortorget has no music of its own: the button is there for the track data/bgmusic.tsv picks for its story, playing once the room is open.
+        Assert.Contains("[" + S.SceneMusicOff + "]", s[0]);
+        Assert.Contains("[" + S.SceneMusic + "]", s[1]);
+        Assert.Contains("[" + S.SceneMusicOff + "]", s[2]);
+    }
+
+    [Fact]
+    public void ShareInTheRoomCopiesALinkToWhereThePlayerStands()
+    {
+        var s = Host.Screens(Host.Play(Lines(Host.SignUp("Delare", "delare@example.se"), WalkOn, StepIn, new[] { "click ShareBtn", "wait 0.5", "screen" })))[0];
+        Assert.Contains("[" + S.ShareCopied + "]", s);
+        Assert.Matches(@"\nclipboard: https://www\.heritage-share\.example/heritage-hunter-game/\?plats=59\.325\d\d,18\.070\d\d&namn=Stockholm\n", s);
     }
 }

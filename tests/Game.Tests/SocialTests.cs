@@ -62,4 +62,18 @@ public class SocialTests
         Assert.Contains("Hej Cilla!", c[2]);
         Assert.Contains("\nDan\n", c[2]);
     }
+
+    // Thanks: the player whose knock below another answered is asked on the next start to thank them; the thanks is kept by the server.
+    [Fact]
+    public async Task APlayerHelpedBelowThanksTheHelper()
+    {
+        var data = await UnderworldTests.Knocked("Tacka", "Hjalp");
+        using var game = Host.Start(data);
+        var card = UnderworldTests.Until(game, "Hjalp hjälpte dig i underjorden", 45);
+        var thanked = UnderworldTests.Screen(game, "click Ja", "wait 1");
+        game.Finish();
+        Assert.Contains("[Ja]", card);
+        Assert.Contains("Tack skickat · Hjalp", thanked);
+        Assert.Matches("\"ByName\":\"Hjalp\"[^}]*\"Thanked\":true", File.ReadAllText(StubServer.Server.StateFile("social.json")));
+    }
 }

@@ -62,8 +62,15 @@ namespace UnityEngine
             int mask = 0;
             for (int l = 0; l < 32; l++) if (!Physics.Ignores(gameObject.layer, l)) mask |= 1 << l;
             foreach (var off in new[] { -Half, 0f, Half })
-                foreach (var h in Physics.Cast(c + Vector3.up * off, radius, dir, dist, mask, QueryTriggerInteraction.Ignore, this))
+            {
+                // A sphere already sunk into a shape goes no deeper into it (Unity pushes it out).
+                var s = c + Vector3.up * off;
+                foreach (var o in Physics.OverlapCapsule(s, s, radius, mask, QueryTriggerInteraction.Ignore))
+                    if (o != this && Vector3.Dot(o.Closest(s) - s, dir) > 1e-4f)
+                        best = new RaycastHit { point = o.Closest(s), normal = (s - o.Closest(s)).normalized, distance = 0f, collider = o };
+                foreach (var h in Physics.Cast(s, radius, dir, dist, mask, QueryTriggerInteraction.Ignore, this))
                     if (h.distance < best.distance) { best = h; break; }
+            }
             return best.distance <= dist;
         }
     }
