@@ -6,7 +6,7 @@
 //   wait <seconds>                  let the game run that long before the next line
 //   send <object> <method> [value]  a native callback: SendMessage to the named GameObject
 //   screen                          print the active canvases' texts, [buttons] and {fields} in order, the player's place,
-//                                   the map tiles built (with their shown parts), the minimap's view and the nearest place pins
+//                                   the map tiles built (with their shown parts), the minimap's view, a lit lamp and the nearest place pins
 //   quit
 // The game's own arguments (command line, HH_ARGS) reach it unchanged. At the end of input the lines read run out, then the player quits.
 using System.Collections.Concurrent;
@@ -89,6 +89,9 @@ void Run(string line)
                 Console.WriteLine($"world: {tiles.Count} tiles (ground {Has("Ground")}, roads {Has("Roads")}, water {Has("Water")}, buildings {Has("Walls")})");
                 // The minimap's view: big or small, and how many metres of ground it shows from edge to edge.
                 if (boot.Map != null && boot.Map.Visible) Console.WriteLine($"map: {(boot.Map.IsBig ? "big" : "small")}, {boot.Map.View.half * 2:0} m across");
+                // Lights the player carries (a lamp), when lit.
+                var lit = boot.Player.GetComponentsInChildren<Light>().Where(l => l.enabled && l.gameObject.activeInHierarchy).Select(l => l.name).ToList();
+                if (lit.Count > 0) Console.WriteLine("lit: " + string.Join(", ", lit));
                 var pins = PlayerLoopHost.Objects.Select(g => g.GetComponent<PlaceMarker>()).Where(m => m != null && m.gameObject.activeInHierarchy && m.Place != null)
                     .Select(m => (m.Place.Name, d: Vector3.Distance(m.transform.position, p))).OrderBy(m => m.d).Take(5);
                 Console.WriteLine("pins: " + string.Join(", ", pins.Select(m => $"{m.Name} {m.d:0} m")));

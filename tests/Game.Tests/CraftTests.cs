@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// The crafts and tools that small finds unlock (logged in), played through the host: the ladder onto a roof,
+// The crafts and tools that small finds unlock (logged in), played through the host: the ladder onto a roof, the lamp,
 // the boat and submarine in the water east of Gamla stan with a wreck on the bottom, and the balloon.
 public class CraftTests
 {
@@ -40,6 +40,27 @@ public class CraftTests
         Assert.True(Y(screens[1]) > 10f, screens[1]);
         Assert.Contains("[" + S.Ladder + "]", screens[1]);
         Assert.True(Y(screens[2]) < 0.5f, screens[2]);
+    }
+
+    // 100 finds give the lamp: its unlock is kept, and its button (named for the era around, once lit) lights it and puts it out again.
+    [Fact]
+    public async Task TheLampUnlocksAndLightsFromItsButton()
+    {
+        var (data, cid, _) = await Finder("Lykta", "lykta@example.se", 100);
+        using var game = Host.Start(data);
+        var lamp = "\\[(" + S.KeroseneLamp + "|" + S.CarbideLamp + "|" + S.Flashlight + ")\\]";
+        foreach (var step in new[] { Past.Append("wait 1").ToArray(), new[] { "click {0}", "wait 1" }, new[] { "click {0}", "wait 1" } })
+        {
+            int before = Host.Screens(game.Printed).Count;
+            game.Send(step.Select(l => string.Format(l, Regex.Matches(game.Printed, lamp).LastOrDefault()?.Groups[1].Value)).Append("screen").ToArray());
+            for (int i = 0; i < 600 && Host.Screens(game.Printed).Count == before; i++) Thread.Sleep(100);
+        }
+        var screens = Host.Screens(game.Finish());
+        Assert.Matches(lamp, screens[0]);
+        Assert.DoesNotContain("lit: ", screens[0]);
+        Assert.Contains("lit: LampLight", screens[1]);
+        Assert.DoesNotContain("lit: ", screens[2]);
+        Assert.Contains($"\"hh_unlock_lamp_{cid}\":1", File.ReadAllText(Path.Combine(data, "persistent", "playerprefs.json")));
     }
 
     // 500 finds give the submarine. A tap on the big map takes the player along Börshuset into Saltsjön to a wreck's pin
