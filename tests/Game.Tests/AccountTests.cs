@@ -50,9 +50,14 @@ public class AccountTests
     [Fact]
     public void FeedbackFromTheSettingsIsSentAndKeptByTheServer()
     {
-        var screen = Host.Screens(Host.Play("wait 2", "click " + S.LoginGuest, "wait 6", "click Avbryt", "click Stäng", "wait 0.5", "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5",
-            "click " + S.GiveFeedback, "wait 1", "type Bron vid Slussen saknas.", "click " + S.FeedbackSend, "wait 2.5", "screen")).Single();
-        Assert.Contains(S.FeedbackThanks, screen);
+        using var game = Host.Start(null);
+        game.Send("wait 2", "click " + S.LoginGuest, "wait 6", "click Avbryt", "click Stäng", "wait 0.5", "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5",
+            "click " + S.GiveFeedback, "wait 1", "type Bron vid Slussen saknas.", "click " + S.FeedbackSend);
+        // The thanks is a toast of 3 s, which any later toast replaces: look often.
+        string screen = "";
+        for (int i = 0; i < 20 && !screen.Contains(S.FeedbackThanks); i++) screen = UnderworldTests.Screen(game, "wait 0.3");
+        game.Finish();
+        Assert.True(screen.Contains(S.FeedbackThanks), screen);
         var kept = Directory.GetFiles(Path.Combine(StubServer.Server.DataDir, "state", "feedback"), "*.log").Select(File.ReadAllText);
         Assert.Contains(kept, f => f.Contains("Feedback: Bron vid Slussen saknas."));
     }

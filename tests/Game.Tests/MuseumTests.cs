@@ -32,7 +32,7 @@ public class MuseumTests : IDisposable
         Assert.Contains("0/1\nKyrkvandrare", s[3]);
         Assert.Contains("Mitt museum\nSamlare / Nivå: Scout / Poäng: 20 / 100 poäng / Upptäckt: 1 / Erövrade: 0\n", s[3]);
         Assert.Contains("Upptäckt\nTryck på en skylt för att läsa mer och se bilder. / Berättelse   1\n", s[4]);   // Stortorget's exhibit
-        Assert.Matches(@"Topplista\nTotalt:   Plats \d+   ·   20 poäng / ", s[5]);
+        Assert.Matches(@"Topplista\nTotalt:   (Plats|Utanför topp) \d+   ·   20 poäng / ", s[5]);   // the accounts of earlier tests may rank higher
         Assert.Contains("10/15", s[5]);
     }
 

@@ -52,15 +52,18 @@ public class SocialTests
         using var dan = Host.Start();
         cilla.Send(Meet("Cilla", "cilla@chat.se"));
         dan.Send(Meet("Dan", "dan@chat.se"));
+        // A slow start may miss a round: each looks until the other shows.
+        var seen = UnderworldTests.Until(dan, "[" + S.Open + ": Cilla · " + S.Online + "]", 30);
+        var met = UnderworldTests.Until(cilla, "[" + S.Open + ": Dan · " + S.Online + "]", 30);
         dan.Send("click " + S.Open + ": Cilla", "wait 2", "click " + S.ChatPlaceholder, "type Hej Cilla!", "click " + S.ChatSend, "wait 2");
-        var seen = Host.Screens(dan.Finish()).Single();
+        dan.Finish();
         cilla.Send("click " + S.DockChat, "wait 1.5", "screen", "click Hej Cilla!", "wait 1.5", "screen");
         var c = Host.Screens(cilla.Finish());
-        Assert.Contains("[" + S.Open + ": Cilla · " + S.Online + "]", seen);
-        Assert.Contains("[" + S.Open + ": Dan · " + S.Online + "]", c[0]);
-        Assert.Matches(@"\[Dan +\(1\) / Hej Cilla!\]", c[1]);
-        Assert.Contains("Hej Cilla!", c[2]);
-        Assert.Contains("\nDan\n", c[2]);
+        Assert.True(seen.Contains("[" + S.Open + ": Cilla · " + S.Online + "]"), seen);
+        Assert.True(met.Contains("[" + S.Open + ": Dan · " + S.Online + "]"), met);
+        Assert.Matches(@"\[Dan +\(1\) / Hej Cilla!\]", c[^2]);
+        Assert.Contains("Hej Cilla!", c[^1]);
+        Assert.Contains("\nDan\n", c[^1]);
     }
 
     // Thanks: the player whose knock below another answered is asked on the next start to thank them; the thanks is kept by the server.
