@@ -56,7 +56,7 @@ public class AccountTests
         // The thanks is a toast of 3 s, which any later toast replaces: look often. A start that something else took over gets a second try.
         string screen = "";
         for (int round = 0; round < 2 && !screen.Contains(S.FeedbackThanks); round++)
-            for (int i = 0; i < 20 && !screen.Contains(S.FeedbackThanks); i++) screen = UnderworldTests.Screen(game, (i == 0 && round > 0 ? send : Array.Empty<string>()).Append("wait 0.3").ToArray());
+            for (int i = 0; i < 20 && !screen.Contains(S.FeedbackThanks); i++) screen = Host.Screen(game, (i == 0 && round > 0 ? send : Array.Empty<string>()).Append("wait 0.3").ToArray());
         var output = game.Finish();
         Assert.True(screen.Contains(S.FeedbackThanks), output);
         var kept = Directory.GetFiles(Path.Combine(StubServer.Server.DataDir, "state", "feedback"), "*.log").Select(File.ReadAllText);

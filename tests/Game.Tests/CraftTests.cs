@@ -50,11 +50,7 @@ public class CraftTests
         using var game = Host.Start(data);
         var lamp = "\\[(" + S.KeroseneLamp + "|" + S.CarbideLamp + "|" + S.Flashlight + ")\\]";
         foreach (var step in new[] { Past.Append("wait 1").ToArray(), new[] { "click {0}", "wait 1" }, new[] { "click {0}", "wait 1" } })
-        {
-            int before = Host.Screens(game.Printed).Count;
-            game.Send(step.Select(l => string.Format(l, Regex.Matches(game.Printed, lamp).LastOrDefault()?.Groups[1].Value)).Append("screen").ToArray());
-            for (int i = 0; i < 600 && Host.Screens(game.Printed).Count == before; i++) Thread.Sleep(100);
-        }
+            Host.Screen(game, step.Select(l => string.Format(l, Regex.Matches(game.Printed, lamp).LastOrDefault()?.Groups[1].Value)).ToArray());
         var screens = Host.Screens(game.Finish());
         Assert.Matches(lamp, screens[0]);
         Assert.DoesNotContain("lit: ", screens[0]);
@@ -72,15 +68,7 @@ public class CraftTests
         using var game = Host.Start(data);
         // The big map is 800 m across on 1/0.78 of that many pixels; the wreck lies 369 m east of Börshuset's wall.
         game.Send(Past.Concat(new[] { "key W 6.8", "wait 7.5", "click " + S.DockMap, "wait 1", "click MapImage", "wait 1", "tap 1433 540", "wait 0.1", "tap 1433 540" }).ToArray());
-        string atSea = "";
-        for (int i = 0; i < 30 && !atSea.Contains("[" + S.Dive + "]"); i++)
-        {
-            int before = Host.Screens(game.Printed).Count;
-            game.Send("wait 1", "screen");
-            for (int t = 0; t < 600 && Host.Screens(game.Printed).Count == before; t++) Thread.Sleep(100);
-            Thread.Sleep(200);
-            atSea = Host.Screens(game.Printed).LastOrDefault() ?? "";
-        }
+        var atSea = Host.Until(game, "[" + S.Dive + "]", 30);
         game.Send("click " + S.Dive, "wait 0.5", "screen", "wait 5");
         var diving = Host.Screens(game.Finish()).Last();
         Assert.True(X(atSea) > 270f, atSea);

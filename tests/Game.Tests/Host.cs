@@ -43,6 +43,24 @@ static class Host
     };
 
     /// <summary>The screens printed by "screen", in order.</summary>
+    /// <summary>Sends the lines and a "screen", and returns that screen once printed.</summary>
+    public static string Screen(Player game, params string[] lines)
+    {
+        int before = Screens(game.Printed).Count;
+        game.Send(lines.Append("screen").ToArray());
+        for (int i = 0; i < 600 && Screens(game.Printed).Count == before; i++) Thread.Sleep(100);
+        Thread.Sleep(500);
+        return Screens(game.Printed).Last();
+    }
+
+    /// <summary>Lets the game run, a screen a second, until a screen shows the text (or secs pass); returns that screen.</summary>
+    public static string Until(Player game, string text, int secs)
+    {
+        string at = "";
+        for (int i = 0; i < secs && !at.Contains(text); i++) at = Screen(game, "wait 1");
+        return at;
+    }
+
     public static List<string> Screens(string output) =>
         output.Split("--- screen at").Skip(1).Select(s => s.Split("\n---")[0]).ToList();
 

@@ -53,8 +53,8 @@ public class SocialTests
         cilla.Send(Meet("Cilla", "cilla@chat.se"));
         dan.Send(Meet("Dan", "dan@chat.se"));
         // A slow start may miss a round: each looks until the other shows.
-        var seen = UnderworldTests.Until(dan, "[" + S.Open + ": Cilla · " + S.Online + "]", 30);
-        var met = UnderworldTests.Until(cilla, "[" + S.Open + ": Dan · " + S.Online + "]", 30);
+        var seen = Host.Until(dan, "[" + S.Open + ": Cilla · " + S.Online + "]", 30);
+        var met = Host.Until(cilla, "[" + S.Open + ": Dan · " + S.Online + "]", 30);
         dan.Send("click " + S.Open + ": Cilla", "wait 2", "click " + S.ChatPlaceholder, "type Hej Cilla!", "click " + S.ChatSend, "wait 2");
         dan.Finish();
         cilla.Send("click " + S.DockChat, "wait 1.5", "screen", "click Hej Cilla!", "wait 1.5", "screen");
@@ -72,8 +72,8 @@ public class SocialTests
     {
         var data = await UnderworldTests.Knocked("Tacka", "Hjalp");
         using var game = Host.Start(data);
-        var card = UnderworldTests.Until(game, "Hjalp hjälpte dig i underjorden", 45);
-        var thanked = UnderworldTests.Screen(game, "click Ja", "wait 1");
+        var card = Host.Until(game, "Hjalp hjälpte dig i underjorden", 45);
+        var thanked = Host.Screen(game, "click Ja", "wait 1");
         game.Finish();
         Assert.Contains("[Ja]", card);
         Assert.Contains("Tack skickat · Hjalp", thanked);

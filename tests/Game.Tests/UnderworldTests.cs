@@ -26,8 +26,8 @@ public class UnderworldTests
         if (testOff) game.Send("wait 4", "click Testläge: PÅ");
         // Test mode puts the well 8 m north of the player (the way the player faces), the manhole 10 m east of the well.
         // The keys guide, open on the right, would take taps there.
-        var start = Screen(game, "click Stäng", "key Escape", "wait 5", "click CloseX");
-        return (game, start, TapPortal(game, "well", Screen(game, "key W 1.9", "wait 2.5")), data);
+        var start = Host.Screen(game, "click Stäng", "key Escape", "wait 5", "click CloseX");
+        return (game, start, TapPortal(game, "well", Host.Screen(game, "key W 1.9", "wait 2.5")), data);
     }
 
     /// <summary>
@@ -38,21 +38,11 @@ public class UnderworldTests
     {
         for (int tries = 0; tries < 3 && !(at.Contains("[" + S.WellDown + "]") && Regex.IsMatch(at, $@"Portal {kind} [0-3] m")); tries++)
         {
-            if (at.Contains("[RoomBack]")) at = Screen(game, "click RoomBack", "wait 1");
+            if (at.Contains("[RoomBack]")) at = Host.Screen(game, "click RoomBack", "wait 1");
             var shown = Regex.Match(at, $@"Portal {kind} \d+ m at (\d+),(\d+)");
-            at = Screen(game, "wait " + (tries == 0 ? 0 : 3), $"tap {shown.Groups[1].Value} {shown.Groups[2].Value}", "wait 3");
+            at = Host.Screen(game, "wait " + (tries == 0 ? 0 : 3), $"tap {shown.Groups[1].Value} {shown.Groups[2].Value}", "wait 3");
         }
         return at;
-    }
-
-    /// <summary>Sends the lines and a "screen", and returns that screen once printed.</summary>
-    internal static string Screen(Host.Player game, params string[] lines)
-    {
-        int before = Host.Screens(game.Printed).Count;
-        game.Send(lines.Append("screen").ToArray());
-        for (int i = 0; i < 600 && Host.Screens(game.Printed).Count == before; i++) Thread.Sleep(100);
-        Thread.Sleep(500);
-        return Host.Screens(game.Printed).Last();
     }
 
     [Fact]
@@ -60,7 +50,7 @@ public class UnderworldTests
     {
         var (game, start, atWell, _) = await AtWell("Brunn");
         using var g = game;
-        var below = Screen(game, "click " + S.WellDown, "wait 4");
+        var below = Host.Screen(game, "click " + S.WellDown, "wait 4");
         game.Finish();
         Assert.Contains("finds: Portal well 8 m", start);
         Assert.Matches("\\[(" + S.KeroseneLamp + "|" + S.CarbideLamp + "|" + S.Flashlight + ")\\]", start);
@@ -76,9 +66,9 @@ public class UnderworldTests
     public async Task AnOfferedCoinLengthensTheLanternBelow()
     {
         using var game = (await AtWell("Lykta", testOff: true)).Game;
-        var offered = Screen(game, "click " + S.WellOffer, "wait 1.5");
+        var offered = Host.Screen(game, "click " + S.WellOffer, "wait 1.5");
         var atHole = TapPortal(game, "manhole", offered);
-        var below = Screen(game, "click " + S.WellDown, "wait 3");
+        var below = Host.Screen(game, "click " + S.WellDown, "wait 3");
         game.Finish();
         Assert.Contains(string.Format(S.WellOffered, 60), offered);
         Assert.True(atHole.Contains("[" + S.WellDown + "]"), atHole);
@@ -104,8 +94,8 @@ public class UnderworldTests
         // walk there, and tap the midden's coin if it still shows.
         void Dig(Host.Player p, string first)
         {
-            var left = Regex.Match(Screen(p, first, "click " + S.WellDown, "wait 3", "key S 6", "key A 3.5", "wait 7"), @"Find under \d+ m at (\d+),(\d+)");
-            if (left.Success) Screen(p, $"tap {left.Groups[1].Value} {left.Groups[2].Value}", "wait 4");
+            var left = Regex.Match(Host.Screen(p, first, "click " + S.WellDown, "wait 3", "key S 6", "key A 3.5", "wait 7"), @"Find under \d+ m at (\d+),(\d+)");
+            if (left.Success) Host.Screen(p, $"tap {left.Groups[1].Value} {left.Groups[2].Value}", "wait 4");
         }
         // The second digs once the first one's knock is kept.
         var prefs = Path.Combine(data, "persistent", "playerprefs.json");
@@ -122,20 +112,12 @@ public class UnderworldTests
         return data;
     }
 
-    /// <summary>Lets the game run, a screen a second, until a screen shows the text (or secs pass); returns that screen.</summary>
-    internal static string Until(Host.Player game, string text, int secs)
-    {
-        string at = "";
-        for (int i = 0; i < secs && !at.Contains(text); i++) at = Screen(game, "wait 1");
-        return at;
-    }
-
     // Knocks: one player's knock below is answered by another's beside it, and the first sees who answered on the next start.
     [Fact]
     public async Task AKnockBelowIsAnsweredByAnotherPlayer()
     {
         using var game = Host.Start(await Knocked("Knack", "Svar"));
-        var seen = Until(game, string.Format(S.KnockAnswered, "Svar"), 45);
+        var seen = Host.Until(game, string.Format(S.KnockAnswered, "Svar"), 45);
         game.Finish();
         Assert.Contains(string.Format(S.KnockAnswered, "Svar"), seen);
     }
