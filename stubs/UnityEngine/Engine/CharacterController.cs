@@ -66,8 +66,10 @@ namespace UnityEngine
                 // A sphere already sunk into a shape goes no deeper into it (Unity pushes it out).
                 var s = c + Vector3.up * off;
                 foreach (var o in Physics.OverlapCapsule(s, s, radius, mask, QueryTriggerInteraction.Ignore))
-                    if (o != this && Vector3.Dot(o.Closest(s) - s, dir) > 1e-4f)
-                        best = new RaycastHit { point = o.Closest(s), normal = (s - o.Closest(s)).normalized, distance = 0f, collider = o };
+                {
+                    var q = o.Closest(s);
+                    if (o != this && Vector3.Dot(q - s, dir) > 1e-4f) best = new RaycastHit { point = q, normal = (s - q).normalized, distance = 0f, collider = o };
+                }
                 foreach (var h in Physics.Cast(s, radius, dir, dist, mask, QueryTriggerInteraction.Ignore, this))
                     if (h.distance < best.distance) { best = h; break; }
             }
