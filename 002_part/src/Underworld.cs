@@ -914,7 +914,7 @@ public class Underworld : MonoBehaviour
             keep.Add(po.Id);
             // A hint is rebuilt at most once a minute per well, because counting places scans the
             // whole place list.
-            if (_hints.TryGetValue(po.Id, out var h) && h.T != null && Time.time - h.At < 60f) continue;
+            if (_hints.TryGetValue(po.Id, out var h) && Time.time - h.At < 60f) continue;
             if (h != null && h.T != null) Destroy(h.T.gameObject);
             int n = Mathf.Min(MaxAwake, CountWaiting(po.Pos));
             h = _hints[po.Id] = new Hint { N = n, At = Time.time };   // siffran beräknas en gång i minuten, inte per bildruta

@@ -90,6 +90,7 @@ namespace StubServer
                     Codes.Remove(a.Email);
                     Save();
                 }
+                Social.Deleted(c.Value.Cid);
                 return Backend.Json(new JsonObject { ["ok"] = 1 });
             }).RequireHost(Host);
 

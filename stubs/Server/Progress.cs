@@ -2,6 +2,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TelroRix.Shared.Game;
 
 namespace StubServer
 {
@@ -63,6 +64,8 @@ namespace StubServer
         static string Name(int cid) => St.Names.TryGetValue(cid, out var n) ? n : "";
         static bool Week(DateTime at) => DateTime.Now - at < TimeSpan.FromDays(7);
         static int Score(int cid, bool week = false) => St.Points.Where(p => p.Cid == cid && (!week || Week(p.At))).Sum(p => p.N);
+        /// <summary>The level an account's progress has reached, by the game's own steps (the stand-in sends no limits of its own).</summary>
+        public static int Level(int cid) { lock (Gate) return LevelRules.FromScore(Score(cid), null); }
         static void Add(int cid, int n) => St.Points.Add(new Act { Cid = cid, N = n, Kind = "pts", At = DateTime.Now });
         static int Tier(double n, int[] steps) => steps.Count(s => n >= s);
 

@@ -9,6 +9,8 @@ namespace StubServer
     {
         const string Host = "www.telrorix.se";
         const int Near = 6000, PresenceMinutes = 5, MaxChars = 280, Lanterns = 3, LanternHours = 24;
+        // A riddle is answered at its note (the game opens notes within 4 m); a wrong answer locks that reader's next try.
+        const int AnswerReach = 50, RiddleLockSec = 10;
 
         public class Pres { public string Name; public double Lat, Lon, Course, Speed; public DateTime At; }
         public class Note
@@ -17,6 +19,7 @@ namespace StubServer
             public bool Gone; public DateTime LitUntil; public List<string> Choices = new();
             public HashSet<int> Readers = new(), Thanks = new(), Solved = new(), Followers = new(), Hidden = new();
             public Dictionary<int, int> Tries = new();
+            public Dictionary<int, DateTime> LockedUntil = new();
         }
         public class Msg { public int Id, From, To, Note; public string Text, Ts; public bool Read; }
         public class Member { public string Name; public double Lat, Lon; public List<string> Visited = new(); }
@@ -83,6 +86,7 @@ namespace StubServer
         {
             var me = await Who(r);
             var f = await Form(r);
+            List<KeyValuePair<int, Pres>> list;
             lock (Gate)
             {
                 if (HttpMethods.IsPost(r.Method))
@@ -94,13 +98,14 @@ namespace StubServer
                     return Backend.Json(new JsonObject { ["ok"] = 1 });
                 }
                 double la = Backend.D(r.Query["lat"]), lo = Backend.D(r.Query["lon"]);
-                var list = St.Presence.Where(p => p.Key != me?.Cid && p.Value.At > DateTime.Now.AddMinutes(-PresenceMinutes)
-                                                  && Backend.Meters(la, lo, p.Value.Lat, p.Value.Lon) <= Near);
-                return Backend.Json(new JsonObject { ["ok"] = 1, ["players"] = Arr(list.Select(p => (JsonNode)new JsonObject
-                {
-                    ["Id"] = p.Key, ["App"] = 0, ["Name"] = p.Value.Name, ["Level"] = 0, ["Latitude"] = p.Value.Lat, ["Longitude"] = p.Value.Lon,
-                })) });
+                list = St.Presence.Where(p => p.Key != me?.Cid && p.Value.At > DateTime.Now.AddMinutes(-PresenceMinutes)
+                                              && Backend.Meters(la, lo, p.Value.Lat, p.Value.Lon) <= Near).ToList();
             }
+            // Levels come from Progress after this gate is let go (Progress calls in here under its own).
+            return Backend.Json(new JsonObject { ["ok"] = 1, ["players"] = Arr(list.Select(p => (JsonNode)new JsonObject
+            {
+                ["Id"] = p.Key, ["App"] = 0, ["Name"] = p.Value.Name, ["Level"] = Progress.Level(p.Key), ["Latitude"] = p.Value.Lat, ["Longitude"] = p.Value.Lon,
+            })) });
         }
 
         // getAllClaimersAndDiscoveres.php?activeusers=1: the other players present within minutesusers, near the caller's own kept place.
@@ -109,22 +114,30 @@ namespace StubServer
             var me = await Who(r);
             int minutes = int.TryParse(r.Query["minutesusers"], out int m) ? m : 240;
             bool names = r.Query["shownames"] == "1";
+            List<KeyValuePair<int, Pres>> list;
             lock (Gate)
             {
                 Pres at = me != null && St.Presence.TryGetValue(me.Value.Cid, out var p0) ? p0 : null;
-                var list = r.Query["activeusers"] != "1" ? Enumerable.Empty<KeyValuePair<int, Pres>>()
+                list = r.Query["activeusers"] != "1" ? new()
                     : St.Presence.Where(p => p.Key != me?.Cid && p.Value.At > DateTime.Now.AddMinutes(-minutes)
-                                             && (at == null || Backend.Meters(at.Lat, at.Lon, p.Value.Lat, p.Value.Lon) <= Near));
-                return Backend.Json(new JsonObject { ["CurrentUsers"] = Arr(list.Select(p => (JsonNode)new JsonObject
-                {
-                    ["Id"] = p.Key.ToString(), ["Name"] = names ? p.Value.Name : "Hidden", ["Level"] = 0,
-                    ["ULatitude"] = p.Value.Lat.ToString(CultureInfo.InvariantCulture), ["ULongitude"] = p.Value.Lon.ToString(CultureInfo.InvariantCulture),
-                    ["LocTimeStamp"] = p.Value.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                })) });
+                                             && (at == null || Backend.Meters(at.Lat, at.Lon, p.Value.Lat, p.Value.Lon) <= Near)).ToList();
             }
+            return Backend.Json(new JsonObject { ["CurrentUsers"] = Arr(list.Select(p => (JsonNode)new JsonObject
+            {
+                ["Id"] = p.Key.ToString(), ["Name"] = names ? p.Value.Name : "Hidden", ["Level"] = Progress.Level(p.Key),
+                ["ULatitude"] = p.Value.Lat.ToString(CultureInfo.InvariantCulture), ["ULongitude"] = p.Value.Lon.ToString(CultureInfo.InvariantCulture),
+                ["LocTimeStamp"] = p.Value.At.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+            })) });
+        }
+
+        /// <summary>A deleted account is no longer present to others.</summary>
+        public static void Deleted(int cid)
+        {
+            lock (Gate) if (St.Presence.Remove(cid)) Save();
         }
 
         static bool Sealed(Note n) => n.Kind == "capsule" && DateTime.TryParseExact(n.Open, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) && DateTime.Today < d;
+        static int LockLeft(Note n, int me) => n.LockedUntil.TryGetValue(me, out var t) && t > DateTime.Now ? (int)Math.Ceiling((t - DateTime.Now).TotalSeconds) : 0;
         static int LitHours(Note n) => n.LitUntil > DateTime.Now ? (int)Math.Ceiling((n.LitUntil - DateTime.Now).TotalHours) : 0;
         static int LanternsLeft(int cid) => Lanterns - St.Notes.Count(n => n.LitBy == cid && n.LitUntil > DateTime.Now);
         static string Preview(string s) => s.Length > 80 ? s[..79] + "…" : s;
@@ -205,10 +218,12 @@ namespace StubServer
                         break;
                     case "answer":
                         if (n.Kind != "riddle") return Backend.Json(Err("riddle"));
+                        if (Backend.Meters(Backend.D(P(r, f, "lat")), Backend.D(P(r, f, "lon")), n.Lat, n.Lon) > AnswerReach) return Backend.Json(Err("far"));
+                        if (!n.Solved.Contains(me) && LockLeft(n, me) > 0) return Backend.Json(new JsonObject { ["ok"] = 0, ["error"] = "lock", ["lock"] = LockLeft(n, me) });
                         bool right = n.Solved.Contains(me) || I(r, f, "choice") == n.Right && P(r, f, "choice") != null;
                         n.Tries[me] = n.Tries.GetValueOrDefault(me) + 1;
-                        if (right) { n.Solved.Add(me); n.Thanks.Add(me); }
-                        o = new JsonObject { ["ok"] = 1, ["correct"] = right ? 1 : 0, ["tries"] = n.Tries[me], ["solves"] = n.Solved.Count, ["lock"] = 0,
+                        if (right) { n.Solved.Add(me); n.Thanks.Add(me); } else n.LockedUntil[me] = DateTime.Now.AddSeconds(RiddleLockSec);
+                        o = new JsonObject { ["ok"] = 1, ["correct"] = right ? 1 : 0, ["tries"] = n.Tries[me], ["solves"] = n.Solved.Count, ["lock"] = LockLeft(n, me),
                                              ["thanks"] = n.Thanks.Count, ["fading"] = 0, ["hint"] = n.Hint, ["secret"] = right ? n.Secret : "" };
                         break;
                     case "light":
@@ -248,7 +263,7 @@ namespace StubServer
             if (n.Kind == "riddle")
                 o["riddle"] = new JsonObject
                 {
-                    ["choices"] = Arr(n.Choices.Select(c => (JsonNode)c)), ["tries"] = n.Tries.GetValueOrDefault(me), ["solved"] = solved ? 1 : 0, ["lock"] = 0,
+                    ["choices"] = Arr(n.Choices.Select(c => (JsonNode)c)), ["tries"] = n.Tries.GetValueOrDefault(me), ["solved"] = solved ? 1 : 0, ["lock"] = solved ? 0 : LockLeft(n, me),
                     ["solves"] = n.Solved.Count, ["correct"] = mine ? n.Right : -1, ["hint"] = n.Hint, ["secret"] = mine || solved ? n.Secret : "",
                 };
             return o;

@@ -51,12 +51,11 @@ public class AccountTests
     public void FeedbackFromTheSettingsIsSentAndKeptByTheServer()
     {
         using var game = Host.Start(null);
-        string[] send = { "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5", "click " + S.GiveFeedback, "wait 1", "type Bron vid Slussen saknas.", "click " + S.FeedbackSend };
-        game.Send(new[] { "wait 2", "click " + S.LoginGuest, "wait 6", "click Avbryt", "click Stäng", "wait 0.5" }.Concat(send).ToArray());
-        // The thanks is a toast of 3 s, which any later toast replaces: look often. A start that something else took over gets a second try.
+        game.Send("wait 2", "click " + S.LoginGuest, "wait 6", "click Avbryt", "click Stäng", "wait 0.5", "click " + S.More, "wait 0.5", "click " + S.Settings, "wait 0.5",
+            "click " + S.GiveFeedback, "wait 1", "type Bron vid Slussen saknas.", "click " + S.FeedbackSend);
+        // The thanks is a toast of 3 s, which any later toast replaces: look often.
         string screen = "";
-        for (int round = 0; round < 2 && !screen.Contains(S.FeedbackThanks); round++)
-            for (int i = 0; i < 20 && !screen.Contains(S.FeedbackThanks); i++) screen = Host.Screen(game, (i == 0 && round > 0 ? send : Array.Empty<string>()).Append("wait 0.3").ToArray());
+        for (int i = 0; i < 20 && !screen.Contains(S.FeedbackThanks); i++) screen = Host.Screen(game, "wait 0.3");
         var output = game.Finish();
         Assert.True(screen.Contains(S.FeedbackThanks), output);
         var kept = Directory.GetFiles(Path.Combine(StubServer.Server.DataDir, "state", "feedback"), "*.log").Select(File.ReadAllText);

@@ -25,17 +25,29 @@ public class SocialTests
                   "click " + S.RiddleWrongPh, "type Järntorget", "click " + S.RiddleHintPh, "type Stort", "click " + S.RiddleSecretPh, "type Guldet ligger under stenen"),
             new[] { "key W 1", "wait 1.5" }, Leave("type Öppna om ett år", "click " + S.CapsuleToggle)), anna);
 
+        // A wrong answer locks the riddle; an answer sent from elsewhere (the web page's location moved the player while the note was open) is refused.
+        var bertData = Directory.CreateTempSubdirectory("hh-play-").FullName;
         var bert = Host.Screens(Host.Play(Lines(Host.SignUp("Bert", "bert@notes.se"), WalkOut, Close, OpenNearestNote,
             new[] { "click " + S.NoteThank, "wait 1", "screen", "click RoomBack", "wait 2", "key W 1", "wait 1.5" }, OpenNearestNote.Skip(4),
-            new[] { "click Stortorget", "wait 1", "screen", "click RoomBack", "wait 2", "key W 1", "wait 1.5" }, OpenNearestNote.Skip(4))));
+            new[] { "click Järntorget", "wait 1", "screen", "send GameBootstrap OnWebLocation 59.327050,18.070700", "wait 12", "click Stortorget", "wait 0.5", "screen" }), bertData))
+            .ToList();
+        // The web page's location became the start; the next start is at the notes again, with the small map kept open.
+        using (var again = Host.Start(bertData, "-hhstart", "stockholm"))
+        {
+            again.Send(Lines(WalkOut, OpenNearestNote.Skip(2), new[] { "click RoomBack", "wait 2", "key W 1", "wait 1.5" }, OpenNearestNote.Skip(4),
+                new[] { "click Stortorget", "wait 1", "screen", "click RoomBack", "wait 2", "key W 1", "wait 1.5" }, OpenNearestNote.Skip(4)));
+            bert.AddRange(Host.Screens(again.Finish()));
+        }
         Assert.Contains("Hej från Anna", bert[0]);
         Assert.Contains(S.NoteThanksOne, bert[1]);
         Assert.Contains("Vad heter torget?", bert[2]);
         Assert.Contains(string.Format(S.RiddleHintText, "Stort"), bert[2]);
         Assert.DoesNotContain("Guldet", bert[2]);
-        Assert.Contains(S.RiddleSolved + " / Guldet ligger under stenen", bert[3]);
-        Assert.Contains(string.Format(S.CapsuleNotYet, DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")), bert[4]);
-        Assert.DoesNotContain("Öppna om ett år", bert[4]);
+        Assert.Matches(string.Format(S.RiddleWrongTry, "(10|9)"), bert[3]);
+        Assert.Contains(S.RiddleFar, bert[4]);
+        Assert.Contains(S.RiddleSolved + " / Guldet ligger under stenen", bert[7]);
+        Assert.Contains(string.Format(S.CapsuleNotYet, DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")), bert[8]);
+        Assert.DoesNotContain("Öppna om ett år", bert[8]);
 
         var back = Host.Screens(Host.Play(Lines(WalkOut, Close, OpenNearestNote), anna)).Single();
         Assert.Contains(S.NoteMine, back);

@@ -14,7 +14,7 @@ namespace TelroRix.Shared.Models
     {
         static readonly string[] Codes = { "sv", "en", "de", "da", "no", "fi", "fr", "nl", "pl" };
         static readonly string[] Labels = { "Svenska", "English", "Deutsch", "Dansk", "Norsk", "Suomi", "Français", "Nederlands", "Polski" };
-        static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelroRix", "lang");
+        static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "TelroRix", "lang");
         static string _chosen;
 
         /// <summary>The player's language code; "" means the device language.</summary>
