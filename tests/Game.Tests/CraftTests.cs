@@ -69,8 +69,11 @@ public class CraftTests
         // The big map is 800 m across on 1/0.78 of that many pixels; the wreck lies 369 m east of Börshuset's wall.
         game.Send(Past.Concat(new[] { "key W 6.8", "wait 7.5", "click " + S.DockMap, "wait 1", "click MapImage", "wait 1", "tap 1433 540", "wait 0.1", "tap 1433 540" }).ToArray());
         var atSea = Host.Until(game, "[" + S.Dive + "]", 30);
-        game.Send("click " + S.Dive, "wait 0.5", "screen", "wait 5");
-        var diving = Host.Screens(game.Finish()).Last();
+        // Stopping on the wreck's pin opens its room, as any pin does (before or during the dive): the player closes it.
+        var diving = atSea;
+        for (int i = 0; i < 3 && !diving.Contains("[" + S.Surface + "]"); i++)
+            diving = Host.Screen(game, diving.Contains("[RoomBack]") ? "click RoomBack" : "click " + S.Dive, "wait 0.5");
+        game.Finish();
         Assert.True(X(atSea) > 270f, atSea);
         Assert.DoesNotContain("Vrak ", atSea);
         Assert.Contains("[" + S.Surface + "]", diving);
