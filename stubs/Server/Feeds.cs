@@ -325,12 +325,12 @@ namespace StubServer
                 });
             }).RequireHost("api.climateclock.world");
 
-            // Energy-Charts: a country's power by kind every 15 minutes of the day until three hours ago; the grid frequency each second.
+            // Energy-Charts: a country's power by kind every 15 minutes of the day of three hours ago, until then; the grid frequency each second.
             app.MapGet("/public_power", (string country) =>
             {
                 if (Grid.FirstOrDefault(g => g[0] == country) is not { } g) return Results.NotFound();
                 var until = DateTime.UtcNow.AddHours(-3);
-                var times = Enumerable.Range(0, 96).Select(i => DateTime.UtcNow.Date.AddMinutes(15 * i)).Where(t => t <= until).ToList();
+                var times = Enumerable.Range(0, 96).Select(i => until.Date.AddMinutes(15 * i)).Where(t => t <= until).ToList();
                 double Load(DateTime t) => D(g[1]) * (0.85 + 0.15 * Math.Sin(Math.PI * (t.TimeOfDay.TotalHours - 5) / 12));
                 double WindOn(DateTime t) => D(g[2]) * (0.55 + 0.4 * Math.Sin(Hours(t) / 13));
                 double WindOff(DateTime t) => D(g[3]) * (0.55 + 0.4 * Math.Sin(Hours(t) / 11 + 1));
