@@ -90,8 +90,8 @@ public static class SyderexAuth
             // message or "Login failed." comes back depends on the body.
             var body = await PortableShims.ReadAsStringAsync(resp.Content, ct);
 
-            // A JsonException from a body that is not JSON is not caught here and reaches the
-            // caller.
+            // A JsonException from a body that is not JSON is caught below and comes back as a
+            // network error.
             using var doc = JsonDocument.Parse(body);
             var settings = doc.RootElement;
 
@@ -117,7 +117,8 @@ public static class SyderexAuth
         }
         catch (Exception ex) when (ex is HttpRequestException
                                       or TaskCanceledException
-                                      or System.Net.Sockets.SocketException)
+                                      or System.Net.Sockets.SocketException
+                                      or JsonException)
         {
             // Cancellation and timeouts also get the network prefix, so the caller holds the queue
             // for them rather than reporting bad credentials.
