@@ -101,6 +101,7 @@ public sealed class RoomListener : IDisposable
         // Clearing the join stops OnConnectedAsync and piece_gone from rejoining after a
         // reconnect.
         _joinJson = null;
+        _watchCode = null;
         _sio.EmitAsync("geo_leave", "{}");
     }
 
@@ -309,10 +310,16 @@ public sealed class RoomListener : IDisposable
             while (i > 0 && _due[i - 1].Frame > f) i--;
             _due.Insert(i, p);
         }
-        // While muted or without a piece, time still advances and pending events are cleared, so
-        // nothing piles up to burst out when listening resumes.
+        // While muted or without a piece, time still advances and pending events are cleared
+        // (pending note-offs are fired first so held notes are released), so nothing piles up to
+        // burst out when listening resumes.
         if (now is null || !_listen)
-        { _due.Clear(); _frame += frames; return; }
+        {
+            if (now is not null)
+                foreach (var d in _due)
+                    if (d.Props is null && d.Velocity == 0) Fire(now, d);
+            _due.Clear(); _frame += frames; return;
+        }
 
         int off = 0;
         while (off < frames)
