@@ -91,7 +91,7 @@ namespace QuaneTo.Core
                         if (path != null) file = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = false };
                     }
                 }
-                catch { file = null; }   // log file unwritable: drop the line, don't die
+                catch { file = null; openPath = null; }   // log file unwritable: drop the line, don't die
                 while (_out.TryDequeue(out var ln))
                 {
                     Interlocked.Decrement(ref _outCount);
