@@ -83,7 +83,7 @@ public sealed class LoopInstrument : IAudioSource
                 // The flag is cleared before the recheck so the recursive Refit can start.
                 Interlocked.Exchange(ref _fitting, 0);
                 // tempo may have moved while we were fitting
-                if (_fit is { } f && (Math.Abs(_wantBpm / f.Bpm - 1) > 0.02 || f.Semitones != _wantSemis))
+                if (_fit is { } f && (Math.Abs(_wantBpm / f.Bpm - 1) > 0.02 || f.Semitones != _wantSemis || Math.Abs(f.Rate - _sr) > 1))
                     Refit();
             }
         });
