@@ -79,12 +79,12 @@ public static class TimeStretch
             for (int off = -search; off <= search; off += 2)
             {
                 int at = centre + off;
-                // Candidates whose comparison span would run off the input are skipped. If every
-                // one is skipped, the unsearched centre is used.
-                if (at < 0 || at + win / 2 >= x.Length || want + win / 2 >= x.Length) continue;
+                // Candidates outside the input are skipped; a comparison span that runs off the end
+                // wraps to the loop's start, as the atoms do.
+                if (at < 0 || at >= x.Length) continue;
                 double c = 0;
                 // The first half of the window is where it overlaps what is already written.
-                for (int i = 0; i < win / 2; i += 4) c += x[at + i] * x[want + i];
+                for (int i = 0; i < win / 2; i += 4) c += x[(at + i) % x.Length] * x[(want + i) % x.Length];
                 if (c > bestCorr) { bestCorr = c; best = at; }
             }
             plan[k] = Math.Clamp(best, 0, Math.Max(0, x.Length - 1));
@@ -108,7 +108,8 @@ public static class TimeStretch
             for (int i = 0; i < win; i++)
             {
                 int src = inAt + i;
-                float v = src < x.Length ? x[src] : 0f;
+                // Past the end the loop wraps to its start, so the tail atoms stay full.
+                float v = x.Length == 0 ? 0f : x[src % x.Length];
                 // Stops an atom at the end of the buffer, which is possible only for the extra
                 // windows at the tail.
                 if (outAt + i >= o.Length) break;
