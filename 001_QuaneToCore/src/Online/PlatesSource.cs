@@ -85,7 +85,7 @@ public sealed class PlatesSource : OnlineSource
         string[] rows = (await PortableShims.ReadAsStringAsync(resp.Content, ct)).Split('\n');
 
         var pos = new List<(double T, double E, double N, double U)>();
-        foreach (string ln in rows)
+        foreach (string ln in rows.Skip(resp.StatusCode == System.Net.HttpStatusCode.PartialContent ? 1 : 0))
         {
             string[] f = ln.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (f.Length < 13 || !PortableShims.TryParse(f[2], System.Globalization.CultureInfo.InvariantCulture, out double t)) continue;
