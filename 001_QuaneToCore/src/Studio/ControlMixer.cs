@@ -195,7 +195,8 @@ public sealed class ControlMixer
             if (_override.TryGetValue(input, out var viaControl) && !_mute.Contains(input)) return viaControl;
 
             // Room-wide values are kept under the empty place key.
-            if (c.Source == InputSource.Room && _online.TryGetValue(("", input), out var roomWide) && !_mute.Contains(input))
+            if (c.Source == InputSource.Room && _online.TryGetValue(("", input), out var roomWide) && !_mute.Contains(input)
+                && (_solo.Count == 0 || _solo.Contains(input)))
                 return roomWide;
 
             // Internet and Data controls never fall back to player values. Under mute or solo they
