@@ -183,15 +183,20 @@ namespace QuaneTo.Core.Studio
 
         /// <summary>
         /// The whole piece as a MIDI file at 24 ticks per quarter: tempo
-        /// (plus a change at each scene with its own tempo), meter, key,
+        /// (plus a change at each scene whose tempo differs from the one before), meter, key,
         /// one marker per scene and one track per piece track
         /// </summary>
         public static MidiFileData ToMidi(Piece p)
         {
             var data = new MidiFileData { Ppq = 24 };
             data.Tempos.Add((0, p.Bpm));
-            foreach (var s in p.Scenes.Where(s => s.Bpm.HasValue))
-                data.Tempos.Add((s.From * (long)p.TicksPerBar, s.Bpm.Value));
+            var currentBpm = p.Bpm;
+            foreach (var s in p.Scenes.OrderBy(s => s.From))
+            {
+                var sceneBpm = s.Bpm ?? p.Bpm;
+                if (sceneBpm != currentBpm) data.Tempos.Add((s.From * (long)p.TicksPerBar, sceneBpm));
+                currentBpm = sceneBpm;
+            }
             data.TimeSignatures.Add((0, p.BeatsPerBar, 4));
             // An unknown key name falls back to index 0.
             var pc = Math.Max(0, Array.IndexOf(KeyNames, p.Key));
