@@ -885,7 +885,7 @@ public sealed class PieceSequencer
                     int start = Pos("rhythm.syncopation", t, tick) > 0.3 ? 1 : 0;
                     // With syncopation the pattern is shifted one slot later, so its first hit
                     // leaves the downbeat.
-                    if (n > 0 && Euclid((slot + slots - start) % slots, ones, slots))
+                    if (n > 0 && slot >= start && Euclid((slot + slots - start) % slots, ones, slots))
                     {
                         var c = Lead(t.Id, _chord, n, 64, Math.Min(n, 4));
                         var voice = _voices[t.Id];
