@@ -26,9 +26,10 @@ public static class PngPixels
                 var type = System.Text.Encoding.ASCII.GetString(png, pos + 4, 4);
                 // A length with the top bit set reads as negative and is rejected, as is any
                 // chunk, with its CRC, running past the end. CRCs are not verified.
-                if (len < 0 || pos + 12 + len > png.Length) return null;
+                if (len < 0 || len > png.Length - pos - 12) return null;
                 if (type == "IHDR")
                 {
+                    if (len < 13) return null;
                     // A later IHDR overwrites earlier values; the last one seen is used.
                     width = (png[pos + 8] << 24) | (png[pos + 9] << 16) | (png[pos + 10] << 8) | png[pos + 11];
                     height = (png[pos + 12] << 24) | (png[pos + 13] << 16) | (png[pos + 14] << 8) | png[pos + 15];
