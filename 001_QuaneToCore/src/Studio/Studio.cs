@@ -199,6 +199,7 @@ namespace QuaneTo.Core.Studio
 					pos += len;
 				} else {
 					int hi = b & 0xF0, ch = b & 0x0F;
+					if (pos + (hi == 0xC0 || hi == 0xD0 ? 1 : 2) > end) break;
 					switch (hi) {
 						case 0x80: { int no = d[pos++]; pos++; Off(ch, no); break; }
 						case 0x90: {
