@@ -33,7 +33,8 @@ public class ButtonPulse : MonoBehaviour
     public static void Set(Button b, bool on)
     {
         if (b == null) return;
-        var p = b.GetComponent<ButtonPulse>() ?? b.gameObject.AddComponent<ButtonPulse>();
+        var p = b.GetComponent<ButtonPulse>();
+        if (p == null) p = b.gameObject.AddComponent<ButtonPulse>();
         // A button that is inactive in the hierarchy does not start pulsing.
         p.Active = on && b.gameObject.activeInHierarchy;
     }
