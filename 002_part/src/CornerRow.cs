@@ -34,7 +34,8 @@ public class CornerRow : MonoBehaviour {
         // One row per canvas. Adding to a different canvas moves the static instance there,
         // reusing a CornerRow already on it if present.
         if (_inst == null || _inst._canvas != canvas) {
-            _inst = canvas.GetComponent<CornerRow>() ?? canvas.gameObject.AddComponent<CornerRow>();
+            var existing = canvas.GetComponent<CornerRow>();
+            _inst = existing != null ? existing : canvas.gameObject.AddComponent<CornerRow>();
             _inst._canvas = canvas;
         }
         var rt = (RectTransform)b.transform;
