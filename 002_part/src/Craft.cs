@@ -85,7 +85,7 @@ public class Craft : MonoBehaviour
     float _uw;                     // 0 on the surface, 1 fully under
     bool _uwOn;
     Color _fog0, _bg0, _water0;
-    float _sun0, _smooth0;
+    float _sun0, _smooth0, _fogD0;
     CameraClearFlags _clear0;
     Light _sun;
     float _nextBubble;
@@ -259,6 +259,7 @@ public class Craft : MonoBehaviour
         {
             _uwOn = true;
             _fog0 = RenderSettings.fogColor;
+            _fogD0 = RenderSettings.fogDensity;
             if (cam != null) { _bg0 = cam.backgroundColor; _clear0 = cam.clearFlags; }
             _water0 = Look.Water != null ? Look.Water.GetColor("_BaseColor") : Color.blue;
             _smooth0 = Look.Water != null ? Look.Water.GetFloat("_Smoothness") : 0.92f;
@@ -270,9 +271,8 @@ public class Craft : MonoBehaviour
         // A dark sea green.
         var seabed = Palette.Hex("1E4B52");
         RenderSettings.fogColor = Color.Lerp(_fog0, seabed, _uw);
-        // This lerps from the current density each frame, so it creeps towards 0.03 and is not
-        // among the values restored on surfacing.
-        RenderSettings.fogDensity = Mathf.Lerp(RenderSettings.fogDensity, 0.03f, _uw);
+        // This lerps from the saved surface density towards 0.03, and is restored on surfacing.
+        RenderSettings.fogDensity = Mathf.Lerp(_fogD0, 0.03f, _uw);
         if (cam != null)
         {
             cam.backgroundColor = Color.Lerp(_bg0, seabed, _uw);
@@ -308,6 +308,7 @@ public class Craft : MonoBehaviour
     {
         _uwOn = false;
         RenderSettings.fogColor = _fog0;
+        RenderSettings.fogDensity = _fogD0;
         var cam = Camera.main;
         if (cam != null) { cam.backgroundColor = _bg0; cam.clearFlags = _clear0; }
         if (Look.Water != null) { Look.Water.SetColor("_BaseColor", _water0); Look.Water.SetFloat("_Smoothness", _smooth0); }
