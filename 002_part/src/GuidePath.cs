@@ -216,7 +216,7 @@ public class GuidePath : MonoBehaviour
 
         // Vägen fram till nästa stopp och vidare
         var fwd = new List<Vector3>();
-        if (_next >= 0)
+        if (_next >= 0 && _next < _allPts.Count)
         {
             // Without a computed approach, a straight line from the player's ground point to the
             // next stop stands in until routing succeeds.
