@@ -282,7 +282,8 @@ public class Hud : MonoBehaviour
         // Off by default; the Toast overload that takes a tap action turns this on only when the
         // action is non-null.
         _toastBox.GetComponent<Image>().raycastTarget = false;
-        var tapBox = _toastBox.GetComponent<Button>() ?? _toastBox.gameObject.AddComponent<Button>();
+        var tapBox = _toastBox.GetComponent<Button>();
+        if (tapBox == null) tapBox = _toastBox.gameObject.AddComponent<Button>();
         tapBox.transition = Selectable.Transition.None;
         tapBox.onClick.AddListener(() =>
         {
@@ -969,6 +970,7 @@ public class Hud : MonoBehaviour
         _moreUrl = moreUrl;
         _cardMore.gameObject.SetActive(!string.IsNullOrEmpty(moreUrl) && !Tv.Active);
         _cardClaim.gameObject.SetActive(canClaim && HhFeatures.Open(TelroRix.Shared.Game.FeatureGate.Feature.Claim));
+        if (_cardImage.texture != null) Destroy(_cardImage.texture);
         _cardImage.texture = null;
         _cardImage.color = new Color(0.86f, 0.8f, 0.68f);
         // A load from an earlier card is stopped so its late texture can't land on this one.
