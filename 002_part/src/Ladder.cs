@@ -155,7 +155,9 @@ public class Ladder : MonoBehaviour {
             if (_ladder != null) Destroy(_ladder.gameObject);
             _ladder = Build(foot, sp.y + 1f, dir);
         }
-        yield return Move(Player.position, new Vector3(_foot.x, _top.y + 0.2f, _foot.z), _foot);
+        var ladderTop = new Vector3(_foot.x, _top.y + 0.2f, _foot.z);
+        yield return Move(Player.position, ladderTop, ladderTop);
+        yield return Move(ladderTop, _foot, _foot);
         // After climbing down, the ladder is removed 8 s later.
         if (_ladder != null) Destroy(_ladder.gameObject, 8f);
     }

@@ -34,7 +34,7 @@ public class CraftTests
     public async Task TheLadderClimbsARoofFromItsButton()
     {
         var (data, _, _) = await Finder("Stege", "stege@example.se", 25);
-        var screens = Host.Screens(Host.Play(Past.Concat(new[] { "key W 6.8", "wait 7.5", "screen", "click " + S.Ladder, "wait 8.5", "screen", "click " + S.Ladder, "wait 3", "screen" }).ToArray(), data));
+        var screens = Host.Screens(Host.Play(Past.Concat(new[] { "key W 6.8", "wait 7.5", "screen", "click " + S.Ladder, "wait 8.5", "screen", "click " + S.Ladder, "wait 10", "screen" }).ToArray(), data));
         Assert.Contains("[" + S.Ladder + "]", screens[0]);
         Assert.True(Y(screens[0]) < 0.5f, screens[0]);
         Assert.True(Y(screens[1]) > 10f, screens[1]);
