@@ -203,7 +203,7 @@ public class RoadInfo : MonoBehaviour
         for (int i = _foam.Count - 1; i >= 0; i--)
         {
             var w = _foam[i]; float a = Time.time - w.Born;
-            if (w.T == null || a > w.Life) { if (w.T != null) Destroy(w.T.gameObject); _foam.RemoveAt(i); continue; }
+            if (w.T == null || a > w.Life) { if (w.T != null) { Destroy(w.T.GetComponent<MeshRenderer>().material); Destroy(w.T.gameObject); } _foam.RemoveAt(i); continue; }
             w.T.localScale += w.Grow * Time.deltaTime;
             w.T.GetComponent<MeshRenderer>().material.SetColor("_BaseColor", new Color(1, 1, 1, w.Alpha * (1 - a / w.Life)));
         }
