@@ -481,7 +481,8 @@ public static class Ui
     {
         if (r == null) return;
         // A CanvasGroup is added on first use and kept afterwards.
-        CanvasGroup g = r.GetComponent<CanvasGroup>() ?? r.gameObject.AddComponent<CanvasGroup>();
+        CanvasGroup g = r.GetComponent<CanvasGroup>();
+        if (g == null) g = r.gameObject.AddComponent<CanvasGroup>();
         float a = hidden ? 0f : 1f;
         // Raycasts are only touched when alpha changes, so anything else that sets blocksRaycasts
         // between changes is left as it is.
