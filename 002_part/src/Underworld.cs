@@ -277,6 +277,7 @@ public class Underworld : MonoBehaviour
         if (Active || _busy) yield break;
         _busy = true;
         _knockToldThisTrip = false;
+        var here = _here;
         // gamla brunnar leder till djupet, där sägnernas väsen vaknar
         _entry = _here.HasValue ? _here.Value.Pos : Player.position;
         // Only old wells lead to the deep. A test descent uses _testDeep instead.
@@ -336,7 +337,7 @@ public class Underworld : MonoBehaviour
         yield return UseOil();
         // Only a real well gives an id to post. A test descent with no portal nearby skips the
         // server call.
-        if (_here.HasValue && Session.LoggedIn) yield return Post("descend", _here.Value.Id, _here.Value.Pos);
+        if (here.HasValue && Session.LoggedIn) yield return Post("descend", here.Value.Id, here.Value.Pos);
 
         // The low-lantern warning is re-armed only after the lantern time is final, so a fresh
         // trip can warn again.
