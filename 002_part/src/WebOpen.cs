@@ -11,7 +11,9 @@ public class WebOpen : MonoBehaviour, IPointerDownHandler
     /// </summary>
     public static void Arm(GameObject button, string url)
     {
-        (button.GetComponent<WebOpen>() ?? button.AddComponent<WebOpen>())._url = url;
+        var w = button.GetComponent<WebOpen>();
+        if (w == null) w = button.AddComponent<WebOpen>();
+        w._url = url;
     }
 
     public static void Remove(GameObject button)
