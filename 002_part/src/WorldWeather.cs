@@ -76,7 +76,7 @@ public class WorldWeather : MonoBehaviour
         shape.shapeType = ParticleSystemShapeType.Box;
         // Box rotated 90° about X so its 60 m × 60 m face lies horizontal above the camera,
         // keeping the layer of precipitation centred on the view.
-        shape.scale = new Vector3(60f, 1f, 60f);
+        shape.scale = new Vector3(60f, 60f, 1f);
         shape.rotation = new Vector3(90f, 0f, 0f);
         var em = ps.emission;
         em.rateOverTime = 0f;
