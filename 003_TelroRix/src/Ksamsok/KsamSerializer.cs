@@ -114,12 +114,13 @@ namespace TelroRix.Ksamsok
                     return string.Join(_delimiter, token.ToObject<List<string>>());
                 }
 
-                // The object has already been consumed by JToken.Load, so the loop below walks the
-                // reader past it and not through the object's properties. The concatenated
-                // property values come from whatever the reader meets next.
+                // The object has already been consumed by JToken.Load, so the loop below walks a
+                // reader over the loaded token and concatenates the object's property values.
                 if (token.Type == JTokenType.Object)
                 {
                     StringBuilder builder = new StringBuilder();
+                    reader = token.CreateReader();
+                    reader.Read();
                     reader.Read();
                     while (reader.TokenType != JsonToken.EndObject)
                     {
@@ -343,13 +344,13 @@ namespace TelroRix.Ksamsok
         /// <summary>
         /// Reads only the first pair, as longitude then latitude, split on the cs attribute. With
         /// "18.06,59.33" and cs "," this gives Longitude 18.06 and Latitude 59.33. If Cs is null,
-        /// the Split call throws.
+        /// the GML default "," is used.
         /// </summary>
         public KsamLatLon ToCoordinates()
         {
             if (!string.IsNullOrWhiteSpace(Text))
             {
-                string[] parts = Text.Split(new string[] {Cs}, StringSplitOptions.None);
+                string[] parts = Text.Split(new string[] {Cs ?? ","}, StringSplitOptions.None);
                 if (parts != null && parts.Length > 1)
                 {
                     return new KsamLatLon() {Longitude = parts[0].ToDouble(), Latitude = parts[1].ToDouble()};
