@@ -846,6 +846,7 @@ namespace TelroRix.Ksamsok
                     case KsamKeys.XType_ns5_Image:
                     case KsamKeys.XType_ns7_Image:
                     case KsamKeys.XType_soch_Image:
+                    case KsamKeys.XType_ksam_Image:
                         var thumbnailSource = token.SelectToken(KsamKeys.thumbnailSource);
                         var cpright = token.SelectToken(KsamKeys.copyright);
                         var lowresSource = token.SelectToken(KsamKeys.lowresSource);
@@ -1335,11 +1336,10 @@ namespace TelroRix.Ksamsok
 
             public static string GetUrlFromText(string text)
             {
-                // Takes the first match, running from "www" or "http" to the end of the text. This
-                // is because ".+" is greedy, and the "." after "www" matches any character. Spaces
-                // and ")" are then removed everywhere in the match, so any trailing words get
-                // glued onto the URL. Null is returned when there is no match.
-                MatchCollection m = Regex.Matches(text, @"(www.+|http.+)([\s]|$)");
+                // Takes the first match, running from "www" or "http" to the next whitespace or the
+                // end of the text. Spaces and ")" are then removed everywhere in the match. Null is
+                // returned when there is no match.
+                MatchCollection m = Regex.Matches(text, @"(www\S+|http\S+)([\s]|$)");
                 if (m.Count > 0)
                     return m[0].Value.ToString().Replace(" ", "").Replace(")", "").Trim();
 
