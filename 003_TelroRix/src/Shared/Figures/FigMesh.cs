@@ -182,7 +182,7 @@ namespace TelroRix.Shared.Figures
 
         static MeshData LatheCore(V2[] profile, int segments, bool doubleSided, int folds, float depth)
         {
-            var pos = new List<V3>(); var uv = new List<V2>(); var idx = new List<int>();
+            var pos = new List<V3>(); var uv = new List<V2>(); var idx = new List<int>(); var back = new List<int>();
             int n = profile.Length;
             float meanR = 0, maxY = float.MinValue, minY = float.MaxValue;
             foreach (var p in profile) { meanR += p.X; maxY = Math.Max(maxY, p.Y); minY = Math.Min(minY, p.Y); }
@@ -221,12 +221,20 @@ namespace TelroRix.Shared.Figures
                 {
                     int a = s * n + p, b = (s + 1) * n + p;
                     idx.AddRange(new[] { a, a + 1, b, b, a + 1, b + 1 });
-                    // The back side repeats each quad with reversed winding on the same vertices.
-                    // The smooth normals then cancel, which leaves those vertex normals near zero.
-                    if (doubleSided) idx.AddRange(new[] { a, b, a + 1, b, b + 1, a + 1 });
+                    // The back side repeats each quad with reversed winding on a copy of the
+                    // vertices, whose normals are the flipped front normals.
+                    if (doubleSided) back.AddRange(new[] { a, b, a + 1, b, b + 1, a + 1 });
                 }
             var m = new MeshData { Positions = pos.ToArray(), Uvs = uv.ToArray(), Triangles = idx.ToArray() };
             m.Normals = SmoothNormals(m.Positions, m.Triangles);
+            if (doubleSided)
+            {
+                int off = pos.Count;
+                var nor = new List<V3>(m.Normals);
+                for (int i = 0; i < off; i++) { pos.Add(pos[i]); uv.Add(uv[i]); nor.Add(m.Normals[i] * -1f); }
+                foreach (int k in back) idx.Add(k + off);
+                m = new MeshData { Positions = pos.ToArray(), Uvs = uv.ToArray(), Triangles = idx.ToArray(), Normals = nor.ToArray() };
+            }
             return m;
         }
 
