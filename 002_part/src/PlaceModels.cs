@@ -444,6 +444,8 @@ public static class PlaceModels
                 uvs.Add(new Vector2((float)s / segments * uScale, arc[j]));
             }
         }
+        int back = verts.Count;
+        if (doubleSided) { verts.AddRange(verts.ToArray()); uvs.AddRange(uvs.ToArray()); }
         for (int s = 0; s < segments; s++)
             for (int j = 0; j < p - 1; j++)
             {
@@ -453,9 +455,9 @@ public static class PlaceModels
                 // bottom to top face outward.
                 tris.AddRange(new[] { i0, i0 + 1, i1, i1, i0 + 1, i1 + 1 });
                 // Double-sided adds the same quads with reversed winding, so the inside of open
-                // shapes such as the horn is also drawn. It shares vertices with the front faces,
-                // so the normals from RecalculateNormals mix both sides.
-                if (doubleSided) tris.AddRange(new[] { i0, i1, i0 + 1, i1, i1 + 1, i0 + 1 });
+                // shapes such as the horn is also drawn. They lie on a copy of the vertices, so
+                // RecalculateNormals gives the back its own, flipped normals.
+                if (doubleSided) tris.AddRange(new[] { back + i0, back + i1, back + i0 + 1, back + i1, back + i1 + 1, back + i0 + 1 });
             }
         var mesh = new Mesh { name = "Lathe" };
         mesh.SetVertices(verts); mesh.SetUVs(0, uvs); mesh.SetTriangles(tris, 0);
