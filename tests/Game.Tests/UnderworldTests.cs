@@ -69,8 +69,9 @@ public class UnderworldTests
         var offered = Host.Screen(game, "click " + S.WellOffer, "wait 1.5");
         var atHole = TapPortal(game, "manhole", offered);
         var below = Host.Screen(game, "click " + S.WellDown, "wait 3");
-        game.Finish();
+        var log = game.Finish();
         Assert.Contains(string.Format(S.WellOffered, 60), offered);
+        Assert.Matches("Underjorden: descend \\S+ → 200", log);        // the way down is told to the server
         Assert.True(atHole.Contains("[" + S.WellDown + "]"), atHole);
         Assert.DoesNotContain("[" + S.WellOffer + "]", atHole);
         // The game's 180 s and the 60 s of oil, already running down when the toast shows.

@@ -26,6 +26,11 @@ public class ControlTests
         Assert.Equal(127, m.Raw(S, c, 0));                 // manual outranks override, clamped
         var pick = new Control { Target = "scale", Input = "Gyro.Pitch", Choices = ["a", "b", "c", "d"] };
         Assert.Equal(("d", "a"), (m.Choice(S, pick, 0, 96), new ControlMixer().Choice(S, pick, 0, 96)));
+        // a room-wide value is silenced by another input's solo, as every other source is
+        var here = new Control { Target = "density", Input = "Game.Here", Range = [0, 1] };
+        m.SetOnline("", "Game.Here", 80);
+        m.Solo("Gyro.Pitch", true);
+        Assert.Null(m.Raw(S, here, 0));
     }
 
     [Fact]

@@ -67,6 +67,9 @@ public class LoopTests
         var (ol, or) = TimeStretch.Fit(l, l, 8000, 6400, 8000, 0);
         Assert.Equal((6400, 6400), (ol.Length, or!.Length));
         Assert.InRange(Crossings(ol) / (double)Crossings(l), 0.75, 0.85);
+        // played slower, the tail keeps its level up to the loop's end
+        var (slow, _) = TimeStretch.Fit(l, null, 8000, 10000, 8000, 0);
+        Assert.InRange(Math.Sqrt(slow[^400..].Average(x => x * x)), 0.6, 0.8);
         // +12 semitones: same length, an octave up
         var (up, none) = TimeStretch.Fit(l, null, 8000, 8000, 8000, 12);
         Assert.Null(none);

@@ -43,6 +43,8 @@ public class MidiFileTests
         Assert.Throws<MidiFile.FormatException>(() => MidiFile.Read(Smf(2, 96, 0, 0xFF, 0x2F, 0)));
         Assert.Throws<MidiFile.FormatException>(() => MidiFile.Read(Smf(1, 0xE728, 0, 0xFF, 0x2F, 0)));   // SMPTE
         Assert.Throws<MidiFile.FormatException>(() => MidiFile.Read(Smf(1, 96, 0, 60, 100)));           // no status yet
+        // a file cut off inside a note-on: what came before is read, the held note ends at the last tick
+        Assert.Equal(new MidiNote(0, 96, 60, 100, 0), MidiFile.Read(Smf(1, 96, 0, 0x90, 60, 100, 0x60, 0x90, 62)).Tracks.Single().Notes.Single());
     }
 
     [Fact]
@@ -68,11 +70,13 @@ public class MidiFileTests
     public void ToMidi_ThenFromMidi_KeepsThePiece()
     {
         var demo = DemoPiece.Create();
+        demo.Scenes[1].Bpm = 120;                       // the verse alone is faster
         var midi = PieceConvert.ToMidi(demo);
         Assert.Equal((24, 0, true, 9), (midi.Ppq, midi.KeySignatures[0].Root, midi.KeySignatures[0].Minor, midi.Tracks[4].Channel));
         var back = PieceConvert.FromMidi(MidiFile.Read(MidiFile.Write(midi)), "Vinterljus");
         Assert.Equal(("A", "Natural Minor", 100.0, 16), (back.Key, back.Scale, back.Bpm, back.Bars));
         Assert.Equal(["intro", "verse", "chorus"], back.Scenes.Select(s => s.Id));
+        Assert.Equal([null, 120.0, null], back.Scenes.Select(s => s.Bpm));
         Assert.Equal(demo.Tracks.Sum(t => t.Notes.Count), back.Tracks.Sum(t => t.Notes.Count));
         Assert.Equal(["Am", "F", "C", "G"], back.Scenes[0].Chords!);
     }

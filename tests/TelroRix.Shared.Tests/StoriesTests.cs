@@ -86,6 +86,10 @@ public class StoriesTests
         var pp = Place(Point(17.5, 60.5) + poly);
         Assert.Equal((60.5, 17.5, 4), (pp.Latitude, pp.Longitude, pp.PolygonData.Count));
 
+        // Without a cs attribute the point's pair is split on GML's default comma.
+        var bare = Place($"<gml:Point {Gml}><gml:coordinates>16.5,61.5</gml:coordinates></gml:Point>");
+        Assert.Equal((61.5, 16.5), (bare.Latitude, bare.Longitude));
+
         // Multipolygon members: the largest ring is the outline, rings under three vertices are dropped.
         string Member(string c) => "<gml:polygonMember><gml:Polygon>" + Ring(c) + "</gml:Polygon></gml:polygonMember>";
         var mp = Place($"<gml:MultiPolygon {Gml}>" + Member("18,59 18.1,59 18.1,59.1") + Member("17,58 17.4,58 17.4,58.4 17,58.4 17.2,58.5")
@@ -115,12 +119,15 @@ public class StoriesTests
             "{\"@type\":\"ns5:Image\",\"thumbnailSource\":\"https://k/t.jpg\",\"highresSource\":\"https://k/h.jpg\",\"byline\":\"Foto: A\",\"mediaMotiveWord\":[\"Gravfält\",\"i\",\"skogen\"]}",
             "{\"@type\":\"ns5:ItemDescription\",\"type\":\"Länkar\",\"desc\":\"Filmen på youtube: https://www.youtube.com/v/abc123\"}",
             "{\"@type\":\"ns5:ItemDescription\",\"type\":\"Länkar\",\"desc\":\"Hör audio på http://k/a.mp3\"}",
+            "{\"@type\":\"ns5:ItemDescription\",\"type\":\"Länkar\",\"desc\":\"Se video på http://k/v.mp4 från 1990\"}",
+            "{\"@type\":\"ksam:Image\",\"highresSource\":\"https://k/h2.jpg\",\"byline\":\"Foto: B\"}",
             "{\"@type\":\"ItemMeasurement\",\"type\":\"Antal\",\"value\":\"3,7\"}",
             "{\"@type\":\"ItemMeasurement\",\"type\":\"Vikt\",\"value\":\"12.5\"}",
             "{\"@type\":\"ns5:ItemName\",\"type\":\"Titel\",\"name\":\"Plantyp 4\"}"))));
 
         Assert.Equal(("Ett gravfält.", "RAÄ", 60.1, 17.5, "PDM"), (k.StoryText, k.Service, k.Latitude, k.Longitude, k.ItemLicense));
-        Assert.Equal(new[] { "https://k/h.jpg|Foto: A" }, k.Pictures);
+        Assert.Equal(new[] { "https://k/h.jpg|Foto: A", "https://k/h2.jpg|Foto: B" }, k.Pictures);
+        Assert.Equal("http://k/v.mp4", k.Video);           // the words after the link stay out of it
         Assert.Equal("Gravfält i skogen", k.Name); // a photo is named after its motive
         Assert.Equal(("https://www.youtube.com/embed/abc123", "http://k/a.mp3"), (k.YouTubeVideo, k.Audio));
         Assert.Equal((3, 12.5), (k.Antal, k.Vikt));
