@@ -376,7 +376,7 @@ public class AmbientLife : MonoBehaviour
   }
 
   Transform BuildDiligence() =>
-    FigureBuilder.Build(VehicleFigures.Diligence(), transform, true, 29).Root;
+    FigureBuilder.Build(VehicleFigures.Diligence(), transform, true, PlaceMarker.WorldOnlyLayer).Root;
 
   void Plan()
   {
@@ -537,7 +537,7 @@ public class AmbientLife : MonoBehaviour
 
   Transform BuildPerson(Walker w)
   {
-    var built = FigureBuilder.Build(VehicleFigures.Pedestrian(_era, _rnd), transform, true, 29);
+    var built = FigureBuilder.Build(VehicleFigures.Pedestrian(_era, _rnd), transform, true, PlaceMarker.WorldOnlyLayer);
     w.LegL = built.Find("LegL");
     w.LegR = built.Find("LegR");
     built.Root.position = Vector3.Lerp(w.A, w.B, w.S / w.Len);
@@ -546,7 +546,7 @@ public class AmbientLife : MonoBehaviour
 
   Transform BuildVehicle(Walker w)
   {
-    var built = FigureBuilder.Build(VehicleFigures.StreetVehicle(_era, _rnd), transform, true, 29);
+    var built = FigureBuilder.Build(VehicleFigures.StreetVehicle(_era, _rnd), transform, true, PlaceMarker.WorldOnlyLayer);
     w.Wheel = built.Find("Wheel");
     built.Root.position = Vector3.Lerp(w.A, w.B, w.S / w.Len);
     return built.Root;

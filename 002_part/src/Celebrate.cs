@@ -139,7 +139,7 @@ public class Celebrate : MonoBehaviour
     public static void WorldBurst(Vector3 pos, Color color, int count, float speed)
     {
         var go = new GameObject("Burst");
-        go.layer = 29;
+        go.layer = PlaceMarker.WorldOnlyLayer;
         go.transform.position = pos;
         var ps = go.AddComponent<ParticleSystem>();
         // A freshly added system may begin emitting with defaults; stopping and clearing first

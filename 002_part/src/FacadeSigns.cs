@@ -115,7 +115,7 @@ public class FacadeSigns : MonoBehaviour
     static TextMesh Text(Transform root, string text, int size, float charSize, Color c, FontStyle style, Vector3 pos)
     {
         // Layer 29 is also given to the walkers' name labels.
-        var go = new GameObject("Text") { layer = 29 };
+        var go = new GameObject("Text") { layer = PlaceMarker.WorldOnlyLayer };
         go.transform.SetParent(root, false);
         go.transform.localPosition = pos;
         go.transform.localRotation = Quaternion.Euler(0, 180, 0);

@@ -35,7 +35,7 @@ public class FakePlayers : MonoBehaviour
         var beacon = Avatar.Prim(PrimitiveType.Cylinder, root.transform, new Vector3(0, 85f, 0),
             new Vector3(5f, 0.1f, 5f), Look.Glow(glow, 1f));
         // Layer 30 holds the beacon, set 85 m above the walker.
-        beacon.gameObject.layer = 30;   // map-only
+        beacon.gameObject.layer = PlaceMarker.MapOnlyLayer;   // map-only
         _icons.Add(beacon);
         var lbl = new GameObject("Label");
         lbl.transform.SetParent(root.transform, false);
@@ -43,7 +43,7 @@ public class FakePlayers : MonoBehaviour
         var rtm = lbl.AddComponent<TextMesh>();
         rtm.font = Ui.Font;
         lbl.GetComponent<MeshRenderer>().sharedMaterial = Ui.WorldTextMaterial;
-        lbl.layer = 29;
+        lbl.layer = PlaceMarker.WorldOnlyLayer;
         rtm.text = name; rtm.characterSize = 0.07f; rtm.fontSize = 48;
         rtm.anchor = TextAnchor.LowerCenter; rtm.color = glow;
         return new Npc { T = root.transform, A = a, Target = pos, Speed = speed, Home = pos };

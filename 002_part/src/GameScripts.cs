@@ -338,7 +338,7 @@ public class HubMarker : MonoBehaviour
         col.center = new Vector3(0, 1.5f, 0);
         col.size = new Vector3(4.5f, 3.5f, 3.5f);
 
-        var lblGo = new GameObject("Label"); lblGo.layer = 29;
+        var lblGo = new GameObject("Label"); lblGo.layer = PlaceMarker.WorldOnlyLayer;
         lblGo.transform.SetParent(go.transform, false);
         lblGo.transform.localPosition = new Vector3(0, 3.6f, 0);
         h._label = lblGo.AddComponent<TextMesh>();
@@ -353,7 +353,7 @@ public class HubMarker : MonoBehaviour
         // Självlysande ikon för minikartan.
         h._mapIcon = Avatar.Prim(PrimitiveType.Cube, go.transform, new Vector3(0, 82f, 0),
             new Vector3(1f, 0.1f, 1f), Look.Glow(Palette.Roslagen1, 1f), new Vector3(0, 45, 0));
-        h._mapIcon.gameObject.layer = 30;
+        h._mapIcon.gameObject.layer = PlaceMarker.MapOnlyLayer;
         // The icon high above the marker must not cast a shadow on the ground.
         h._mapIcon.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         return h;

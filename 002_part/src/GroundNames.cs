@@ -37,7 +37,7 @@ public static class GroundNames
 
     static Transform Put(Transform parent, string text, Vector3 pos, float yaw, float size, Color c)
     {
-        var go = new GameObject("Namn " + text) { layer = 29 };
+        var go = new GameObject("Namn " + text) { layer = PlaceMarker.WorldOnlyLayer };
         go.transform.SetParent(parent, false);
         go.transform.localPosition = pos + Vector3.up * 0.08f;
         // Flat on the ground, read from above.

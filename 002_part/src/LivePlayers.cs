@@ -189,9 +189,9 @@ public class LivePlayers : MonoBehaviour
         Avatar.Prim(PrimitiveType.Cylinder, go.transform, new Vector3(0, 0.03f, 0), new Vector3(2.2f, 0.01f,
              2.2f),
                Look.Transparent(new Color(Palette.Success.r, Palette.Success.g, Palette.Success.b,
-            0.35f))).gameObject.layer = 29;
+            0.35f))).gameObject.layer = PlaceMarker.WorldOnlyLayer;
 
-        var lbl = new GameObject("Label"); lbl.layer = 29;
+        var lbl = new GameObject("Label"); lbl.layer = PlaceMarker.WorldOnlyLayer;
         lbl.transform.SetParent(go.transform, false);
         lbl.transform.localPosition = new Vector3(0, 3.5f, 0);
         var tm = lbl.AddComponent<TextMesh>();
@@ -204,7 +204,7 @@ public class LivePlayers : MonoBehaviour
         // Kartikonen högt ovanför spelaren.
         var ring = Avatar.Prim(PrimitiveType.Sphere, go.transform, new Vector3(0, 86f, 0),
             new Vector3(5f, 0.1f, 5f), Look.Glow(Palette.Success, 1f));
-        ring.gameObject.layer = 30;
+        ring.gameObject.layer = PlaceMarker.MapOnlyLayer;
         return new Live { Id = id, T = go.transform, Label = tm, MapIcon = ring, Name = name,
              Level = level, A = avatar };
     }

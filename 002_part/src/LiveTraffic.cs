@@ -541,7 +541,7 @@ public class LiveTraffic : MonoBehaviour
         float len = 20, wid = 6;
         int type = 0;
         if (ShipInfo.TryGetValue(m.Id, out var si)) { len = si.Length; wid = si.Width; type = si.ShipType; }
-        var go = FigureBuilder.Build(VehicleFigures.Ship(AmbientLife.Era, len, wid, type), transform, true, 29).Root;
+        var go = FigureBuilder.Build(VehicleFigures.Ship(AmbientLife.Era, len, wid, type), transform, true, PlaceMarker.WorldOnlyLayer).Root;
         go.name = "Ship " + m.Id;
         go.rotation = Quaternion.Euler(0, m.Heading, 0);
         return go;
@@ -562,7 +562,7 @@ public class LiveTraffic : MonoBehaviour
             ShipInfo[m.Id] = (24f, 6f, 60);
             return BuildShip(ferry);
         }
-        var go = FigureBuilder.Build(VehicleFigures.Transit(AmbientLife.Era, m.Type != 0), transform, true, 29).Root;
+        var go = FigureBuilder.Build(VehicleFigures.Transit(AmbientLife.Era, m.Type != 0), transform, true, PlaceMarker.WorldOnlyLayer).Root;
         go.name = "Transit " + m.Id;
         go.rotation = Quaternion.Euler(0, m.Heading, 0);
         return go;
@@ -572,12 +572,12 @@ public class LiveTraffic : MonoBehaviour
     Transform BuildPlane(Mover m)
     {
         if (_shadowMat == null) _shadowMat = Look.Transparent(new Color(0, 0, 0, 0.22f));
-        var go = FigureBuilder.Build(VehicleFigures.Airship(AmbientLife.Era, m.Big, out float len, out float wid), transform, true, 29).Root;
+        var go = FigureBuilder.Build(VehicleFigures.Airship(AmbientLife.Era, m.Big, out float len, out float wid), transform, true, PlaceMarker.WorldOnlyLayer).Root;
         go.name = "Luftfarkost " + m.Id;
         go.rotation = Quaternion.Euler(0, m.Heading, 0);
         var sh = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         Destroy(sh.GetComponent<Collider>());
-        sh.layer = 29;
+        sh.layer = PlaceMarker.WorldOnlyLayer;
         sh.transform.SetParent(transform, false);
         sh.transform.localScale = new Vector3(wid, 0.02f, len);
         var mr = sh.GetComponent<MeshRenderer>();

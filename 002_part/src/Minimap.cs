@@ -73,7 +73,7 @@ public class Minimap : MonoBehaviour
         _cam.backgroundColor = Palette.Hex("E0EFEF");
         // Layer 29 is left out of the map render. Layer 30, the icon layer, is drawn only here,
         // because the main camera drops it below.
-        _cam.cullingMask = ~(1 << 29);
+        _cam.cullingMask = ~(1 << PlaceMarker.WorldOnlyLayer);
         _cam.nearClipPlane = 1f; _cam.farClipPlane = 400f;
         _cam.targetTexture = _rt;
         var urp = _cam.GetUniversalAdditionalCameraData();
@@ -81,7 +81,7 @@ public class Minimap : MonoBehaviour
         urp.renderPostProcessing = false; // no bloom on this
         // Camera.main is read once at build time, so a main camera created later still renders
         // layer 30.
-        if (Camera.main != null) Camera.main.cullingMask &= ~(1 << 30); // MapOnly stays off there
+        if (Camera.main != null) Camera.main.cullingMask &= ~(1 << PlaceMarker.MapOnlyLayer); // MapOnly stays off there
 
         // YOUR PIN — a diamond over a white disc and a glowing dot
         _playerIcon = new GameObject("PlayerMapIcon").transform;
@@ -92,7 +92,7 @@ public class Minimap : MonoBehaviour
         Avatar.Prim(PrimitiveType.Cylinder,_playerIcon, Vector3.zero,             new Vector3(1.15f,0.12f,1.15f), Look.Glow(Palette.Primary * 0.8f,1), default).localPosition = new Vector3(0,0.05f,0);
         // The icon parts go on layer 30 so that only the map camera sees the pin.
         foreach (var r in _playerIcon.GetComponentsInChildren<Renderer>())
-        { r.gameObject.layer = 30; r.shadowCastingMode = ShadowCastingMode.Off; }
+        { r.gameObject.layer = PlaceMarker.MapOnlyLayer; r.shadowCastingMode = ShadowCastingMode.Off; }
 
         _panel = Ui.Panel(canvas, "Map", Ui.FrameColor, true);
         var img = new GameObject("MapImage", typeof(RectTransform), typeof(RawImage)).GetComponent<RawImage>();

@@ -518,7 +518,7 @@ public partial class MuseumRoom : MonoBehaviour
                           int size = 64, FontStyle style = FontStyle.Bold)
     {
         // Layer 29 is set on every label; the code that uses it is elsewhere.
-        var go = new GameObject("Label") { layer = 29 };
+        var go = new GameObject("Label") { layer = PlaceMarker.WorldOnlyLayer };
         go.transform.SetParent(parent, false);
         go.transform.localPosition = pos;
         go.transform.localRotation = Quaternion.Euler(euler);

@@ -186,13 +186,13 @@ public class OnlinePlayers : MonoBehaviour
         Transform gateIcon = Avatar.Prim(PrimitiveType.Cylinder, go.transform, new Vector3(0, 85, 0), new Vector3(5f, 0.1f, 5f), Look.Glow(Palette.Rare), default);
         // This places the map icon on layer 30 and the label on layer 29, so cameras can include
         // or cull them separately.
-        gateIcon.gameObject.layer = 30;
+        gateIcon.gameObject.layer = PlaceMarker.MapOnlyLayer;
         var bg = new GameObject("Label");
         bg.transform.SetParent(go.transform, false);
         bg.transform.localPosition = new Vector3(0, 3.1f, 0);
         TextMesh tm = bg.AddComponent<TextMesh>();
         tm.font = Ui.Font; bg.GetComponent<MeshRenderer>().sharedMaterial = Ui.WorldTextMaterial;
-        bg.layer = 29;
+        bg.layer = PlaceMarker.WorldOnlyLayer;
         tm.text = name;
         tm.characterSize = 0.07f;
         tm.fontSize = 48;

@@ -474,7 +474,7 @@ public class PhotoProjector : MonoBehaviour
         // grain at 3011 draws on top of it.
         _surfMat.renderQueue = 3010;
         _surface = new GameObject("HistPhoto");
-        _surface.layer = 29;
+        _surface.layer = PlaceMarker.WorldOnlyLayer;
         _surface.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "HistPhoto" };
         var sr = _surface.AddComponent<MeshRenderer>();
         sr.sharedMaterial = _surfMat;
@@ -483,7 +483,7 @@ public class PhotoProjector : MonoBehaviour
         // dammstrålen från stavspetsen ut mot fotot
         _beamMat = Look.Transparent(new Color(Palette.Primary.r, Palette.Primary.g, Palette.Primary.b, 0));
         _beam = new GameObject("PhotoBeam");
-        _beam.layer = 29;
+        _beam.layer = PlaceMarker.WorldOnlyLayer;
         _beam.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "PhotoBeam" };
         var br = _beam.AddComponent<MeshRenderer>();
         br.sharedMaterial = _beamMat;
@@ -498,7 +498,7 @@ public class PhotoProjector : MonoBehaviour
         _grainMat.SetTextureScale("_BaseMap", new Vector2(5, 3.5f));
         _grainMat.renderQueue = 3011; // ovanpå fotot
         _grain = new GameObject("FilmGrain");
-        _grain.layer = 29;
+        _grain.layer = PlaceMarker.WorldOnlyLayer;
         // Grain shares the canvas mesh, so every Rebuild also reshapes the grain. Clear destroys
         // the mesh once, through _surface.
         _grain.AddComponent<MeshFilter>().sharedMesh = _surface.GetComponent<MeshFilter>().sharedMesh;
@@ -1044,7 +1044,7 @@ public class PhotoProjector : MonoBehaviour
     ParticleSystem MakeDust()
     {
         var go = new GameObject("BeamDust");
-        go.layer = 29;
+        go.layer = PlaceMarker.WorldOnlyLayer;
         var ps = go.AddComponent<ParticleSystem>();
         // Stopped before setup, since some main module settings cannot be changed while the system
         // plays.

@@ -181,7 +181,7 @@ public class RoadInfo : MonoBehaviour
         if (_foamMat == null) _foamMat = Look.Transparent(new Color(1f, 1f, 1f, 0.55f));
         var f = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         Destroy(f.GetComponent<Collider>());
-        f.layer = 29;
+        f.layer = PlaceMarker.WorldOnlyLayer;
         f.transform.SetParent(transform, false);
         f.transform.position = new Vector3(at.x, 0.06f, at.z);
         f.transform.rotation = dir.sqrMagnitude > 0.01f ? Quaternion.LookRotation(dir) : Quaternion.identity;
@@ -553,7 +553,7 @@ public class RoadInfo : MonoBehaviour
     {
         var g = GameObject.CreatePrimitive(t);
         Destroy(g.GetComponent<Collider>());
-        g.layer = 29;
+        g.layer = PlaceMarker.WorldOnlyLayer;
         g.transform.SetParent(parent, false);
         g.transform.localPosition = pos;
         g.transform.localScale = scale;

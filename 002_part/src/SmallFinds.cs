@@ -353,8 +353,8 @@ public class SmallFinds : MonoBehaviour
         Prim(PrimitiveType.Cylinder, coin, Vector3.zero, new Vector3(0.42f, 0.07f, 0.42f), f.Kind == "tree" ? _green : _goldGlow).localRotation = Quaternion.Euler(90f, 0, 0);
         // Layer 29 is applied to the coin and its direct children; "under" spots are then moved
         // whole to layer 25.
-        coin.gameObject.layer = 29;
-        foreach (Transform c in coin) c.gameObject.layer = 29;
+        coin.gameObject.layer = PlaceMarker.WorldOnlyLayer;
+        foreach (Transform c in coin) c.gameObject.layer = PlaceMarker.WorldOnlyLayer;
         if (f.Kind == "under") SetLayer(spot, 25);
         return coin;
     }
@@ -396,7 +396,7 @@ public class SmallFinds : MonoBehaviour
         go.SetParent(root, false);
         go.position = f.Pos;
         var old = WellRules.IsOld(f.Kind, f.Id, f.Year);
-        if (f.Kind == "well") FigureBuilder.Build(WellFigures.Well(WellEra(f)), go, true, 29);
+        if (f.Kind == "well") FigureBuilder.Build(WellFigures.Well(WellEra(f)), go, true, PlaceMarker.WorldOnlyLayer);
         else if (f.Kind == "spring")
         {
             // spring: a stone rim with the water inside

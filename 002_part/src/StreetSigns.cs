@@ -62,7 +62,7 @@ public class StreetSigns : MonoBehaviour
         TextMesh tm = null;
         for (int i = 0; i < 2; i++)
         {
-            var lg = new GameObject(i == 0 ? "Text" : "TextBack") { layer = 29 };
+            var lg = new GameObject(i == 0 ? "Text" : "TextBack") { layer = PlaceMarker.WorldOnlyLayer };
             lg.transform.SetParent(post, false);
             lg.transform.localPosition = new Vector3(0, 2.32f, i == 0 ? -0.05f : 0.05f);
             lg.transform.localRotation = Quaternion.Euler(0, i == 0 ? 0 : 180, 0);

@@ -29,8 +29,8 @@ public class TapRing : MonoBehaviour
         // Colliders are removed so the ring never blocks taps or ground raycasts.
         foreach (var c in go.GetComponentsInChildren<Collider>()) Destroy(c);
         foreach (var r in go.GetComponentsInChildren<MeshRenderer>()) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        go.layer = 29;
-        foreach (Transform ch in go.transform) ch.gameObject.layer = 29;
+        go.layer = PlaceMarker.WorldOnlyLayer;
+        foreach (Transform ch in go.transform) ch.gameObject.layer = PlaceMarker.WorldOnlyLayer;
         return tr;
     }
 

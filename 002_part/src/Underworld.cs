@@ -932,11 +932,11 @@ public class Underworld : MonoBehaviour
             h.T.position = po.Pos;
 
             // en dimma och en gnista per väsen som väntar därnere
-            Avatar.Prim(PrimitiveType.Sphere, h.T, new Vector3(0, 1f, 0), new Vector3(1.8f, 0.7f, 1.8f), _mist).gameObject.layer = 29;
+            Avatar.Prim(PrimitiveType.Sphere, h.T, new Vector3(0, 1f, 0), new Vector3(1.8f, 0.7f, 1.8f), _mist).gameObject.layer = PlaceMarker.WorldOnlyLayer;
             for (int k = 0; k < n; k++)
             {
                 float ang = k * Mathf.PI * 2f / n;
-                Avatar.Prim(PrimitiveType.Sphere, h.T, new Vector3(Mathf.Cos(ang) * 0.9f, 1.4f, Mathf.Sin(ang) * 0.9f), Vector3.one * 0.12f, _spark).gameObject.layer = 29;
+                Avatar.Prim(PrimitiveType.Sphere, h.T, new Vector3(Mathf.Cos(ang) * 0.9f, 1.4f, Mathf.Sin(ang) * 0.9f), Vector3.one * 0.12f, _spark).gameObject.layer = PlaceMarker.WorldOnlyLayer;
             }
         }
         // Hints for wells that are no longer within 140 m are destroyed and dropped from _hints.

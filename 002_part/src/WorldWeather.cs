@@ -88,7 +88,7 @@ public class WorldWeather : MonoBehaviour
         var rend = go.GetComponent<ParticleSystemRenderer>();
         rend.sharedMaterial = Look.Particles(c);
         if (rain) { rend.renderMode = ParticleSystemRenderMode.Stretch; rend.velocityScale = 0.06f; rend.lengthScale = 2f; }
-        go.layer = 29;
+        go.layer = PlaceMarker.WorldOnlyLayer;
         return ps;
     }
 
