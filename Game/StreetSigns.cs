@@ -28,8 +28,9 @@ public class StreetSigns : MonoBehaviour
         // Post stands across the street's direction; offsets are tried until
         // one lands on the ground rather than on a roof.
         float ang = (float)s.Angle;
-        // (ux, uz) is the unit vector perpendicular to the street direction; center sits 5 m to
-        // one side so an offset of +5 returns to the street point and -5 lands 10 m across.
+        // (ux, uz) is the unit vector perpendicular to the street direction. The sign's point lies
+        // 5 m to that side of the centreline (StreetNames puts it there), so center is the
+        // centreline: an offset of +5 returns to the sign's point and -5 lands as far across.
         float ux = -Mathf.Sin(ang), uz = Mathf.Cos(ang);
         var center = new Vector3((float)s.East, 0, (float)s.North) - new Vector3(ux, 0, uz) * 5f;
         Vector3? pos = null;
