@@ -259,7 +259,7 @@ namespace TelroRix
 		public Dictionary<string, WikiPage> Pages { get; set; }
 	}
 
-	public class The31599444
+	public class WikiExtractPage
 	{
 		[JsonProperty("pageid")]
 		public long Pageid { get; set; }
